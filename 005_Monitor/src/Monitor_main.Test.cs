@@ -1,0 +1,42 @@
+using System.Threading;
+using System.ServiceProcess;
+using System.Security.Principal;
+using LibDcAgent;
+
+namespace Monitor
+{
+    /// <summary>
+    /// Test mode: startMode returns false, so no scanners start.
+    /// </summary>
+    internal class MonitorMainTest : MonitorMainBase
+    {
+        #region private fields
+        private ConfigTester _configTester;
+        #endregion
+		#region public / virtual
+
+        protected override bool startMode()
+		{
+            return false;
+		}
+
+		/// <summary>
+		/// Only stops the tester; base.Stop is not called.
+		/// </summary>
+		public override void Stop()
+		{
+			MyTrace(2, 
+				"Monitor_main.Stop called");
+			
+            if (_configTester != null)
+            {
+                this._configTester.Stop();
+                _configTester = null;
+            }
+		}
+
+		public override string ModeName { get { return "Test"; } }
+
+		#endregion
+	} // end of class MonitorMainTest
+}
