@@ -291,7 +291,7 @@ namespace LibDcAgent
 			}
 			catch (Exception ex)
 			{
-				TraceHelp.Default.Write(TraceHelp.Channel.Ui, TraceHelp.WriteLevel.Normal,
+				TraceHelp.Default.Write(TraceHelp.Channel.Ui, TraceHelp.TraceLevel.Info,
 						"launchSpreadsheet\tException: {0}", ex.ToString());
 			}
 
@@ -316,7 +316,7 @@ namespace LibDcAgent
 			}
 			catch (Exception ex)
 			{
-				TraceHelp.Default.Write(TraceHelp.Channel.Ui, TraceHelp.WriteLevel.Normal,
+				TraceHelp.Default.Write(TraceHelp.Channel.Ui, TraceHelp.TraceLevel.Info,
 							"launchSpreadsheet\tException\t{0}", ex.ToString());
 				MessageBox.Show("Error launching spreadsheet: " + ex.ToString(), 
 						"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

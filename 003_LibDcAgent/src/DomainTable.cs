@@ -1,5 +1,4 @@
 using System;
-using _evleto.Remote;
 using System.DirectoryServices;
 using System.Diagnostics;
 using System.Collections.Generic;

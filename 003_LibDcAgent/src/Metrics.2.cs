@@ -213,7 +213,7 @@ namespace LibDcAgent
 				Load( sr );
 			}
 			catch(Exception ex) {
-				MyTrace(TraceHelp.Level.Error, "MetricsMachineTable.Load\tException caught loading {0}\t{1}", path, ex.ToString() );
+				MyTrace(TraceHelp.TraceLevel.Error, "MetricsMachineTable.Load\tException caught loading {0}\t{1}", path, ex.ToString() );
 			}
 			finally {
 				if ( sr != null )
@@ -260,7 +260,7 @@ namespace LibDcAgent
 					if ( row != null )
 						Add(row);
 				} catch( MetricsMachineRowParseException ex ) {
-					MyTrace(TraceHelp.Level.Error, "MetricsMachineTable.Load\tException parsing row {0}\t{1}", i, ex.ToString() );					
+					MyTrace(TraceHelp.TraceLevel.Error, "MetricsMachineTable.Load\tException parsing row {0}\t{1}", i, ex.ToString() );					
 				}
 			}
 		}
@@ -278,7 +278,7 @@ namespace LibDcAgent
 				Save( sw );
 			}
 			catch(Exception ex) {
-				MyTrace(TraceHelp.Level.Error, "MetricsMachineTable.Save\tException saving {0}\t{1}", path, ex.ToString() );					
+				MyTrace(TraceHelp.TraceLevel.Error, "MetricsMachineTable.Save\tException saving {0}\t{1}", path, ex.ToString() );					
 			}
 			finally {
 				if ( sw != null )
@@ -296,7 +296,7 @@ namespace LibDcAgent
 			_dirty=false;
 		}
 
-		void MyTrace(TraceHelp.Level level, string msg, params object[] vargs)
+		void MyTrace(TraceHelp.TraceLevel level, string msg, params object[] vargs)
 		{
 			TraceHelp.Default.Write(TraceHelp.Channel.Metrics, level, msg, vargs );
 		}

@@ -101,7 +101,7 @@ namespace LibDcAgent
                 }
                 else
                 {
-                    TraceHelp.Default.Write(TraceHelp.Channel.Policy, TraceHelp.Level.Error,
+                    TraceHelp.Default.Write(TraceHelp.Channel.Policy, TraceHelp.TraceLevel.Error,
                         "Host {0} error #{1} in NetWkstaUserEnum", hostName, retVal);
                     #region WKSTA_ERR
                     if (retVal == ERROR_BAD_NETPATH)

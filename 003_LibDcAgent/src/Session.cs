@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DCHelp;
+using static LibDcAgent.DCHelp;
 
 namespace LibDcAgent
 {

@@ -216,7 +216,7 @@ namespace LibDcAgent {
 				} else throw;
 			}
 			if (accepted.Count > 0) {
-				TraceHelp.Default.Write(TraceHelp.Channel.Normal, (int)TraceHelp.DepthLevel.NETWORK, "QueryRecords\t{0} of {1} records were selected for further study", accepted.Count, entries.Count);
+				TraceHelp.Default.Write(TraceHelp.Channel.General, TraceHelp.EXTREMELY_DETAILED, "QueryRecords\t{0} of {1} records were selected for further study", accepted.Count, entries.Count);
 			}
 			return accepted;
 		}

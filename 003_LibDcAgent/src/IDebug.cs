@@ -1,0 +1,11 @@
+namespace LibDcAgent
+{
+	/// <summary>
+	/// Diagnostic dump of an object's state for traces.
+	/// </summary>
+	public interface IDebug
+	{
+		string Dump();
+		void Stub(string param);
+	}
+}

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Threading;
+using LibDcAgent;
+using LibRemote;
+using Xunit;
+
+namespace Tests
+{
+	public class LibraryTests : IDisposable
+	{
+		BaseFolder _base = new BaseFolder();
+
+		public void Dispose() { _base.Dispose(); }
+
+		[Fact]
+		public void QMailToLocalMailboxIsReadBack()
+		{
+			QMailMsg msg = new QMailMsg();
+			msg.AddRecipient("Test.Box@" + Environment.MachineName);
+			msg.Subject = "hello";
+			msg.AppendBodyLine("line one");
+			QMail.Send(msg);
+
+			QMailMsgList list = new QMailBox("Test.Box", false).GetMessages();
+			Assert.Single(list);
+			Assert.Equal("hello", list[0].Subject);
+			Assert.Contains("line one", list[0].Body);
+		}
+
+		[Fact]
+		public void ShippedConfigLoadsAndSaves()
+		{
+			TeamConfig cfg = new TeamConfig();
+			cfg.Load();
+			Assert.True(cfg.MasterMode);
+			Assert.Equal("EXAMPLE", cfg.Domains[0].NetbiosName);
+			int version = cfg.DataVersion;
+			cfg.Save();
+
+			TeamConfig again = new TeamConfig();
+			again.Load();
+			Assert.Equal(version + 1, again.DataVersion);
+			Assert.Equal("127.0.0.1", again.AppliancesConfig.Appliances[0].Address);
+		}
+
+		[Fact]
+		public void TraceLineIsReadBackByTheLoader()
+		{
+			TraceHelp.Default.Write(TraceHelp.Channel.Collector, TraceHelp.ERROR, "disk {0}\tfull", "C");
+			TraceFileLoader loader = new TraceFileLoader(TraceHelp.ApplicationID.Collector);
+			TraceRecord got = null;
+			loader.NewRecord += delegate(TraceRecord r, TraceFileLoader l) { got = r; };
+			Assert.True(loader.Load());
+			Assert.Equal(TraceHelp.TraceLevel.Error, got.Level);
+			Assert.Equal("Collector", got.Channel);
+			Assert.Equal("disk C full", got.Message);
+		}
+
+		[Fact]
+		public void SessionSentThroughEventStreamArrivesInIntakeQueue()
+		{
+			string err = null;
+			Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), CollectorIntakeQueue.DefaultPort, ref err), err);
+			try
+			{
+				Session s = new Session();
+				s.IpAddress = "10.1.2.3";
+				s.WorkstationName = "WS01";
+				s.SetLogin(@"CORP\alice", Session.UpdateSourceType.EventLog);
+				CollectorEventStream stream = new CollectorEventStream();
+				stream.Initialize("127.0.0.1");
+				stream.Send(s.FormatSE());
+
+				string rec = BaseRemoteQueue<CollectorIntakeQueue>.Dequeue();
+				Session back = new SessionFormatter().ParseSession(rec);
+				Assert.Equal("alice", back.Username);
+				Assert.Equal("WS01", back.WorkstationName);
+				Assert.Equal("10.1.2.3", back.IpAddress);
+			}
+			finally
+			{
+				BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref err);
+			}
+		}
+	}
+}
