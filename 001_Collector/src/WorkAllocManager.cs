@@ -235,9 +235,10 @@ namespace Collector
       }
       else
       {
-        // An interim save rewrites only the context element inside the existing file. It depends
-        // on loadStateFile returning a document, so a global save has to have happened first.
+        // An interim save rewrites only the context element inside the existing file; before
+        // the first global save there is no file and nothing is saved.
         doc = loadStateFile();
+        if (doc == null) return;
         _wac.Serialize(doc.SelectSingleNode("/root/"+WorkAllocationContext.SaveTag) as XmlElement, true);
       }
 

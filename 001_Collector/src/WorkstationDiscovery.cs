@@ -63,7 +63,7 @@ namespace Collector
         {
           try
           {
-            aSession.SetLogoff(Session.UpdateSourceType.WorkstationDiscovery);
+            aSession.SetLogoff(Session.UpdateSourceType.Discovery);
             MyTrace(4, "WorkstationDiscovery.drainResultQueue\tWorkstation found\t{0} @{1}", aSession.WorkstationName, aSession.IpAddress);
 
             _collectorIntake.Send(aSession.FormatSE());
@@ -173,8 +173,7 @@ namespace Collector
       }
       else
       {
-        // The callback ends this call with EndGetHostEntry rather than EndGetHostAddresses. The
-        // machine ID is passed as state so the callback can rebuild the workstation name.
+        // The machine ID is passed as state so the callback can rebuild the workstation name.
         Dns.BeginGetHostAddresses(machineID, new AsyncCallback(dnsIpaddressLookupDone), machineID);
       }
     }
@@ -206,15 +205,15 @@ namespace Collector
     {
       try
       {
-        IPHostEntry entry = Dns.EndGetHostEntry(r);
+        IPAddress[] addressList = Dns.EndGetHostAddresses(r);
         lock (_resultQueue)
         {
           // There may be multiple addresses per query on host name
-          for (int x = 0; x < entry.AddressList.Length; x++)
+          for (int x = 0; x < addressList.Length; x++)
           {
             Session aSession = new Session();
             aSession.WorkstationName = ((string)r.AsyncState).Split(new char[] {'.'}) [0].ToUpper();
-            aSession.IpAddress = entry.AddressList[x].ToString();
+            aSession.IpAddress = addressList[x].ToString();
 
             _candidateCount++;
             _resultQueue.Add(aSession);

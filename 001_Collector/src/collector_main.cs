@@ -205,7 +205,7 @@ namespace Collector
 					if (s.LoggedIn && s.LastStatusVerify < cLogoffTime)
 					{
 						MyTrace(3, "purgeAbandonedSessions\tExecuting auto-logoff for {0} on {1}/{2}", s.FullUser, s.WorkstationName, s.IpAddress);
-						s.SetLogoff(Session.UpdateSourceType.Netscan_AutoLogoff);
+						s.SetLogoff(Session.UpdateSourceType.AutoLogoff);
 						purgeCount++;
 					}
 				}
@@ -461,9 +461,11 @@ namespace Collector
 			{
 				if (StdinFileOpen)
 				{
-					// A new reader is made on each call and reads one line; data the reader
-					// buffered past that line may be lost with it.
-					StreamReader sr = new StreamReader(StdinFileStream, Encoding.Unicode);		// force unicode
+					// One reader is kept for the file, so lines it buffered past the one read
+					// are returned by later calls.
+					if (_stdinReader == null)
+						_stdinReader = new StreamReader(StdinFileStream, Encoding.Unicode);		// force unicode
+					StreamReader sr = _stdinReader;
 
 					if (!sr.EndOfStream)
 					{
@@ -562,6 +564,7 @@ namespace Collector
 		private const int GWA_DEFERRED_DELAY_SECS = 120;
 
 		private SessionFormatter _sessionFormatter = new SessionFormatter();
+		private StreamReader _stdinReader = null;
 		private SessionTable _sessionTable = new SessionTable();
 
 

@@ -53,7 +53,7 @@ namespace ConsoleShell
 
 
             // If Start fails, the thread ends at once and so does the process.
-            if (!monitor.Start(log, _args, MonitorMainBase.ShellType.ConsoleShell))
+            if (!monitor.Start(log, _args, MonitorMainBase.ShellType.Console))
             {
                
             }

@@ -3,6 +3,8 @@ using System.Text;
 using System.IO;
 using System.Windows.Forms;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DCAgent.Tests")]
+
 namespace LibDcAgent
 {
 	/// <summary>
@@ -64,7 +66,7 @@ namespace LibDcAgent
 						if (code < 400)
 						{
 							SessionFormatter f = new SessionFormatter();
-							_session = f.ParseSession(StringHelp.Join(a,2,a.Length,'\t'));
+							_session = f.ParseSession(StringHelp.Join(a,2,a.Length-2,'\t'));
 						}
 
 						fireCompleted(code < 400);

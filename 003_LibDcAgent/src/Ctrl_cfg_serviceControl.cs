@@ -332,7 +332,7 @@ namespace LibDcAgent
 				// rebuilt state is in place before this agent allocates work again.
 				string resultMsg = Remote_aid.Monitor_TeamStateReset();
 				// Defer the local agent's global work allocation so the new state can be populated
-				new DCA_Registry().GlobalWorkAllocSignal = DCA_Registry.GWA_Type.Deferred;
+				new DCA_Registry().GlobalWorkAllocSignal = DCA_Registry.GWA_Type.DEFER;
 				this.Cursor = Cursors.Default;
 				// A popup info msg to this effect.
 				MessageBox.Show(resultMsg);

@@ -41,6 +41,10 @@ namespace LibDcAgent
 				// Named mutex per application id; mid is false when another process already owns
 				// it.
 				_appSingletonMutex = new Mutex(true, "8e6mtx_" + appId.ToString(), out mid);
+				// Named mutexes stay inside one process under Mono: a lock on a spool file refuses a copy in another process.
+				Directory.CreateDirectory(Config.SpoolDir);
+				_appLockFile = new FileStream(Config.SpoolDir + @"\8e6mtx_" + appId.ToString() + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+				try { _appLockFile.Lock(0, 1); } catch (IOException) { mid = false; }
 				if (!mid) 
 				{
 					MyTrace(2, "Application {0} is already running, exiting...", appId.ToString());
@@ -151,6 +155,8 @@ namespace LibDcAgent
 					_appSingletonMutex.Close();
 					_appSingletonMutex = null;
 				}
+				if (_appLockFile != null)
+					_appLockFile.Close();
 				TraceHelp.Default.Close();
 			} catch {
 				// ignore cleanup errors, for now...
@@ -167,6 +173,7 @@ namespace LibDcAgent
 		private FileStream _stdinStream;
 
 		private Mutex _appSingletonMutex;
+		private FileStream _appLockFile;
 		private DcAgentEventWaitHandle _termSigHandle;
 
 		private static DCAgentApp _currentApp;

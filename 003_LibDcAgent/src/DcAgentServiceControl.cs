@@ -1,5 +1,6 @@
 using System;
 using System.ServiceProcess;	// ref: System.ServiceProcess
+using ServiceController = ServiceControlManager.ServiceController;	// the stand-in (stubs/ServiceControlManager): Mono has no service control manager
 
 namespace LibDcAgent
 {

@@ -44,7 +44,7 @@ namespace LibDcAgent
 			if (f[0] != SE_Type || f.Length != 14)
 				throw new FormatException("Not a session record: " + record);
 			Session s = new Session();
-			s.IpAddress = f[1];
+			s.IpAddress = f[1].Length > 0 ? f[1] : null;
 			s.WorkstationName = f[2];
 			s.Domain = f[3];
 			s.Username = f[4];

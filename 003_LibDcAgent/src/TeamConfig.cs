@@ -52,9 +52,10 @@ namespace LibDcAgent
 
 		/// <summary>
 		/// The name is stored upper-cased so MasterMode can compare it with
-		/// Environment.MachineName; a null value throws here.
+		/// Environment.MachineName; this machine's own name is stored as Environment.MachineName
+		/// spells it (lower case on Linux). A null value throws here.
 		/// </summary>
-		public string MasterServer {get{return _masterServer;} set {_masterServer = value.ToUpper(); }}
+		public string MasterServer {get{return _masterServer;} set {_masterServer = String.Compare(value, Environment.MachineName, true) == 0 ? Environment.MachineName : value.ToUpper(); }}
         /// <summary>
         /// Master mode holds only when the stored name equals this machine's name exactly, so the
         /// Load default "." never counts as master.

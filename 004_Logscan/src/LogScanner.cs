@@ -89,7 +89,7 @@ namespace Logscan
 			try
 			{
 	            EventLog seclog = EventLogHelp.GetSecurityLog(_serverName);
-				EventLogEntryList entries = EventLogHelp.QueryRecords(seclog, EventLogHelp.ScanDirection.Precise, 
+				EventLogEntryList entries = EventLogHelp.QueryRecords(seclog, EventLogHelp.ScanDirection.SCAN_BACK, 
 				    new EventLogHelp.QueryPredicate(queryPredicate), _queryContext, out cRejected);
 
 				if (_firstPass)
@@ -132,7 +132,7 @@ namespace Logscan
 				MyTrace(4, "queryPredicate\t{0}", x.ToString());
 				recordUnparseableEvent(e);
 			}
-			return EventLogHelp.PredicateResult.Ignore;
+			return EventLogHelp.PredicateResult.FALSE;
 		}
 		
 		private void recordUnparseableEvent(EventLogEntry e)
@@ -155,7 +155,7 @@ namespace Logscan
 			// ends the whole scan. An entry stamped exactly at the cutoff is read again on the
 			// next pass; the session cache absorbs that repeat.
 			if (e.TimeWritten < qc._dtCutoff)
-                return EventLogHelp.PredicateResult.Stop;
+                return EventLogHelp.PredicateResult.DONE;
     
             // The next cutoff is the newest TimeWritten seen, including events that are ignored
             // further down, so the next scan never goes back over them.
@@ -163,7 +163,7 @@ namespace Logscan
 				qc._newDtCutoff = e.TimeWritten;
 				
 			if (e.CategoryNumber != 2 && e.CategoryNumber != 9)
-				return EventLogHelp.PredicateResult.Ignore;
+				return EventLogHelp.PredicateResult.FALSE;
 			
 			switch ((DCHelp.LogonEventID)e.InstanceId)
 			{
@@ -173,7 +173,7 @@ namespace Logscan
 
 			    case DCHelp.LogonEventID.NETLogon:
 			        if (!qc._ntlmParse)
-			            return EventLogHelp.PredicateResult.Ignore;
+			            return EventLogHelp.PredicateResult.FALSE;
                     // When NTLM parsing is on, only NTLM network logons go on from here. Other 540
                     // logons are dropped, but their machine-account names still go to the chaff
                     // catcher.
@@ -182,12 +182,12 @@ namespace Logscan
 			            string wsid0 = e.ReplacementStrings[(int)K540_Replacement_String_Indices.USERNAME];
 			            if (wsid0.EndsWith("$"))
                             _chaffCatcher.Add(wsid0);
-			            return EventLogHelp.PredicateResult.Ignore;
+			            return EventLogHelp.PredicateResult.FALSE;
                     }
 			        break;
 
                 default:
-                    return EventLogHelp.PredicateResult.Ignore;
+                    return EventLogHelp.PredicateResult.FALSE;
 			}
 			
 			string userName = null;
@@ -196,7 +196,7 @@ namespace Logscan
             string serviceName = null;
             
             if (!ParseUserName(e, ref userName, ref domainName, ref wsid, ref serviceName))
-			    return EventLogHelp.PredicateResult.Ignore;
+			    return EventLogHelp.PredicateResult.FALSE;
     		
     		// A ticket event with no service name still shows which address was active, so that
     		// address is passed to the chaff catcher and the event goes no further.
@@ -204,31 +204,31 @@ namespace Logscan
     		{
      		    if (wsid != null)
                     _chaffCatcher.Add(wsid);
-                return EventLogHelp.PredicateResult.Ignore;
+                return EventLogHelp.PredicateResult.FALSE;
     		}
     		
             // Tickets issued for this domain controller's own machine account are skipped. DCName
             // is built as the upper-cased server name followed by "$".
             if (serviceName == qc.DCName)
-                return EventLogHelp.PredicateResult.Ignore;
+                return EventLogHelp.PredicateResult.FALSE;
 
             if (userName.EndsWith("$"))
 			{
 				_chaffCatcher.Add(userName);
-                return EventLogHelp.PredicateResult.Ignore;
+                return EventLogHelp.PredicateResult.FALSE;
 			}
 			
 			if (userName == "dcagent_service")
-				return EventLogHelp.PredicateResult.Ignore;
+				return EventLogHelp.PredicateResult.FALSE;
 			
 			if (wsid == LOOPBACK_ADDR)
-				return EventLogHelp.PredicateResult.Ignore;
+				return EventLogHelp.PredicateResult.FALSE;
 
     		MyTrace(4, "ParseUserName\t=>{4}=>{0},{1},{2},{3}", userName, domainName, wsid, serviceName, true);
 			
 			// Skip machine logins
 			if (userName[userName.Length-1] == '$')
-				return EventLogHelp.PredicateResult.Ignore;
+				return EventLogHelp.PredicateResult.FALSE;
 
 			Session s = new Session();
 			s.AppReference	= new LogscanSessionState();
@@ -250,7 +250,7 @@ namespace Logscan
 				// LastUpdate. An older duplicate is ignored and the stored session keeps its first
 				// log entry.
 				if (qc._queryCache[key].LastUpdate.CompareTo(e.TimeGenerated) > 0)
-					return EventLogHelp.PredicateResult.Ignore;
+					return EventLogHelp.PredicateResult.FALSE;
 				qc._queryCache[key].LastUpdate = e.TimeGenerated;
 			}
 			else
@@ -258,7 +258,7 @@ namespace Logscan
 				qc._queryCache.Add(key, s);
 			}
 
-			return EventLogHelp.PredicateResult.Candidate;
+			return EventLogHelp.PredicateResult.TRUE;
 		}
 		
 	    private enum K540_Replacement_String_Indices
@@ -371,7 +371,7 @@ namespace Logscan
 			        case DCHelp.LogonEventID.NETLogon:
 			            ses.LoggedIn			= true;
 			            ses.LoginTime           = ses.LastUpdate = ses.LastStatusVerify = e.TimeGenerated.ToUniversalTime();
-			            ses.UpdateSource		= Session.UpdateSourceType.Event;
+			            ses.UpdateSource		= Session.UpdateSourceType.EventLog;
 			            			            
 			            try
 			            {
@@ -392,7 +392,7 @@ namespace Logscan
 			            ses.LoginType			= DCHelp.LogonEventType.Network;
 			            ses.LoginTime           = ses.LastUpdate = ses.LastStatusVerify = e.TimeGenerated.ToUniversalTime();
 			            ((LogscanSessionState)ses.AppReference).ServiceName = rps[(int)K673_Replacement_String_Indices.SERVICENAME];
-			            ses.UpdateSource		= Session.UpdateSourceType.Event;
+			            ses.UpdateSource		= Session.UpdateSourceType.EventLog;
 			            if (rps.Length > (int)K673_Replacement_String_Indices.LOGIN_ID)
 			                ses.ID				= rps[(int)K673_Replacement_String_Indices.LOGIN_ID];
 			        break;
@@ -405,7 +405,7 @@ namespace Logscan
 			            // This logon type has no logon ID of its own, so a "!" followed by a new
 			            // GUID gives each session an ID that no real ID can match.
 			            ses.ID					= string.Format("!{0}",Guid.NewGuid().ToString());
-			            ses.UpdateSource		= Session.UpdateSourceType.Event;
+			            ses.UpdateSource		= Session.UpdateSourceType.EventLog;
 			        break;
 				}
 				

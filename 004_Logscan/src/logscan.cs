@@ -480,6 +480,10 @@ namespace Logscan
          {
          } while (!TerminateSignalWait(1000));
 
+         // Stop each scanner and wait for its thread, so the process can end.
+         for (int j = 0; j < logscan.Length; j++)
+            logscan[j].ShutdownRequest = true;
+
          Shutdown();
          
          return 0;

@@ -94,7 +94,7 @@ namespace Monitor
 			try
 			{
 				// 1. Get list of files used for rotation, and their sizes
-				string[] filenames = Directory.GetFiles(Path.GetDirectoryName(filemask), Path.GetFileName(filemask));
+				string[] filenames = getFiles(filemask);
 				FileInfo[] infos = new FileInfo[filenames.Length];
 				for (int i = 0; i < filenames.Length; i++)
 				{
@@ -149,7 +149,7 @@ namespace Monitor
 			try
 			{
 				// 1. Get list of file names to investigate
-				string[] filenames = Directory.GetFiles(Path.GetDirectoryName(filemask), Path.GetFileName(filemask));
+				string[] filenames = getFiles(filemask);
 
 				// 2. Determine date cutoff
 				DateTime cutoff = DateTime.Now.AddDays(-age);
@@ -175,6 +175,16 @@ namespace Monitor
 
 			MyTrace(3, "Log cleanup status (by date): {0} files purged for mask {1}", status, filemask);
 			return status;
+		}
+
+		/// <summary>
+		/// The masks are relative to the base folder; they are split at the last backslash, which
+		/// Path.GetDirectoryName does not take for a separator everywhere.
+		/// </summary>
+		private static string[] getFiles(string filemask)
+		{
+			int split = filemask.LastIndexOf('\\');
+			return Directory.GetFiles(DCAgentApp.Current.Config.BaseDir + "\\" + filemask.Substring(0, split), filemask.Substring(split + 1));
 		}
 
 		private void MyTrace(int level, string msg, params object[] vargs)

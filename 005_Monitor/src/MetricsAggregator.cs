@@ -256,28 +256,28 @@ namespace Monitor
             // buffer for uploading at the next flush interval.
             switch (serie)
             {
-                case Metrics.SeriesID.AgentAvgAge:
+                case Metrics.SeriesID.WS_AvgProbeAge:
                     row.AvgProbeAge = (TimeSpan)value;
                     return true;
-                case Metrics.SeriesID.AgentMemory:
+                case Metrics.SeriesID.OS_MemoryUsedOurs:
                     row.MemoryUsedOurs += (long)value;
                     return true;
-                case Metrics.SeriesID.AgentCpu:
+                case Metrics.SeriesID.OS_CpuUsedOurs:
                     row.CpuUsedOurs += (TimeSpan)value;
                     return true;
-                case Metrics.SeriesID.AgentThreads:
+                case Metrics.SeriesID.OS_ThreadCountOurs:
                     row.ThreadCountOurs += (int)value;
                     return true;
-                case Metrics.SeriesID.ProbedMachines:
+                case Metrics.SeriesID.WS_Count:
                     row.WorkstationCount = (int)value;
                     return true;
-                case Metrics.SeriesID.ProbedVerified:
+                case Metrics.SeriesID.WS_VerifiedCount:
                     row.WorkstationsVerifiedCount = (int)value;
                     return true;
-                case Metrics.SeriesID.ProbedDead:
+                case Metrics.SeriesID.WS_DeadCount:
                     row.WorkstationsDeadCount = (int)value;
                     return true;
-                case Metrics.SeriesID.ProbedLate:
+                case Metrics.SeriesID.WS_LateCount:
                     row.WorkstationsLateCount = (int)value;
                     return true;
                 default:

@@ -84,7 +84,7 @@ namespace Monitor
             //
             // Initialize DCAgentApp, which will in turn read the app configuration file, cmdline and so forth
             // 
-            status=base.Initialize(ApplicationID.monitor,args,_argDefs);
+            status=base.Initialize(ApplicationID.Monitor,args,_argDefs);
             if(!status) {
                 _eventLog.WriteEntry("DCAgentApp.Initialize failed!");
                 return false;
@@ -212,7 +212,7 @@ namespace Monitor
         {
             ProcessMonitorBase proc=null;
 
-            if(appId==ApplicationID.xmit_bulk) {
+            if(appId==ApplicationID.Transmit) {
                 proc=new TransmitProcessMonitor();
             } else {
                 proc=new ProcessMonitor();
@@ -397,7 +397,7 @@ namespace Monitor
             string osbp=AppDomain.CurrentDomain.BaseDirectory;
             bool executeWorkAlloc=orderWorkAllocIfNeeded();
             if(_collectorProcess == null) {
-                _collectorProcess=launch(ApplicationID.collector,"8e6collector.exe",null);
+                _collectorProcess=launch(ApplicationID.Collector,"8e6collector.exe",null);
 
                 //
                 // We need to give the collector some time to run work alloc functions before letting other processes
@@ -429,10 +429,10 @@ namespace Monitor
             //
             if(!DisableScannerApps) {
                 if(logscanProcess == null) {
-                    logscanProcess=launch(ApplicationID.logscan,"8e6logscan.exe",null);
+                    logscanProcess=launch(ApplicationID.Logscan,"8e6logscan.exe",null);
                 }
                 if(netscanProcess == null) {
-                    netscanProcess=launch(ApplicationID.netscan,"8e6netscan.exe",null);
+                    netscanProcess=launch(ApplicationID.NetScan,"8e6netscan.exe",null);
                 }
             } else {
                 MyTrace(1,"MonitorMainMaster\tWARNING: Logscan/Netscan disabled with -noscan command line option");
@@ -444,7 +444,7 @@ namespace Monitor
             if(!DisableTransmitter) {
                 if(_transmitProcess == null) {
                     TransmitProcessMonitor xmit=new TransmitProcessMonitor();
-                    _transmitProcess=(TransmitProcessMonitor)launch(xmit,ApplicationID.xmit_bulk,"8e6transmit.exe",null);
+                    _transmitProcess=(TransmitProcessMonitor)launch(xmit,ApplicationID.Transmit,"8e6transmit.exe",null);
                 }
             } else {
                 MyTrace(1,"startMode\tWARNING: Transmitter disabled with -noxmit command line option");

@@ -4,8 +4,7 @@ using System.Threading;
 using System.ServiceProcess;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using LibRemotingCore;
-using LibRemoting;
+using LibRemote;
 using LibDcAgent;
 
 namespace Monitor

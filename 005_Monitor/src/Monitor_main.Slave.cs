@@ -4,8 +4,7 @@ using System.Threading;
 using System.ServiceProcess;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using LibRemotingCore;
-using LibRemoting;
+using LibRemote;
 using LibDcAgent;
 
 namespace Monitor
@@ -47,7 +46,7 @@ namespace Monitor
 				if (logscanProcess == null)
 					logscanProcess = launch(TraceHelp.ApplicationID.Logscan, "8e6logscan.exe", null);
 				if (netscanProcess == null)
-					netscanProcess = launch(TraceHelp.ApplicationID.Netscan, "8e6netscan.exe", null);
+					netscanProcess = launch(TraceHelp.ApplicationID.NetScan, "8e6netscan.exe", null);
 			}
 			else
 			{
@@ -342,7 +341,7 @@ namespace Monitor
 		private void MyTrace(int level, string msg, params object[] vargs)
 		{
 			string smg = String.Format(msg, vargs);
-			smg = String.Format(String.Format("{0}: {1}", level, smg));
+			smg = String.Format("{0}: {1}", level, smg);
 			TraceHelp trace = _trace == null ? TraceHelp.Default : _trace;
 
 			// write each X tries always to the event log

@@ -92,7 +92,7 @@ namespace Monitor
                     File.Exists(committedSessionsPath) ? String.Format("IL[{0}]", committedSessionsPath) : "",
                     applianceConfigCommand,
                     Config.SpoolDir);
-                _proc.StartInfo.FileName = BinDir + "\\" + ExeName;
+                setStartInfo(_proc.StartInfo);
                 _proc.StartInfo.UseShellExecute = false;
                 _proc.StartInfo.RedirectStandardInput = true;
                 _proc.StartInfo.RedirectStandardOutput = true;
@@ -147,7 +147,7 @@ namespace Monitor
             }
 
             _trace = new TraceHelp();
-            _trace.Initialize(TraceHelp.ApplicationID.TRANSMITMONITOR, null, true);
+            _trace.Initialize(TraceHelp.ApplicationID.Transmit, null, true);
 
             _goSignal = new DcAgentEventWaitHandle("8e6xmitgo");
             _goAllSignal = new DcAgentEventWaitHandle("8e6xmitall");
@@ -358,7 +358,7 @@ namespace Monitor
             if (_prevXmitEnabledState != applianceConfig.Enabled)
             {
                 _prevXmitEnabledState = applianceConfig.Enabled;
-                _xmitFSM.EventProc(applianceConfig.Enabled ? TransmitFSM.XmitEvent.Enable : TransmitFSM.XmitEvent.Disable);
+                _xmitFSM.EventProc(applianceConfig.Enabled ? TransmitFSM.XmitEvent.Enable_ON : TransmitFSM.XmitEvent.Enable_OFF);
             }
             else
                 if (_configReloaded && _xmitFSM.IsIdle)

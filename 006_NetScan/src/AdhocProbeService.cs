@@ -49,10 +49,10 @@ namespace NetScan
             sendHelp();
             break;
          case CmdType.DoWmiProbe:
-            doProbe(vParms, Session.UpdateSourceType.Wmi);
+            doProbe(vParms, Session.UpdateSourceType.Probe_WMI);
             break;
          case CmdType.DoNwkstaProbe:
-            doProbe(vParms, Session.UpdateSourceType.Nwksta);
+            doProbe(vParms, Session.UpdateSourceType.Probe_NWKSTA);
             break;
          default:
             WriteLine("400\tInvalid command {0}", vCmd[0]);
@@ -99,11 +99,11 @@ namespace NetScan
          vState.ses = dumpSessionState(vState, ip);
 
          bool retVal = false;
-         if (type == Session.UpdateSourceType.Wmi)
+         if (type == Session.UpdateSourceType.Probe_WMI)
          {
             retVal = Probe.WmiProbe(ref vState);
          }
-         else if (type == Session.UpdateSourceType.Nwksta)
+         else if (type == Session.UpdateSourceType.Probe_NWKSTA)
          {
             retVal = Probe.NwstaProbe(ref vState);
          }

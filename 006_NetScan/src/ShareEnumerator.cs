@@ -185,7 +185,7 @@ namespace NetScan
                ses.LoginTime = DateTime.UtcNow.AddSeconds(-session.sesi502_time);
                // DateTime.MinValue marks the value as unset, so it is written as NULL.
                ses.LastUpdate = DateTime.MinValue; // force default to NULL IN DB
-               ses.UpdateSource = Session.UpdateSourceType.Netbios;
+               ses.UpdateSource = Session.UpdateSourceType.SWE;
 
                // Only a name or only an address is known here. The resolver fills in the other one
                // and only then queues the session for the table.

@@ -372,7 +372,7 @@ namespace NetScan
                 Session.UpdateSourceType updatetype = selectProbeType(state.ses);
 
 
-                if (updatetype == Session.UpdateSourceType.NetScanUsingWmi)
+                if (updatetype == Session.UpdateSourceType.Probe_WMI)
                 {
                     // A failed WMI probe falls back to NWKSTA, so one pass may run both probes and
                     // both may set doPrint.
@@ -447,7 +447,7 @@ namespace NetScan
 					{
 						ses.LastStatusVerify = ses.LastUpdate = DateTime.UtcNow;
 						ses.ResetError();
-						ses.UpdateSource = Session.UpdateSourceType.NetScanUsingNwksta;
+						ses.UpdateSource = Session.UpdateSourceType.Probe_NWKSTA;
 						state.MyTrace(TraceHelp.EXTREMELY_DETAILED, "NwkstaProbe\t{2}\tUser login re-confirmed for {0} at {1}", logged_username, ses.IpAddress, thread_id );
 						state.doPrint = true;
 					}
@@ -460,7 +460,7 @@ namespace NetScan
 						{
 							state.MyTrace(TraceHelp.DETAILED, "NwkstaProbe\t{2}\tUser logoff for {0} at {1}", logged_username, ses.IpAddress, thread_id );
 
-							ses.SetLogoff( Session.UpdateSourceType.NetScanUsingNwksta );
+							ses.SetLogoff( Session.UpdateSourceType.Probe_NWKSTA );
 							state.doPrint = true;
 						}
 						else
@@ -469,7 +469,7 @@ namespace NetScan
 							// user just changed
 							state.MyTrace(TraceHelp.DETAILED, "NwkstaProbe\t{3}\tUser CHANGE declared at {0}; new={1}, old={2}", 
 								ses.IpAddress, betterLogin, logged_username, thread_id);
-							ses.SetLogin(betterLogin, Session.UpdateSourceType.NetScanUsingNwksta);
+							ses.SetLogin(betterLogin, Session.UpdateSourceType.Probe_NWKSTA);
 							state.doPrint = true;
 						}
 					}
@@ -483,7 +483,7 @@ namespace NetScan
 					if ( betterLogin != "" )
 					{
 						state.MyTrace(TraceHelp.DETAILED, "NwkstaProbe\t{2}\tUser LOGIN declared at {0} for {1}", ses.IpAddress, betterLogin, thread_id);
-						ses.SetLogin(betterLogin, Session.UpdateSourceType.NetScanUsingNwksta );
+						ses.SetLogin(betterLogin, Session.UpdateSourceType.Probe_NWKSTA );
 						state.doPrint = true;
 					}
 					else
@@ -492,7 +492,7 @@ namespace NetScan
 						// state is cleared and the session is forwarded.
 						ses.LastStatusVerify = DateTime.UtcNow;
 						ses.ResetError();
-						ses.UpdateSource = Session.UpdateSourceType.NetScanUsingNwksta;
+						ses.UpdateSource = Session.UpdateSourceType.Probe_NWKSTA;
 						state.doPrint = true;
 					}
 				}
@@ -512,13 +512,13 @@ namespace NetScan
                     state.MyTrace(TraceHelp.EXTREMELY_DETAILED, "NwkstaProbe\t{2}\tBadNetpath error, workstation {0} shutdown presumed; user logoff {1}",
                         ses.WorkstationName, ses.FullUser, thread_id);
 
-                    ses.SetLogoff( Session.UpdateSourceType.NetScanUsingNwksta );
+                    ses.SetLogoff( Session.UpdateSourceType.Probe_NWKSTA );
                     state.doPrint = true;
                 }
                 else
                 {
                     ses.LoginType = DCHelp.LogonEventType.Undefined;
-                    ses.SetError(code, Session.UpdateSourceType.NetScanUsingNwksta);
+                    ses.SetError(code, Session.UpdateSourceType.Probe_NWKSTA);
                     state.MyTrace(TraceHelp.DETAILED, "NwkstaProbe\t{3}\tError probing {0}, error is {1} / {2}", 
                         ses.IpAddress, ses.LastErrorCode, code, thread_id);
                     state.doPrint = true;
@@ -572,9 +572,9 @@ namespace NetScan
 		/// </summary>
 		private Session.UpdateSourceType selectProbeType(Session ses)
 		{
-            Session.UpdateSourceType type = Session.UpdateSourceType.NetScanUsingNwksta;
+            Session.UpdateSourceType type = Session.UpdateSourceType.Probe_NWKSTA;
 
-			if( ses.UpdateSource ==  Session.UpdateSourceType.NetScanUsingNwksta)
+			if( ses.UpdateSource ==  Session.UpdateSourceType.Probe_NWKSTA)
 			{
 				// we are using NWKSTA scanning MOST of the time...
 				if ( DateTime.Now.Day != ses.LastUpdate.Day)
@@ -584,19 +584,19 @@ namespace NetScan
 					// type unchanged (it is used in other places by the way based on the source type.)
 					if ( _wmiProbesEnabled )
 					{
-						type = Session.UpdateSourceType.NetScanUsingWmi;
+						type = Session.UpdateSourceType.Probe_WMI;
 					}
 				}
 			}
 			else
 			{
 				if ( _wmiProbesEnabled )
-					type = Session.UpdateSourceType.NetScanUsingWmi;
+					type = Session.UpdateSourceType.Probe_WMI;
 			}
 
-            if (type == Session.UpdateSourceType.NetScanUsingNwksta && !_nwkstaProbesEnabled)
+            if (type == Session.UpdateSourceType.Probe_NWKSTA && !_nwkstaProbesEnabled)
             {
-                type = Session.UpdateSourceType.NetScanUsingWmi;
+                type = Session.UpdateSourceType.Probe_WMI;
             }
 
 			return type;
@@ -640,13 +640,13 @@ namespace NetScan
 							state.MyTrace(TraceHelp.DETAILED, "WmiProbe\t{2}\tUser {0} has logged off from {1}",
 								ses.Username, ses.WorkstationName, thread_id );
 
-							ses.SetLogoff( Session.UpdateSourceType.NetScanUsingWmi );
+							ses.SetLogoff( Session.UpdateSourceType.Probe_WMI );
 							state.doPrint = true;
 						}
 					}
 					else
 					{
-						ses.SetError(errCode, Session.UpdateSourceType.NetScanUsingWmi);
+						ses.SetError(errCode, Session.UpdateSourceType.Probe_WMI);
 						ses.LoginType = DCHelp.LogonEventType.Undefined;
                         
                         state.MyTrace(TraceHelp.DETAILED, "WmiProbe\t{3}\tError probing workstation {0}:  {1} / {2}",
@@ -661,7 +661,7 @@ namespace NetScan
 					if (ses.LoggedIn == false )
 					{
 						state.MyTrace(TraceHelp.EXTREMELY_DETAILED, "WmiProbe\t{1}\tNEW user login: {0}", loggedInRealUsername, thread_id );
-						ses.SetLogin(loggedInRealUsername, Session.UpdateSourceType.NetScanUsingWmi);
+						ses.SetLogin(loggedInRealUsername, Session.UpdateSourceType.Probe_WMI);
 						state.doPrint = true;
 					}
 					else
@@ -670,7 +670,7 @@ namespace NetScan
 						{
 							state.MyTrace(TraceHelp.EXTREMELY_DETAILED, "WmiProbe\t{2}\tCHANGED user login, new={0}, old={1}", 
 								loggedInRealUsername, ses.FullUser, thread_id );
-							ses.SetLogin(loggedInRealUsername, Session.UpdateSourceType.NetScanUsingWmi);
+							ses.SetLogin(loggedInRealUsername, Session.UpdateSourceType.Probe_WMI);
 							state.doPrint = true;
 						}
 						else
@@ -678,7 +678,7 @@ namespace NetScan
 							ses.LastStatusVerify = ses.LastUpdate = DateTime.UtcNow;
 							ses.ResetError();
 							// make the last success known to the system.
-							ses.UpdateSource = Session.UpdateSourceType.NetScanUsingWmi;
+							ses.UpdateSource = Session.UpdateSourceType.Probe_WMI;
 							state.doPrint = true;
 						}
 					}

@@ -109,7 +109,7 @@ namespace ConfigWiz
 
             log((int)TraceHelp.TraceLevel.Info, "Enabling global work allocation");
             // Set whether or not manual setup is pending.
-            new DCA_Registry().GlobalWorkAllocSignal = DCA_Registry.GWA_Type.On;
+            new DCA_Registry().GlobalWorkAllocSignal = DCA_Registry.GWA_Type.GO;
 
             // Any earlier step that set _manualSetupRequired keeps the service from being started
             // here, even though Execute still returns true.
@@ -195,7 +195,7 @@ namespace ConfigWiz
                 }
                 else
                 {
-                    log((int)TraceHelp.TraceLevel.Warn, "WARNING: Fake domain {0} generated from HKLM\\Software\\8e6DCAgent~FakeDomain setting", fakeDomain);
+                    log((int)TraceHelp.TraceLevel.Warning, "WARNING: Fake domain {0} generated from HKLM\\Software\\8e6DCAgent~FakeDomain setting", fakeDomain);
                     
                 }
            }

@@ -22,10 +22,11 @@ namespace ConfigWiz
             //set our process's directory
             string thisLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
             // Cuts the file name, leaving the executable's folder.
-            thisLocation = thisLocation.Substring(0, thisLocation.LastIndexOf('\\'));
+            thisLocation = thisLocation.Substring(0, thisLocation.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
             // When run from a "bin" folder, the working directory becomes its parent, keeping the
-            // trailing backslash; BaseDir is still the executable's folder.
+            // trailing backslash; BaseDir is still the executable's folder. A '/' path (Mono on
+            // Linux) does not match, and the working directory stays the one started in.
             if (thisLocation.EndsWith("\\bin"))
             {
                 int binSlashIndex = thisLocation.LastIndexOf("\\bin");
@@ -34,6 +35,8 @@ namespace ConfigWiz
             BaseDir = thisLocation;
 
             SecurityHelp.Default = new SecurityHelp();
+            TraceHelp.Default = new TraceHelp();
+            TraceHelp.Default.Initialize(TraceHelp.ApplicationID.Setup, null, true);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -61,7 +64,8 @@ namespace ConfigWiz
             System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
             psi.WorkingDirectory = Program.WorkingConfig.BaseDir;
             psi.Arguments = "/L";
-            psi.FileName = Program.WorkingConfig.BinDir + "\\8e6user.exe";
+            // Mono finds the exe's dlls in the folder before its last separator, so that one is the system's.
+            psi.FileName = Program.WorkingConfig.BinDir + System.IO.Path.DirectorySeparatorChar + "8e6user.exe";
             System.Diagnostics.Process.Start(psi);
         }
         

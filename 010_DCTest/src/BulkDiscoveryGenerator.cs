@@ -106,7 +106,7 @@ namespace DCTest
 				Session ses = new Session();
 				ses.IpAddress = IP_Help.Uint32_ToIPV4_String(ip);
 				ses.WorkstationName = string.Format("Machine_{0:00000}", _nextMachine++);
-				ses.SetLogin(string.Format("{0}\\User_{1:00000}", s.DomainName,_nextUser++), Session.UpdateSourceType.Direct);
+				ses.SetLogin(string.Format("{0}\\User_{1:00000}", s.DomainName,_nextUser++), Session.UpdateSourceType.EventLog);
 
 				_progress(s, ses, null, ref _cancelFlag);
 				stream.Send(ses.FormatSE());

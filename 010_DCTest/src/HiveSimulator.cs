@@ -233,7 +233,7 @@ namespace DCTest
 						state.LastDomain = sess.Domain;
 						state.LastUser = sess.Username;
 
-						sess.SetLogoff(Session.UpdateSourceType.OobEventLog);
+						sess.SetLogoff(Session.UpdateSourceType.EventLog);
 					}
 					else
 					{
@@ -249,7 +249,7 @@ namespace DCTest
 							state.LastUser = sess.WorkstationName.Replace("Machine_", "User_");
 						}
 						
-						sess.SetLogin(state.LastDomain + @"\" + state.LastUser, Session.UpdateSourceType.OobEventLog);
+						sess.SetLogin(state.LastDomain + @"\" + state.LastUser, Session.UpdateSourceType.EventLog);
 					}
 
 					cStChange++;

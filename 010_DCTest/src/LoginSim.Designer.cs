@@ -68,6 +68,7 @@ namespace DCTest
             this._menuAddSession.Name = "_menuAddSession";
             this._menuAddSession.Size = new System.Drawing.Size(152, 22);
             this._menuAddSession.Text = "&Add session";
+            this._menuAddSession.Click += new System.EventHandler(this._menuAddSession_Click);
             // 
             // LoginSim
             // 

@@ -53,6 +53,11 @@ namespace DCTest
             return col;
         }
 
+        private void _menuAddSession_Click(object sender, EventArgs e)
+        {
+            _sessionTool.AddSession(new LibDcAgent.Session());
+        }
+
         private void _ok_Click(object sender, EventArgs e)
         {
             // Pushes the cell being edited into its Session, so an edit the user hasn't left is

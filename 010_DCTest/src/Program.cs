@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 
 using LibDcAgent;
-using LibDcAgent.TraceHelp;
+using static LibDcAgent.TraceHelp;
 
 
 
@@ -30,7 +30,7 @@ namespace DCTest
 		/// </summary>
 		private void Run()
 		{
-			Initialize(ApplicationID.FakeLoginGenerator, null, null);
+			Initialize(ApplicationID.DCTest, null, null);
 
 			Config.Load();
 			Application.Run(new DCTest_main());
