@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using LibDcAgent;
+using LibRemote;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,6 +39,38 @@ namespace Tests
 			TraceHelp.Default.Close();
 			Environment.CurrentDirectory = _oldDir;
 			try { Directory.Delete(Path, true); } catch { }
+		}
+	}
+
+	/// <summary>
+	/// The collector's intake queue served in this process on a port, emptied first. LibRemote
+	/// undoes the queue's name only after a record came in, so a later test finds the name still
+	/// served and only its channel opened again.
+	/// </summary>
+	public class IntakeServer : IDisposable
+	{
+		public IntakeServer() : this(CollectorIntakeQueue.DefaultPort) { }
+
+		public IntakeServer(short port)
+		{
+			string err = null;
+			// a client call made earlier in this process may have left a channel "tcp", which
+			// keeps the server's channel of that name from being registered
+			IChannel left = ChannelServices.GetChannel("tcp");
+			if (left != null) ChannelServices.UnregisterChannel(left);
+			try
+			{
+				Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), port, ref err), err);
+			}
+			catch (RemotingException) { }
+			Assert.DoesNotContain("E+", err);
+			while (BaseRemoteQueue<CollectorIntakeQueue>.Dequeue() != null) { }
+		}
+
+		public void Dispose()
+		{
+			string err = null;
+			BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref err);
 		}
 	}
 }

@@ -27,22 +27,15 @@ namespace Tests
 
 		public void Dispose()
 		{
-			string err = null;
-			if (_intake) BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref err);
+			if (_intake != null) _intake.Dispose();
 			_base.Dispose();
 		}
 
-		bool _intake;
+		IntakeServer _intake;
 
-		/// <summary>
-		/// The collector's intake queue, in this process (a test that starts it must receive a
-		/// record, or the queue's name stays registered).
-		/// </summary>
 		void startIntake()
 		{
-			string err = null;
-			Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), CollectorIntakeQueue.DefaultPort, ref err), err);
-			_intake = true;
+			_intake = new IntakeServer();
 		}
 
 		/// <summary>

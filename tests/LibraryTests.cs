@@ -60,9 +60,7 @@ namespace Tests
 		[Fact]
 		public void SessionSentThroughEventStreamArrivesInIntakeQueue()
 		{
-			string err = null;
-			Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), CollectorIntakeQueue.DefaultPort, ref err), err);
-			try
+			using (new IntakeServer())
 			{
 				Session s = new Session();
 				s.IpAddress = "10.1.2.3";
@@ -77,10 +75,6 @@ namespace Tests
 				Assert.Equal("alice", back.Username);
 				Assert.Equal("WS01", back.WorkstationName);
 				Assert.Equal("10.1.2.3", back.IpAddress);
-			}
-			finally
-			{
-				BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref err);
 			}
 		}
 	}

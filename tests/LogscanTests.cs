@@ -17,38 +17,28 @@ namespace Tests
 	/// from a registry of its own (MONO_REGISTRY_PATH), so a collector running elsewhere on this
 	/// machine is not disturbed.
 	/// </summary>
-	public class LogscanTests : IDisposable, IClassFixture<LogscanTests.IntakeServer>
+	public class LogscanTests : IDisposable
 	{
-		/// <summary>
-		/// The intake queue, served once for the class: a registration is only undone after a
-		/// record came in.
-		/// </summary>
-		public class IntakeServer : IDisposable
-		{
-			string _err;
-			public IntakeServer() { Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), Port, ref _err), _err); }
-			public void Dispose() { BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref _err); }
-		}
-
 		const short Port = 18203;
 		static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "base", "bin"));
 		BaseFolder _base = new BaseFolder();
 		List<Process> _started = new List<Process>();
 		Dictionary<string, Session> _got = new Dictionary<string, Session>();
+		IntakeServer _intake = new IntakeServer(Port);
 
-		public LogscanTests(IntakeServer server)
+		public LogscanTests()
 		{
 			string reg = Path.Combine(_base.Path, "registry", "LocalMachine", "software", "8e6dcagent");
 			Directory.CreateDirectory(reg);
 			File.WriteAllText(Path.Combine(reg, "values.xml"),
 				"<values>\n<value name=\"solviLiaIntake_port\"\ntype=\"string\">" + Port + "</value>\n</values>\n");
-			while (BaseRemoteQueue<CollectorIntakeQueue>.Dequeue() != null) { }
 		}
 
 		public void Dispose()
 		{
 			foreach (Process p in _started)
 				if (!p.HasExited) p.Kill();
+			_intake.Dispose();
 			_base.Dispose();
 		}
 

@@ -18,6 +18,7 @@ namespace Tests
 	{
 		BaseFolder _base = new BaseFolder();
 		Process _proc;
+		StringBuilder _out = new StringBuilder();
 
 		public MonitorTests()
 		{
@@ -31,14 +32,13 @@ namespace Tests
 
 		public void Dispose()
 		{
-			if (_proc != null)
+			if (_proc != null && !_proc.HasExited)
 			{
 				foreach (string app in new string[] { "Monitor", "Collector", "Logscan", "NetScan" })
 					File.WriteAllText(F("spool/events/8e6trm_" + app), "");
 				if (!_proc.WaitForExit(30000)) _proc.Kill();
-				Thread.Sleep(1000);
+				Thread.Sleep(2000);
 			}
-			try { string d = "/tmp/mtdebug/" + Path.GetFileName(_base.Path); Directory.CreateDirectory(d); foreach (string f in Directory.GetFiles(F("log"))) File.Copy(f, d + "/" + Path.GetFileName(f)); foreach (string f in Directory.GetFiles(F("spool"))) File.Copy(f, d + "/" + Path.GetFileName(f)); } catch { } // DEBUG
 			_base.Dispose();
 		}
 
@@ -58,7 +58,7 @@ namespace Tests
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 			psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + F("evlog");
 			_proc = Process.Start(psi);
-			_proc.OutputDataReceived += delegate { };
+			_proc.OutputDataReceived += delegate(object o, DataReceivedEventArgs e) { lock (_out) _out.Append(e.Data); };
 			_proc.BeginOutputReadLine();
 			return _proc;
 		}
@@ -110,8 +110,14 @@ namespace Tests
 			Assert.True(log.IndexOf("New global work assignment received") < log.IndexOf("Started 8e6logscan.exe"));
 			Assert.Contains("Global assignments", Log("Collector"));
 
-			_proc.StandardInput.Write("q");
-			_proc.StandardInput.Flush();
+			WaitFor(() => { lock (_out) return _out.ToString().Contains("hit Q to exit"); }, 10);
+			// typed until it is read: Mono's console swallows input while it asks the terminal for its cursor
+			for (int i = 0; i < 40 && !_proc.HasExited; i++)
+			{
+				_proc.StandardInput.Write("q");
+				_proc.StandardInput.Flush();
+				_proc.WaitForExit(1000);
+			}
 			Assert.True(_proc.WaitForExit(40000));
 			log = Log("Monitor");
 			Assert.Contains("All managed processes have been shut down", log);
@@ -151,10 +157,12 @@ namespace Tests
 		[Fact]
 		public void ErrorTraceOfTheCollectorIsMailedToTheAdministrator()
 		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
+			// a free port the config takes (it must fit an Int16)
+			int port = 20025;
+			for (; ; port++)
+			{
+				try { TcpListener l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); break; } catch (SocketException) { }
+			}
 			string cfg = Read(F("bin/dcagent.config")).Replace("port=\"25\" enabled=\"False\"", "port=\"" + port + "\" enabled=\"True\"");
 			File.WriteAllText(F("bin/dcagent.config"), cfg);
 			Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:" + port + " -c aiosmtpd.handlers.Mailbox " + F("maildir")) { UseShellExecute = false });
@@ -245,8 +253,9 @@ namespace Tests
 			Process first = _proc;
 			Process second = Start("-noscan -noxmit", false);
 			Assert.True(second.WaitForExit(30000));
-			Assert.Contains("Application Monitor is already running", Log("Monitor"));
+			Assert.Equal(0, second.ExitCode);
 			_proc = first;
+			Assert.False(first.HasExited);
 			Stop();
 		}
 

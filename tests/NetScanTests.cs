@@ -21,7 +21,7 @@ namespace Tests
 	{
 		BaseFolder _base = new BaseFolder();
 		Process _proc;
-		bool _intake;
+		IntakeServer _intake;
 		StringBuilder _received = new StringBuilder();
 		StringBuilder _printed = new StringBuilder();
 
@@ -32,8 +32,7 @@ namespace Tests
 		public void Dispose()
 		{
 			if (_proc != null && !_proc.HasExited) _proc.Kill();
-			string err = null;
-			if (_intake) BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref err);
+			if (_intake != null) _intake.Dispose();
 			_base.Dispose();
 		}
 
@@ -85,9 +84,7 @@ namespace Tests
 
 		void StartIntake()
 		{
-			string err = null;
-			Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), CollectorIntakeQueue.DefaultPort, ref err), err);
-			_intake = true;
+			_intake = new IntakeServer();
 		}
 
 		// The sessions the collector received so far.

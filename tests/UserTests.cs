@@ -31,9 +31,25 @@ namespace Tests
 		public void Dispose()
 		{
 			if (_netscan != null && !_netscan.HasExited) _netscan.Kill();
+			stopTimers(_form);
 			_form.Dispose();
 			_app.Shutdown();
 			_base.Dispose();
+		}
+
+		/// <summary>
+		/// The pages' refresh timers are not among their components, so disposing a page leaves
+		/// them ticking into later tests.
+		/// </summary>
+		static void stopTimers(Control parent)
+		{
+			foreach (Control c in parent.Controls)
+			{
+				foreach (System.Reflection.FieldInfo f in c.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
+					if (f.FieldType == typeof(System.Windows.Forms.Timer) && f.GetValue(c) != null)
+						((System.Windows.Forms.Timer)f.GetValue(c)).Stop();
+				stopTimers(c);
+			}
 		}
 
 		string F(string rel) { return Path.Combine(_base.Path, rel); }

@@ -142,7 +142,7 @@ namespace ConfigWiz
 		public ReadyToStartPage()
 		{
 			Text = "Ready to apply the configuration";
-			Status.Text = "Apply saves the configuration, sets up the service account and grants it access to the agent's folder, registry key and service.";
+			Status.Text = "Apply sets up the service account, grants it access to the agent's folder, registry key and service, and saves the configuration (unless the previous one is kept).";
 			Status.SetBounds(13, 8, 484, 48);
 			Progress.SetBounds(13, 60, 484, 300);
 			Progress.HorizontalScrollbar = true;
