@@ -4,6 +4,7 @@ using LibDcAgent;
 using LibRemote;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,15 +50,17 @@ namespace Tests
 	/// </summary>
 	public class IntakeServer : IDisposable
 	{
+		IChannel _left;
+
 		public IntakeServer() : this(CollectorIntakeQueue.DefaultPort) { }
 
 		public IntakeServer(short port)
 		{
 			string err = null;
 			// a client call made earlier in this process may have left a channel "tcp", which
-			// keeps the server's channel of that name from being registered
-			IChannel left = ChannelServices.GetChannel("tcp");
-			if (left != null) ChannelServices.UnregisterChannel(left);
+			// keeps the server's channel of that name from being registered: it is put back after
+			_left = ChannelServices.GetChannel("tcp");
+			if (_left != null) ChannelServices.UnregisterChannel(_left);
 			try
 			{
 				Assert.True(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), port, ref err), err);
@@ -71,6 +74,8 @@ namespace Tests
 		{
 			string err = null;
 			BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref err);
+			// a client call after this one needs a channel "tcp" of its own
+			ChannelServices.RegisterChannel(_left != null ? _left : new TcpClientChannel(), false);
 		}
 	}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net.Sockets;
 using System.Runtime.Remoting;
 using LibRemote;
@@ -59,7 +58,7 @@ namespace LibDcAgent
 			}
 			catch (Exception e)
 			{
-				if (!(e is SocketException || e is RemotingException || e is IOException))
+				if (!(e is SocketException || e is RemotingException))
 					throw;
 				throw new NoServerPipeException(String.Format("The AD Agent monitor on {0} can't be reached: {1}", serverName, e.Message), e);
 			}

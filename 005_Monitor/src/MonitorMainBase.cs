@@ -338,7 +338,7 @@ namespace Monitor
             TeamConfig teamConfig=new TeamConfig();
             teamConfig.Load();
 
-            if(teamConfig.TestMode) {
+            if(teamConfig.TestMode || Array.Exists(Environment.GetCommandLineArgs(),delegate(string arg) {return arg.ToLower()=="-test";})) {
                 return new MonitorMainTest();
             } else if(teamConfig.MasterServer == Environment.MachineName) {
                 return new MonitorMainMaster();

@@ -17,11 +17,13 @@ namespace Monitor
 
         protected override bool startMode()
 		{
+            _configTester = new ConfigTester();
+            _configTester.Start(Config);
             return false;
 		}
 
 		/// <summary>
-		/// Only stops the tester; base.Stop is not called.
+		/// Stops the tester, then the services that Start began.
 		/// </summary>
 		public override void Stop()
 		{
@@ -33,6 +35,7 @@ namespace Monitor
                 this._configTester.Stop();
                 _configTester = null;
             }
+            base.Stop();
 		}
 
 		public override string ModeName { get { return "Test"; } }
