@@ -154,6 +154,10 @@ namespace Tests
 			TraceHelp collector = new TraceHelp(), netscan = new TraceHelp();
 			collector.Initialize(TraceHelp.ApplicationID.Collector, null, false);
 			netscan.Initialize(TraceHelp.ApplicationID.NetScan, null, false);
+			// past 100 records the page's first load steps its progress bar
+			for (int i = 0; i < 150; i++)
+				netscan.Write(TraceHelp.Channel.Probe, TraceHelp.NORMAL, "zero");
+			Thread.Sleep(20);
 			collector.Write(TraceHelp.Channel.Collector, TraceHelp.NORMAL, "one");
 			Thread.Sleep(20);
 			netscan.Write(TraceHelp.Channel.Probe, TraceHelp.ERROR, "two");
@@ -161,19 +165,19 @@ namespace Tests
 			collector.Write(TraceHelp.Channel.Collector, TraceHelp.NORMAL, "three");
 
 			ListView lv = Find<ListView>(Show(new Ctrl_mon_activity()));
-			WaitFor(() => lv.Items.Count == 3);
-			Assert.Equal("one two three", Column(lv, 4));
-			Assert.Equal("Collector NetScan Collector", Column(lv, 1));
+			WaitFor(() => lv.Items.Count == 153);
+			Assert.EndsWith("zero one two three", Column(lv, 4));
+			Assert.EndsWith("NetScan Collector NetScan Collector", Column(lv, 1));
 
 			netscan.Write(TraceHelp.Channel.Probe, TraceHelp.NORMAL, "four");
-			WaitFor(() => lv.Items.Count == 4);
+			WaitFor(() => lv.Items.Count == 154);
 			collector.Close();
 			netscan.Close();
 
 			ClickExport(Button(lv.Parent, "View as &text"));
 			string[] lines = File.ReadAllLines(F("log/DCAgent-Composite-" + Environment.MachineName + "-" + Today + ".txt"), Encoding.Unicode);
-			Assert.Equal(5, lines.Length);
-			Assert.EndsWith("\tNetScan\tInfo\tProbe\tfour\t", lines[4]);
+			Assert.Equal(155, lines.Length);
+			Assert.EndsWith("\tNetScan\tInfo\tProbe\tfour\t", lines[154]);
 		}
 
 		[Fact]

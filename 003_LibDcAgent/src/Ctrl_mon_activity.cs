@@ -174,11 +174,10 @@ namespace LibDcAgent
 				// Add the record to the display
 				addRecord(r);
 
-				// Record increments the progress bar and asks the OS to recalc our drawn view every 100 records
+				// Record increments the progress bar every 100 records
 				if ((++repaint_count) >= 100)
 				{
 					_loadProgress.PerformStep();
-					Application.DoEvents();
 					repaint_count = 0;
 				}
 			}
