@@ -31,7 +31,7 @@ namespace Tests
 			Environment.SetEnvironmentVariable("NETAPI32_DATA", F("netapi32.dat"));
 			Directory.CreateDirectory(F("host"));
 			File.WriteAllText(F("host/accounts.txt"), "EXAMPLE\\svc\tsecret\n");
-			File.WriteAllText(F("host/services.txt"), "8e6dcagent\tLocalSystem\tStopped\n");
+			File.WriteAllText(F("host/services.txt"), "8e6dcagent\tLocalSystem\n");
 			// the installer's registry key
 			Microsoft.Win32.Registry.LocalMachine.CreateSubKey(DCA_Registry.KeyPath).Close();
 		}

@@ -14,8 +14,8 @@ namespace Tests
 	/// <summary>
 	/// The control panel's settings dialog (ConfigDlg) shown in this process on a temp base folder
 	/// as 8e6user.exe has it: DCAgentApp.Current with bin\dcagent.config loaded (master = this
-	/// machine, one satellite SAT1), the 8e6dcagent service installed and running in the service
-	/// control manager stand-in. Message boxes are answered, and their texts kept, by a timer.
+	/// machine, one satellite SAT1), the 8e6dcagent service installed in the service control
+	/// manager stand-in. Message boxes are answered, and their texts kept, by a timer.
 	/// </summary>
 	public class SettingsTests : IDisposable
 	{
@@ -25,14 +25,14 @@ namespace Tests
 		Queue<DialogResult> _answers = new Queue<DialogResult>();
 		List<string> _messages = new List<string>();
 		List<ConfigDlg> _dlgs = new List<ConfigDlg>();
-		Process _monitor;
+		Func<bool> _holdProgress;
 
 		public SettingsTests()
 		{
 			string cfg = F("bin/dcagent.config");
 			File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("<slaves />", "<slaves><slave machineName=\"SAT1\" /></slaves>"));
 			Directory.CreateDirectory(F("host"));
-			File.WriteAllText(F("host/services.txt"), "8e6dcagent\tLocalSystem\tRunning\n");
+			File.WriteAllText(F("host/services.txt"), "8e6dcagent\tLocalSystem\n");
 			Directory.CreateDirectory(F("spool/events"));
 			_answerer.Interval = 100;
 			_answerer.Tick += delegate {
@@ -42,6 +42,11 @@ namespace Tests
 						FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
 						_messages.Add(text == null ? f.Text : (string)text.GetValue(f));
 						f.DialogResult = _answers.Count > 0 ? _answers.Dequeue() : DialogResult.OK;
+					}
+					else if (f is ModalProgressDialog && _holdProgress != null)
+					{
+						for (int i = 0; i < 600 && !_holdProgress(); i++) Thread.Sleep(100);
+						_holdProgress = null;
 					}
 			};
 			_answerer.Start();
@@ -59,12 +64,8 @@ namespace Tests
 				((System.Windows.Forms.Timer)typeof(Ctrl_cfg_serviceControl).GetField("_refreshTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pages[1])).Stop();
 				d.Dispose();
 			}
-			if (_monitor != null)
-			{
-				foreach (string app in new string[] { "Monitor", "Collector" })
-					File.WriteAllText(F("spool/events/8e6trm_" + app), "");
-				if (!_monitor.WaitForExit(40000)) _monitor.Kill();
-			}
+			if (File.Exists(F("spool/8e6dcagent.lock")))
+				new DcAgentServiceControl().Stop();
 			DCA_Registry.Write("GlobalWorkAllocSignal", _oldGwa);
 			Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", null);
 			_base.Dispose();
@@ -197,24 +198,28 @@ namespace Tests
 				if (Path.GetFileName(f) != "dcagent.config")
 					File.Copy(f, F("bin/" + Path.GetFileName(f)));
 			Directory.CreateDirectory(F("evlog/Application"));
-			ProcessStartInfo psi = new ProcessStartInfo("mono", F("bin/8e6console.exe") + " -noscan -noxmit");
+			ProcessStartInfo psi = new ProcessStartInfo("mono-service", "-l:spool/8e6dcagent.lock bin/8e6dcagent.exe -noscan -noxmit");
 			psi.WorkingDirectory = _base.Path;
 			psi.UseShellExecute = false;
-			psi.RedirectStandardInput = true;
-			psi.RedirectStandardOutput = true;
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 			psi.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + F("evlog");
-			_monitor = Process.Start(psi);
-			_monitor.OutputDataReceived += delegate { };
-			_monitor.BeginOutputReadLine();
+			Process.Start(psi).WaitForExit();
 			Assert.True(Pump(() => Log("Monitor").Contains("Admin queue ready") && Log("Collector").Contains("Work allocation report"), 90));
+			string pid = Read(F("spool/8e6dcagent.lock")).Trim();
+			Func<int> allocations = () => Log("Collector").Split(new string[] { "Work allocation report:\tSAT1" }, StringSplitOptions.None).Length;
+			int before = allocations();
 
-			// Apply, restart the service: the Monitor mails the saved config to the satellite
+			// Apply, restart the service: the new Monitor runs the saved config and mails it to the satellite
 			ConfigDlg dlg = Open();
 			Find<CheckBox>(Page(dlg, "_linkOptions"), "_wmiProbes").Checked = true;
 			_answers.Enqueue(DialogResult.Yes);
+			// The service runs once mono-service has written its pid, a moment before the new
+			// Monitor's admin queue is up: the restart's progress dialog is held until it is, or the
+			// request made after it finds no Monitor (ConfigEdit ignores that error)
+			_holdProgress = () => Log("Monitor").Split(new string[] { "Admin queue ready" }, StringSplitOptions.None).Length > 2;
 			Find<Button>(dlg, "_apply").PerformClick();
-			Assert.Contains("Running", File.ReadAllText(F("host/services.txt")));
+			Assert.NotEqual(pid, Read(F("spool/8e6dcagent.lock")).Trim());
+			Assert.True(Pump(() => Log("Monitor").Contains("Loaded system configuration file v1.2"), 30));
 			QMailMsg sent = null;
 			Assert.True(Pump(delegate {
 				foreach (string f in Directory.GetFiles(F("mbox/__outbound__"), "*.qmsg"))
@@ -230,15 +235,17 @@ namespace Tests
 			Assert.Contains("<enable_wmi_probes>True</enable_wmi_probes>", sent.Body);
 			dlg.Close();
 
-			// Refresh work assignments: the collector allocates again
-			int allocations = Log("Collector").Split(new string[] { "Work allocation report:\tSAT1" }, StringSplitOptions.None).Length;
+			// Refresh work assignments: the collector allocates again (after the allocation the new
+			// configuration's start made)
+			Assert.True(Pump(() => allocations() > before, 60));
+			before = allocations();
 			dlg = Open();
 			Button realloc = Find<Button>(Page(dlg, "_linkServiceControl"), "_reallocWork");
 			Assert.True(Pump(() => realloc.Enabled, 5));
 			realloc.PerformClick();
 			Assert.Contains("work assignment evaluation has been requested", _messages[_messages.Count - 1]);
 			Assert.True(dlg.IsDisposed);
-			Assert.True(Pump(() => Log("Collector").Split(new string[] { "Work allocation report:\tSAT1" }, StringSplitOptions.None).Length > allocations, 30));
+			Assert.True(Pump(() => allocations() > before, 30));
 
 			// Reset Team State: the Monitor mails the reset to the team, local work allocation deferred
 			dlg = Open();
@@ -249,6 +256,14 @@ namespace Tests
 			Assert.StartsWith("200\tStateReset sent to 2 agent(s)", _messages[_messages.Count - 1]);
 			Assert.Single(new QMailBox("Monitor.StateReset", false).GetMessages());
 			Assert.Equal(DCA_Registry.GWA_Type.DEFER, new DCA_Registry().GlobalWorkAllocSignal);
+
+			// Stop Service: the Monitor and its programs end
+			dlg = Open();
+			Button stop = Find<Button>(Page(dlg, "_linkServiceControl"), "_cmdServiceStop");
+			Assert.True(Pump(() => stop.Enabled, 5));
+			stop.PerformClick();
+			Assert.False(File.Exists(F("spool/8e6dcagent.lock")));
+			Assert.Contains("All managed processes have been shut down", Log("Monitor"));
 		}
 
 		[Fact]

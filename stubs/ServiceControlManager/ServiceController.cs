@@ -1,56 +1,102 @@
 // Stand-in for System.ServiceProcess.ServiceController, whose service control manager Mono does
-// not have on Linux: the services installed in host\services.txt (ServiceTable.cs) with their
-// state. Start and Stop change the state kept there; they run and end nothing.
+// not have on Linux: the services installed in host\services.txt (ServiceTable.cs), run as they run
+// here, under Mono's mono-service in the base folder (the current folder) with the lock file
+// spool/<service>.lock. Status is Running while the pid in the lock file lives, else Stopped; Start
+// starts `mono-service -l:spool/<service>.lock bin/<service>.exe` and waits until it runs; Stop
+// ends it (SIGTERM to that pid, on which mono-service calls OnStop) and waits until it has ended.
+// svcmgr's stand-in restarts a service through this class.
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.ServiceProcess;
+using System.Threading;
 
 namespace ServiceControlManager
 {
 	public class ServiceController
 	{
 		string _name;
-		ServiceControllerStatus _status;
 
-		ServiceController(string[] service)
+		public ServiceController(string name)
 		{
-			_name = service[0];
-			_status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), service[2], true);
+			_name = name;
 		}
 
 		public static ServiceController[] GetServices()
 		{
-			return ServiceTable.Read().ConvertAll(delegate(string[] s) { return new ServiceController(s); }).ToArray();
+			return ServiceTable.Read().ConvertAll(delegate(string[] s) { return new ServiceController(s[0]); }).ToArray();
 		}
 
 		public string ServiceName { get { return _name; } }
 
+		string lockFile { get { return "spool/" + _name + ".lock"; } }
+
+		string pid
+		{
+			get
+			{
+				try { return File.ReadAllText(lockFile).Trim(); } catch (IOException) { return ""; }
+			}
+		}
+
+		public ServiceControllerStatus Status
+		{
+			get
+			{
+				string p = pid;
+				return p != "" && lives(p) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+			}
+		}
+
 		/// <summary>
-		/// As last read; Refresh reads it again.
+		/// False too for a process that has ended but is not yet reaped.
 		/// </summary>
-		public ServiceControllerStatus Status { get { return _status; } }
+		static bool lives(string pid)
+		{
+			try
+			{
+				string stat = File.ReadAllText("/proc/" + pid + "/stat");
+				return stat[stat.LastIndexOf(')') + 2] != 'Z';
+			}
+			catch (IOException) { return false; }
+		}
 
 		public void Refresh()
 		{
-			string[] service = ServiceTable.Find(_name);
-			if (service == null)
+			if (ServiceTable.Find(_name) == null)
 				throw new InvalidOperationException("Service " + _name + " was not found on computer '.'.");
-			_status = (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), service[2], true);
 		}
 
 		public void Start()
 		{
-			Refresh();
-			if (_status != ServiceControllerStatus.Stopped)
+			if (Status != ServiceControllerStatus.Stopped)
 				throw new InvalidOperationException("An instance of the service is already running.");
-			ServiceTable.Set(_name, 2, ServiceControllerStatus.Running.ToString());
+			if (!File.Exists("bin/" + _name + ".exe"))
+				throw new InvalidOperationException("Cannot start service " + _name + ": the system cannot find the file specified.");
+			run("mono-service", "-l:" + lockFile + " bin/" + _name + ".exe");
+			for (int i = 0; i < 60 && Status != ServiceControllerStatus.Running; i++)
+				Thread.Sleep(500);
+			if (Status != ServiceControllerStatus.Running)
+				throw new InvalidOperationException("Cannot start service " + _name + ": it did not start.");
 		}
 
 		public void Stop()
 		{
-			Refresh();
-			if (_status == ServiceControllerStatus.Stopped)
+			string p = pid;
+			if (Status == ServiceControllerStatus.Stopped)
 				throw new InvalidOperationException("The service has not been started.");
-			ServiceTable.Set(_name, 2, ServiceControllerStatus.Stopped.ToString());
+			run("kill", p);
+			for (int i = 0; i < 120 && lives(p); i++)
+				Thread.Sleep(500);
+			if (lives(p))
+				throw new InvalidOperationException("Cannot stop service " + _name + ": it did not end.");
+		}
+
+		static void run(string file, string arguments)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo(file, arguments);
+			psi.UseShellExecute = false;
+			Process.Start(psi).WaitForExit();
 		}
 	}
 }

@@ -1,7 +1,7 @@
 // Part of the stand-in for the Windows service control manager: its table of installed services,
 // kept in host\services.txt of the current (base) folder, one service a line
-// ("name TAB logon account TAB state", state Stopped or Running). Whoever installs a service
-// (here: by hand, see the README) adds its line.
+// ("name TAB logon account"); whether it runs is the lock file's (ServiceController.cs). Whoever
+// installs a service (here: by hand, see the README) adds its line.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +27,7 @@ namespace ServiceControlManager
 					if (line.Trim().Length > 0)
 					{
 						string[] f = line.Split('\t');
-						services.Add(new string[] { f[0], f.Length > 1 ? f[1] : "LocalSystem", f.Length > 2 ? f[2] : "Stopped" });
+						services.Add(new string[] { f[0], f.Length > 1 ? f[1] : "LocalSystem" });
 					}
 			return services;
 		}
@@ -44,7 +44,7 @@ namespace ServiceControlManager
 		}
 
 		/// <summary>
-		/// Sets one field (1 logon account, 2 state) of an installed service; false when it is not
+		/// Sets one field (1 logon account) of an installed service; false when it is not
 		/// installed.
 		/// </summary>
 		internal static bool Set(string name, int field, string value)
