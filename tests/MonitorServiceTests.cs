@@ -11,7 +11,8 @@ namespace Tests
 	/// The built bin/8e6dcagent.exe run as the 8e6dcagent service by mono-service in a temp base
 	/// folder (lock file spool/8e6dcagent.lock), ended by SIGTERM to the pid in that file. The
 	/// satellite runs as a test host of its own: a network namespace joined to this machine by a
-	/// veth pair, its own host name, and an /etc/hosts naming this machine (needs root).
+	/// veth pair, its own host name, and an /etc/hosts naming this machine, which names it in its own
+	/// /etc/hosts (needs root).
 	/// </summary>
 	public class MonitorServiceTests : IDisposable
 	{
@@ -37,11 +38,14 @@ namespace Tests
 				{
 					Run("ip", "netns del " + _netns);
 					Directory.Delete("/etc/netns/" + _netns, true);
+					File.WriteAllLines("/etc/hosts", Array.FindAll(File.ReadAllLines("/etc/hosts"), l => l != SatHost));
 				}
 				if (_sat != null) Directory.Delete(_sat, true);
 				_base.Dispose();
 			}
 		}
+
+		const string SatHost = "10.200.0.2 dcasat";
 
 		static void Fill(string dir)
 		{
@@ -131,7 +135,8 @@ namespace Tests
 			// the test host: 10.200.0.2 named dcasat, reaching this machine at 10.200.0.1
 			_netns = "dcas" + Guid.NewGuid().ToString("N").Substring(0, 6);
 			Directory.CreateDirectory("/etc/netns/" + _netns);
-			File.WriteAllText("/etc/netns/" + _netns + "/hosts", "127.0.0.1 localhost\n10.200.0.1 " + host + "\n10.200.0.2 dcasat\n");
+			File.WriteAllText("/etc/netns/" + _netns + "/hosts", "127.0.0.1 localhost\n10.200.0.1 " + host + "\n" + SatHost + "\n");
+			File.AppendAllText("/etc/hosts", SatHost + "\n");
 			foreach (string cmd in new string[] { "netns add {0}", "link add {0}a type veth peer name {0}b", "link set {0}b netns {0}",
 				"addr add 10.200.0.1/24 dev {0}a", "link set {0}a up", "-n {0} addr add 10.200.0.2/24 dev {0}b", "-n {0} link set {0}b up", "-n {0} link set lo up" })
 				Assert.Equal(0, Run("ip", String.Format(cmd, _netns)));
@@ -146,6 +151,16 @@ namespace Tests
 			Assert.Contains("Sending configuration v1.1 to dcasat", Log(_base.Path));
 			Assert.Contains("Starting this server in SATELLITE mode, primary is " + host, Log(_sat));
 			Assert.Contains("<slave machineName=\"dcasat\" />", Read(Path.Combine(_sat, "bin/dcagent.config")));
+
+			// the master's work assignment leaves it for the satellite's scanners
+			WaitFor(() => Log(_sat).Contains("New global work assignment received from WorkAllocManager@" + host), 90);
+			foreach (string box in new string[] { "Logscan.WorkAssignment", "Netscan.WorkAssignment" })
+			{
+				QMailMsg m = new QMailMsg();
+				Assert.True(m.Read(Directory.GetFiles(Path.Combine(_sat, "mbox", box), "*.qmsg")[0]));
+				Assert.True(m.TestHeader("Type", "GlobalWorkAssignment", true));
+			}
+			Assert.Empty(Directory.GetFiles(F("mbox/__outbound__"), "*.qmsg"));
 		}
 
 		[Fact]
