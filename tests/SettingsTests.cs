@@ -25,7 +25,6 @@ namespace Tests
 		Queue<DialogResult> _answers = new Queue<DialogResult>();
 		List<string> _messages = new List<string>();
 		List<ConfigDlg> _dlgs = new List<ConfigDlg>();
-		Func<bool> _holdProgress;
 
 		public SettingsTests()
 		{
@@ -42,11 +41,6 @@ namespace Tests
 						FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
 						_messages.Add(text == null ? f.Text : (string)text.GetValue(f));
 						f.DialogResult = _answers.Count > 0 ? _answers.Dequeue() : DialogResult.OK;
-					}
-					else if (f is ModalProgressDialog && _holdProgress != null)
-					{
-						for (int i = 0; i < 600 && !_holdProgress(); i++) Thread.Sleep(100);
-						_holdProgress = null;
 					}
 			};
 			_answerer.Start();
@@ -213,10 +207,6 @@ namespace Tests
 			ConfigDlg dlg = Open();
 			Find<CheckBox>(Page(dlg, "_linkOptions"), "_wmiProbes").Checked = true;
 			_answers.Enqueue(DialogResult.Yes);
-			// The service runs once mono-service has written its pid, a moment before the new
-			// Monitor's admin queue is up: the restart's progress dialog is held until it is, or the
-			// request made after it finds no Monitor (ConfigEdit ignores that error)
-			_holdProgress = () => Log("Monitor").Split(new string[] { "Admin queue ready" }, StringSplitOptions.None).Length > 2;
 			Find<Button>(dlg, "_apply").PerformClick();
 			Assert.NotEqual(pid, Read(F("spool/8e6dcagent.lock")).Trim());
 			Assert.True(Pump(() => Log("Monitor").Contains("Loaded system configuration file v1.2"), 30));

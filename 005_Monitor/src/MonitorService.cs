@@ -23,11 +23,17 @@ namespace Monitor
         }
 
         //
-        // A satellite waits in Start until its primary answers, so Start runs on a thread of its own
+        // The master and test mode start before OnStart returns, so their admin queue is up once the
+        // service runs; a satellite waits in Start until its primary answers, so its Start runs on a
+        // thread of its own
         //
         protected override void OnStart(string[] args)
         {
             _monitor=MonitorMainBase.Create();
+            if(!(_monitor is MonitorMainSlave)) {
+                _monitor.Start(EventLog,args,MonitorMainBase.ShellType.Service);
+                return;
+            }
             _start=new Thread(delegate() { _monitor.Start(EventLog,args,MonitorMainBase.ShellType.Service); });
             _start.IsBackground=true;
             _start.Start();
@@ -40,7 +46,8 @@ namespace Monitor
         {
             MonitorMainSlave slave=_monitor as MonitorMainSlave;
             if(slave == null || !slave.InConfigRetrieve) {
-                _start.Join();
+                if(_start != null)
+                    _start.Join();
                 _monitor.Stop();
             }
         }

@@ -1,9 +1,11 @@
 // Stand-in for System.ServiceProcess.ServiceController, whose service control manager Mono does
 // not have on Linux: the services installed in host\services.txt (ServiceTable.cs), run as they run
 // here, under Mono's mono-service in the base folder (the current folder) with the lock file
-// spool/<service>.lock. Status is Running while the pid in the lock file lives, else Stopped; Start
-// starts `mono-service -l:spool/<service>.lock bin/<service>.exe` and waits until it runs; Stop
-// ends it (SIGTERM to that pid, on which mono-service calls OnStop) and waits until it has ended.
+// spool/<service>.lock. Status is Stopped unless the pid in the lock file lives; then StartPending
+// until mono-service catches SIGTERM, which it does once the service's OnStart has returned, and
+// Running from then on. Start starts `mono-service -l:spool/<service>.lock bin/<service>.exe` and
+// waits until it runs; Stop, of a running service only, ends it (SIGTERM to that pid, on which
+// mono-service calls OnStop) and waits until it has ended.
 // svcmgr's stand-in restarts a service through this class.
 using System;
 using System.Diagnostics;
@@ -44,8 +46,25 @@ namespace ServiceControlManager
 			get
 			{
 				string p = pid;
-				return p != "" && lives(p) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+				if (p == "" || !lives(p))
+					return ServiceControllerStatus.Stopped;
+				return catchesTerm(p) ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
 			}
+		}
+
+		/// <summary>
+		/// SIGTERM's bit (0x4000) in the process's mask of caught signals.
+		/// </summary>
+		static bool catchesTerm(string pid)
+		{
+			try
+			{
+				foreach (string line in File.ReadAllLines("/proc/" + pid + "/status"))
+					if (line.StartsWith("SigCgt:"))
+						return (Convert.ToUInt64(line.Substring(7).Trim(), 16) & 0x4000) != 0;
+			}
+			catch (IOException) { }
+			return false;
 		}
 
 		/// <summary>
@@ -83,8 +102,11 @@ namespace ServiceControlManager
 		public void Stop()
 		{
 			string p = pid;
-			if (Status == ServiceControllerStatus.Stopped)
+			ServiceControllerStatus status = Status;
+			if (status == ServiceControllerStatus.Stopped)
 				throw new InvalidOperationException("The service has not been started.");
+			if (status != ServiceControllerStatus.Running)
+				throw new InvalidOperationException("Cannot stop service " + _name + ": the service cannot accept control messages at this time.");
 			run("kill", p);
 			for (int i = 0; i < 120 && lives(p); i++)
 				Thread.Sleep(500);
