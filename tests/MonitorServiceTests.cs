@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.ServiceProcess;
 using System.Threading;
 using LibDcAgent;
+using ServiceController = ServiceControlManager.ServiceController;	// the stand-in: Mono has no service control manager
 using Xunit;
 
 namespace Tests
@@ -106,6 +108,11 @@ namespace Tests
 		{
 			string pid = LockPid(dir);
 			if (pid == "") return;
+			// SIGTERM before the service runs (its OnStart has returned) ends it without its stop
+			string cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = dir;
+			try { WaitFor(() => new ServiceController("8e6dcagent").Status == ServiceControllerStatus.Running, 60); }
+			finally { Environment.CurrentDirectory = cwd; }
 			Run("kill", pid);
 			WaitFor(() => LockPid(dir) == "" && !Directory.Exists("/proc/" + pid), 40);
 		}
