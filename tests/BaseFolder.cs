@@ -35,6 +35,15 @@ namespace Tests
 			QMail.InitializeApp(Path + @"\mbox", false);
 		}
 
+		/// <summary>
+		/// Waits until Environment.TickCount, the time since the machine started, passes ms: the programs
+		/// count their first scans and polls from it. The cast ends the wait once TickCount has wrapped.
+		/// </summary>
+		public static void WaitForUptime(int ms)
+		{
+			while ((uint)Environment.TickCount < ms) System.Threading.Thread.Sleep(1000);
+		}
+
 		public void Dispose()
 		{
 			TraceHelp.Default.Close();

@@ -170,7 +170,7 @@ namespace Tests
 			QMail.Send(mail);
 
 			// the mailbox is first polled once the pulse's elapsed time, counted from the machine's start, passes 60 s
-			while ((uint)Environment.TickCount < 60000) Thread.Sleep(1000);
+			BaseFolder.WaitForUptime(60000);
 			Start();
 			WaitFor(() => Table().Contains("127.0.0.1\tLOCALHOST"));
 			Stop();
@@ -190,8 +190,8 @@ namespace Tests
 			st.SaveAll(F("spool/session_table.internal.bin"));
 
 			string ip7 = "10.0.0.7";
-			// the first purge scan comes once Environment.TickCount, the time since the machine started (it wraps), passes the 5-minute scan interval
-			while ((uint)Environment.TickCount < 300000) Thread.Sleep(1000);
+			// the first purge scan comes once the time since the machine started passes the 5-minute scan interval
+			BaseFolder.WaitForUptime(300000);
 			// the blank line lets the loop allocate the new session to this host before the probe
 			Start(SE(ip7, "alice", true, T0, "EventLog"), "", SE(ip7, "", false, T0.AddMinutes(1), "Probe_NWKSTA"));
 			WaitFor(() => Trace().Contains("rule #137"));

@@ -178,7 +178,7 @@ namespace Tests
 		public void ShareScanBringsNewMachineToCollector()
 		{
 			// The scan runs once five minutes have passed since the (system) tick count began.
-			while (Environment.TickCount < 5 * 60 * 1000 + 2000) Thread.Sleep(1000);
+			BaseFolder.WaitForUptime(5 * 60 * 1000 + 2000);
 			StartIntake();
 			Start("@!SW.1.1\tFS1");
 			WaitFor(() => ReceivedSessions().ContainsKey("127.0.0.1"));
