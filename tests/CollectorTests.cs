@@ -209,6 +209,8 @@ namespace Tests
 				if (m.Subject == "Rule 137 update") rule137 = m.Body;
 			Assert.Contains("\talice\t", rule137);
 			Assert.Contains(TimeHelp.FormatZ(T0.AddMinutes(2)), rule137);
+			// the allocation ran before any global one, with no state file to save into
+			Assert.DoesNotContain("Exception in main loop", Trace());
 		}
 
 		[Fact]
