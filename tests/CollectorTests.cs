@@ -232,5 +232,16 @@ namespace Tests
 			Assert.Equal(SessionUpdater.UpdateType.Logon, updater.ChangeClass);
 			Assert.Equal("bob", stored.Username);
 		}
+
+		[Fact]
+		public void SessionsClonedFromOneTemplateKeepTheirOwnHost()
+		{
+			Session template = new Session();
+			template.AppReference = new CollectorSessionState(template);
+			Session a = (Session)template.Clone(), b = (Session)template.Clone();
+			((ISessionState)a.AppReference).SlaveHostMachine = "HOST1";
+			((ISessionState)b.AppReference).SlaveHostMachine = "HOST2";
+			Assert.Equal("HOST1", ((ISessionState)a.AppReference).SlaveHostMachine);
+		}
 	}
 }

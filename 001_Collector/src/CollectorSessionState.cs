@@ -46,10 +46,11 @@ namespace Collector
 
 		public object Clone()
 		{
-			// The clone shares the same SlaveAssignType instance as this one and starts with no
-			// session.
+			// The clone gets its own copy of the slave assignment and starts with no session.
 			CollectorSessionState n=new CollectorSessionState(null);
-			n.SlaveAssignment=SlaveAssignment;
+			n.SlaveAssignment.LastSend=SlaveAssignment.LastSend;
+			n.SlaveAssignment.SlaveName=SlaveAssignment.SlaveName;
+			n.SlaveAssignment.Assigned=SlaveAssignment.Assigned;
 			return n;
 		}
 		public Session Session {
