@@ -31,6 +31,7 @@ namespace Collector
       _ipFilteredAgents = new List<HostAgent>();
       _ipUnfilteredAgents = new List<HostAgent>();
       _rand = new Random(Environment.TickCount);
+      _enabledDcCount = -1;
 
       // Per-host targets use the host count including the ghost. For example, 100 sessions over 4
       // hosts gives 100/4+1=26, and 20% headroom makes it 31.
@@ -87,8 +88,7 @@ namespace Collector
 
     private int getEnabledDcCount(DomainList doms)
     {
-      // The count is computed once per context and then cached. Later domain changes do not
-      // refresh it.
+      // The count is computed once per rebuild and then cached; RebuildAll clears it.
       if (_enabledDcCount == -1)
       {
         _enabledDcCount = 0;
