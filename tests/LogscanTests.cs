@@ -156,10 +156,11 @@ namespace Tests
 		{
 			string ip = hostAddress();
 			dcEvent("DC1 673 WKS7$ EXAMPLE krbtgt " + ip);
-			dcEvent("DC1 540 dave EXAMPLE WKS8 " + ip);
+			dcEvent("DC1 540 dave EXAMPLE WKS8 " + ip);     // an NTLM logon is a session
+			dcEvent("DC1 672 erin EXAMPLE \"\" " + ip);    // a ticket without service name is chaff
 			dcEvent("DC1 673 alice EXAMPLE " + Environment.MachineName + "$ " + ip);
 			Process p = mono("8e6logscan.exe", "-s DC1 -ntlm 1");
-			Assert.Contains("alice", receive("alice").Keys);
+			Assert.Equal("WKS8", receive("alice", "dave")["dave"].WorkstationName);
 			terminate(p);
 
 			QMailMsgList mail = new QMailBox("Collector.MachineDiscovery", false).GetMessages();

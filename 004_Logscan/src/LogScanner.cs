@@ -199,8 +199,9 @@ namespace Logscan
 			    return EventLogHelp.PredicateResult.FALSE;
     		
     		// A ticket event with no service name still shows which address was active, so that
-    		// address is passed to the chaff catcher and the event goes no further.
-    		if (serviceName == null)
+    		// address is passed to the chaff catcher and the event goes no further. A 540 logon
+    		// has no service name (null) and goes on.
+    		if (serviceName == "")
     		{
      		    if (wsid != null)
                     _chaffCatcher.Add(wsid);
@@ -385,6 +386,7 @@ namespace Logscan
 			            }
 			            ses.ID					= rps[(int)K540_Replacement_String_Indices.LOGIN_ID];
 			            ((LogscanSessionState)ses.AppReference).ServiceName = rps[(int)K540_Replacement_String_Indices.SERVICE_NAME];
+			            ses.WorkstationName		= rps[(int)K540_Replacement_String_Indices.SERVICE_NAME];
 			        break;
 			        
 			        case DCHelp.LogonEventID.NTLMLogon:
