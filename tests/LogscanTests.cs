@@ -159,8 +159,14 @@ namespace Tests
 			dcEvent("DC1 540 dave EXAMPLE WKS8 " + ip);     // an NTLM logon is a session
 			dcEvent("DC1 672 erin EXAMPLE \"\" " + ip);    // a ticket without service name is chaff
 			dcEvent("DC1 673 alice EXAMPLE " + Environment.MachineName + "$ " + ip);
+			// the discovery mail can't be filed until the first send (90 s after the start) has failed
+			string box = Path.Combine(_base.Path, "mbox", "Collector.MachineDiscovery");
+			File.WriteAllText(box, "");
 			Process p = mono("8e6logscan.exe", "-s DC1 -ntlm 1");
 			Assert.Equal("WKS8", receive("alice", "dave")["dave"].WorkstationName);
+			string log = Path.Combine(_base.Path, "log", "Logscan_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+			for (int i = 0; i < 150 && !File.ReadAllText(log).Contains("sendNetscanDelta"); i++) Thread.Sleep(1000);
+			File.Delete(box);
 			terminate(p);
 
 			QMailMsgList mail = new QMailBox("Collector.MachineDiscovery", false).GetMessages();

@@ -717,17 +717,18 @@ namespace Logscan
                sc.Add(key);
             }
          }
+         if (sc.Count > 0)
+         {
+            QMail.Send(qm, "Collector.MachineDiscovery@" + _masterName);
+            _lastNetscanFwd = DateTime.Now;
+         }
+
+         // Stamped only once the mail is sent, so a failed send leaves them for the next delta.
          // Copying the keys out before stamping them is required: assigning through the indexer
          // while enumerating Keys would invalidate the enumerator and throw.
          foreach (string key in sc)
          {
             _chaffTable[key] = ts;
-         }
-
-         if (sc.Count > 0)
-         {
-            QMail.Send(qm, "Collector.MachineDiscovery@" + _masterName);
-            _lastNetscanFwd = DateTime.Now;
          }
 
          // Reset even when nothing was sent, so an entry already stamped is never resent.
