@@ -113,8 +113,9 @@ namespace Logscan
             // Send it away.
             printSession(ses);
          }
-         catch (Exception)
+         catch (Exception e)
          {
+            MyTrace(2, "OnRdnsResolveResult\tException caught\t{0}", e.ToString());
          }
       }
 
@@ -126,8 +127,9 @@ namespace Logscan
          {
             addrList = Dns.EndGetHostAddresses(result);
          }
-         catch (Exception)
+         catch (Exception e)
          {
+            MyTrace(3, "OnDnsResolveResult\tLookup failed, session dropped\t{0}", e.Message);
          }
 
          try
@@ -286,7 +288,7 @@ namespace Logscan
 
          ses = new Session();
          ses.AppReference = new LogscanSessionState();
-         ses.WorkstationName = "XPPRO1$";
+         ((LogscanSessionState)ses.AppReference).ServiceName = "XPPRO1$";
          ses.IpAddress = "192.168.10.20";
 
          dr.Enqueue(ses);
