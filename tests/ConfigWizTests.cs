@@ -135,9 +135,11 @@ namespace Tests
 		[Fact]
 		public void SatelliteNamesItsMasterAndSkipsTheAppliancePage()
 		{
+			// the account given as user@domain, the domain by its DNS name
+			File.AppendAllText(F("host/accounts.txt"), "example.local\\svc\tsecret\n");
 			start(DialogResult.None);
 			_wiz.Next.PerformClick();
-			account("EXAMPLE\\svc", "secret");
+			account("svc@example.local", "secret");
 			rolePage().Current = Ctrl_cfg_mode.Mode.Satellite;
 			rolePage().MasterServer = "master1";
 			_wiz.Next.PerformClick();
@@ -148,6 +150,7 @@ namespace Tests
 			saved.Load();
 			Assert.Equal("MASTER1", saved.MasterServer);
 			Assert.False(saved.MasterMode);
+			Assert.Contains("file:" + _base.Path + "/bin\tEXAMPLE\\dcagent_services\tGENERIC_ALL", File.ReadAllText(F("host/acl.txt")));
 		}
 
 		[Fact]

@@ -401,9 +401,9 @@ namespace ConfigWiz
                 Microsoft.Win32.Security.Sid addSid;
                 // Indexing throws if "ServiceAccountName" is missing; the catch below turns that
                 // into a failed step. The group is looked up in the account's own domain; a
-                // "user@domain" name has no backslash, so the whole name is used as the prefix.
+                // "user@domain" name gives its domain's NetBIOS name, as validateServiceAccount does.
                 string serviceAccountName = Program.StateCache["ServiceAccountName"] as string;
-                string serviceAccountDomain = serviceAccountName.Split('\\')[0];
+                string serviceAccountDomain = serviceAccountName.Contains("\\") ? serviceAccountName.Split('\\')[0] : Program.WorkingConfig.Domains.NormalizeDomainName(serviceAccountName.Split('@')[1]);
                 addSid = new Microsoft.Win32.Security.Sid(serviceAccountDomain + "\\dcagent_services");
 
                 // exclude subdirectories that nobody should have permissions for, and trim recursion overhead...
