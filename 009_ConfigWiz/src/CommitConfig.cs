@@ -308,19 +308,23 @@ namespace ConfigWiz
                 {
                     // and if successful enumerate the groups (needs AD access)…
                     System.Security.Principal.WindowsIdentity identity = imp.Identity;
+                    bool member = false;
                     foreach (System.Security.Principal.IdentityReference r in identity.Groups)
                     {
                         System.Security.Principal.SecurityIdentifier sid = r as System.Security.Principal.SecurityIdentifier;
                         System.Security.Principal.NTAccount acct = sid.Translate(typeof(System.Security.Principal.NTAccount)) as System.Security.Principal.NTAccount;
                         // Only the part after the backslash is compared, so a dcagent_services
-                        // group in any domain matches; no message is logged when the group is not
-                        // found.
+                        // group in any domain matches; when the group is not found, the catch
+                        // below logs it and marks manual setup.
                         if (acct.Value.Contains("\\") && acct.Value.Split('\\')[1] == "dcagent_services")
                         {
                             log((int)TraceHelp.TraceLevel.Info, "{0} IS a member of the dcagent_services group.", _normalizedServiceAccount);
+                            member = true;
                             break;
                         }
                     }
+                    if (!member)
+                        throw new Exception(_normalizedServiceAccount + " is not a member of the dcagent_services group.");
                 }
                 catch (Exception ex)
                 {
