@@ -482,6 +482,7 @@ namespace ConfigWiz
 
                 while(!cproc.HasExited)
                     System.Threading.Thread.Sleep(100);
+                cproc.Dispose();
             }
             catch(Exception ex)
             {
