@@ -95,6 +95,16 @@ namespace Tests
 			Assert.Equal("Machine_00002", got[2].WorkstationName);
 			Assert.Equal(@"CORP\User_00002", got[2].FullUser);
 			Assert.Equal("Generation complete, 3 logins written.", done);
+
+			// a cancelled run leaves the next run of the generator whole
+			bool stop = true;
+			gen.Progress += delegate(Subnet sbn, Session ses, string msg, ref bool cancel) { if (ses != null && stop) cancel = true; };
+			gen.Generate();
+			Assert.Equal("Generation cancelled, 1 logins written.", done);
+			stop = false;
+			gen.Generate();
+			Assert.Equal(4, received(1500).Count);
+			Assert.Equal("Generation complete, 3 logins written.", done);
 		}
 
 		[Fact]

@@ -67,6 +67,9 @@ namespace DCTest
 
 		public void Generate()
 		{
+			// A cancel or count left from an earlier run does not carry into this one.
+			_cancelFlag = false;
+			_loginCount = 0;
 			using (CollectorEventStream stream = new CollectorEventStream())
 			{
 				// configure the stream
