@@ -152,9 +152,12 @@ namespace Tests
 			hive.Status += delegate(HiveSimulator.StatusDetail d) { status = d.Message; };
 			hive.LoadSessionTable();
 			Assert.Equal("Session table loaded, 1 workstation records.", status);
+			Thread worker = null;
+			hive.Status += delegate(HiveSimulator.StatusDetail d) { worker = Thread.CurrentThread; };
 			hive.Start();
 			List<Session> got = received(7000);
 			hive.Stop();
+			Assert.False(worker.IsAlive);		// Stop returns once the worker has ended
 			Thread.Sleep(1500);
 			while (BaseRemoteQueue<CollectorIntakeQueue>.Dequeue() != null) ;
 

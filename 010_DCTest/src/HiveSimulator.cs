@@ -321,9 +321,8 @@ namespace DCTest
 		{
 			_threadStopRequest = true;
 
-			// Join is called only while the worker reports Running; in any other state Stop
-			// returns without waiting.
-			if ( _workerThread != null && _workerThread.ThreadState == ThreadState.Running )
+			// Waits for the worker, also while it sleeps between passes.
+			if ( _workerThread != null && _workerThread.IsAlive )
 				_workerThread.Join();
 		}
 	}
