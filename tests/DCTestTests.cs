@@ -115,12 +115,18 @@ namespace Tests
 				BulkDiscovery page = new BulkDiscovery();
 				form.Controls.Add(page);
 				form.Show();
+				SubnetSpecList specs = (SubnetSpecList)form.Controls.Find("_subnetSpecs", true)[0];
+				specs.ContextMenuStrip.Items[1].PerformClick();		// "Delete subnet" on the empty list
 				((CheckBox)form.Controls.Find("_writeFilesOnly", true)[0]).Checked = true;
 				form.Controls.Find("_targetPrimary", true)[0].Text = Environment.MachineName;
 				Subnet net = new Subnet();
-				net.IPLow = "10.0.0.1"; net.IPHigh = "10.0.0.2"; net.DomainName = "CORP"; net.MaxWorkstations = 10;
-				((SubnetSpecList)form.Controls.Find("_subnetSpecs", true)[0]).SubnetList.Add(net);
-				((Button)form.Controls.Find("_startGeneration", true)[0]).PerformClick();
+				net.IPLow = "10.0.0.300"; net.IPHigh = "10.0.0.2"; net.DomainName = "CORP"; net.MaxWorkstations = 10;
+				specs.SubnetList.Add(net);
+				Button start = (Button)form.Controls.Find("_startGeneration", true)[0];
+				// a mistyped address fails that run; Start takes the corrected one
+				Assert.Throws<FormatException>(() => start.PerformClick());
+				net.IPLow = "10.0.0.1";
+				start.PerformClick();
 				form.Close();
 			}
 

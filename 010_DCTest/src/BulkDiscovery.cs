@@ -119,11 +119,17 @@ namespace DCTest
 
             // Runs synchronously on the UI thread; the screen only updates through the progress
             // callback.
-            gen.Generate();
-            // ready for next run.
-            foreach (Control c in ctls) c.Enabled = value = true;
-            // The loop above enabled everything, so the checkbox rule is applied again.
-            _targetPrimary.Enabled = !gen.WriteFilesOnly;
+            try
+            {
+                gen.Generate();
+            }
+            finally
+            {
+                // ready for next run.
+                foreach (Control c in ctls) c.Enabled = value = true;
+                // The loop above enabled everything, so the checkbox rule is applied again.
+                _targetPrimary.Enabled = !gen.WriteFilesOnly;
+            }
         }
 
         private void generatorProgress(Subnet sbn, LibDcAgent.Session ses, string msg, ref bool cancel)

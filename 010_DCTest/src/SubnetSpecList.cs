@@ -49,7 +49,8 @@ namespace DCTest
 
         private void menuDeleteSubnet(object sender, EventArgs e)
         {
-            _specBinding.RemoveCurrent();
+            if (_specBinding.Position >= 0)
+                _specBinding.RemoveCurrent();
         }
 
         internal void LoadFrom(XmlElement subnetSpecs)
