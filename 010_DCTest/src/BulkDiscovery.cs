@@ -27,7 +27,6 @@ namespace DCTest
         private void BulkDiscovery_Load(object sender, EventArgs e)
         {
             _helpText.Dock = DockStyle.Fill;
-            loadState(savePath);
             // FindForm needs this control to already be on a form when Load runs.
             FindForm().FormClosing += new FormClosingEventHandler(BulkDiscovery_FormClosing);
             // The primary agent name is only used when records are sent, not only written to
@@ -36,6 +35,8 @@ namespace DCTest
             {
                 _targetPrimary.Enabled = !_writeFilesOnly.Checked;
             };
+            // Loaded after the handler is attached, so a saved write-files-only disables the box.
+            loadState(savePath);
         }
 
         void BulkDiscovery_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
