@@ -161,7 +161,7 @@ namespace DCTest
 				refreshInit();
 
 				// Run refresh processes until done or told to stop.
-				while ( ! _threadStopRequest && (Environment.TickCount < _simEndTick) )
+				while ( ! _threadStopRequest && (Environment.TickCount - _simEndTick < 0) )
 				{
 					runSessionChanges();
 					runRefresh();
