@@ -95,6 +95,16 @@ namespace Tests
 			Assert.Equal("Machine_00002", got[2].WorkstationName);
 			Assert.Equal(@"CORP\User_00002", got[2].FullUser);
 			Assert.Equal("Generation complete, 3 logins written.", done);
+
+			// a cancelled run leaves the next run of the generator whole
+			bool stop = true;
+			gen.Progress += delegate(Subnet sbn, Session ses, string msg, ref bool cancel) { if (ses != null && stop) cancel = true; };
+			gen.Generate();
+			Assert.Equal("Generation cancelled, 1 logins written.", done);
+			stop = false;
+			gen.Generate();
+			Assert.Equal(4, received(1500).Count);
+			Assert.Equal("Generation complete, 3 logins written.", done);
 		}
 
 		[Fact]
@@ -105,12 +115,18 @@ namespace Tests
 				BulkDiscovery page = new BulkDiscovery();
 				form.Controls.Add(page);
 				form.Show();
+				SubnetSpecList specs = (SubnetSpecList)form.Controls.Find("_subnetSpecs", true)[0];
+				specs.ContextMenuStrip.Items[1].PerformClick();		// "Delete subnet" on the empty list
 				((CheckBox)form.Controls.Find("_writeFilesOnly", true)[0]).Checked = true;
 				form.Controls.Find("_targetPrimary", true)[0].Text = Environment.MachineName;
 				Subnet net = new Subnet();
-				net.IPLow = "10.0.0.1"; net.IPHigh = "10.0.0.2"; net.DomainName = "CORP"; net.MaxWorkstations = 10;
-				((SubnetSpecList)form.Controls.Find("_subnetSpecs", true)[0]).SubnetList.Add(net);
-				((Button)form.Controls.Find("_startGeneration", true)[0]).PerformClick();
+				net.IPLow = "10.0.0.300"; net.IPHigh = "10.0.0.2"; net.DomainName = "CORP"; net.MaxWorkstations = 10;
+				specs.SubnetList.Add(net);
+				Button start = (Button)form.Controls.Find("_startGeneration", true)[0];
+				// a mistyped address fails that run; Start takes the corrected one
+				Assert.Throws<FormatException>(() => start.PerformClick());
+				net.IPLow = "10.0.0.1";
+				start.PerformClick();
 				form.Close();
 			}
 
@@ -142,9 +158,12 @@ namespace Tests
 			hive.Status += delegate(HiveSimulator.StatusDetail d) { status = d.Message; };
 			hive.LoadSessionTable();
 			Assert.Equal("Session table loaded, 1 workstation records.", status);
+			Thread worker = null;
+			hive.Status += delegate(HiveSimulator.StatusDetail d) { worker = Thread.CurrentThread; };
 			hive.Start();
 			List<Session> got = received(7000);
 			hive.Stop();
+			Assert.False(worker.IsAlive);		// Stop returns once the worker has ended
 			Thread.Sleep(1500);
 			while (BaseRemoteQueue<CollectorIntakeQueue>.Dequeue() != null) ;
 

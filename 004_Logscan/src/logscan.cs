@@ -113,8 +113,9 @@ namespace Logscan
             // Send it away.
             printSession(ses);
          }
-         catch (Exception)
+         catch (Exception e)
          {
+            MyTrace(2, "OnRdnsResolveResult\tException caught\t{0}", e.ToString());
          }
       }
 
@@ -126,8 +127,9 @@ namespace Logscan
          {
             addrList = Dns.EndGetHostAddresses(result);
          }
-         catch (Exception)
+         catch (Exception e)
          {
+            MyTrace(3, "OnDnsResolveResult\tLookup failed, session dropped\t{0}", e.Message);
          }
 
          try
@@ -286,7 +288,7 @@ namespace Logscan
 
          ses = new Session();
          ses.AppReference = new LogscanSessionState();
-         ses.WorkstationName = "XPPRO1$";
+         ((LogscanSessionState)ses.AppReference).ServiceName = "XPPRO1$";
          ses.IpAddress = "192.168.10.20";
 
          dr.Enqueue(ses);
@@ -717,17 +719,18 @@ namespace Logscan
                sc.Add(key);
             }
          }
+         if (sc.Count > 0)
+         {
+            QMail.Send(qm, "Collector.MachineDiscovery@" + _masterName);
+            _lastNetscanFwd = DateTime.Now;
+         }
+
+         // Stamped only once the mail is sent, so a failed send leaves them for the next delta.
          // Copying the keys out before stamping them is required: assigning through the indexer
          // while enumerating Keys would invalidate the enumerator and throw.
          foreach (string key in sc)
          {
             _chaffTable[key] = ts;
-         }
-
-         if (sc.Count > 0)
-         {
-            QMail.Send(qm, "Collector.MachineDiscovery@" + _masterName);
-            _lastNetscanFwd = DateTime.Now;
          }
 
          // Reset even when nothing was sent, so an entry already stamped is never resent.

@@ -308,19 +308,23 @@ namespace ConfigWiz
                 {
                     // and if successful enumerate the groups (needs AD access)…
                     System.Security.Principal.WindowsIdentity identity = imp.Identity;
+                    bool member = false;
                     foreach (System.Security.Principal.IdentityReference r in identity.Groups)
                     {
                         System.Security.Principal.SecurityIdentifier sid = r as System.Security.Principal.SecurityIdentifier;
                         System.Security.Principal.NTAccount acct = sid.Translate(typeof(System.Security.Principal.NTAccount)) as System.Security.Principal.NTAccount;
                         // Only the part after the backslash is compared, so a dcagent_services
-                        // group in any domain matches; no message is logged when the group is not
-                        // found.
+                        // group in any domain matches; when the group is not found, the catch
+                        // below logs it and marks manual setup.
                         if (acct.Value.Contains("\\") && acct.Value.Split('\\')[1] == "dcagent_services")
                         {
                             log((int)TraceHelp.TraceLevel.Info, "{0} IS a member of the dcagent_services group.", _normalizedServiceAccount);
+                            member = true;
                             break;
                         }
                     }
+                    if (!member)
+                        throw new Exception(_normalizedServiceAccount + " is not a member of the dcagent_services group.");
                 }
                 catch (Exception ex)
                 {
@@ -401,9 +405,9 @@ namespace ConfigWiz
                 Microsoft.Win32.Security.Sid addSid;
                 // Indexing throws if "ServiceAccountName" is missing; the catch below turns that
                 // into a failed step. The group is looked up in the account's own domain; a
-                // "user@domain" name has no backslash, so the whole name is used as the prefix.
+                // "user@domain" name gives its domain's NetBIOS name, as validateServiceAccount does.
                 string serviceAccountName = Program.StateCache["ServiceAccountName"] as string;
-                string serviceAccountDomain = serviceAccountName.Split('\\')[0];
+                string serviceAccountDomain = serviceAccountName.Contains("\\") ? serviceAccountName.Split('\\')[0] : Program.WorkingConfig.Domains.NormalizeDomainName(serviceAccountName.Split('@')[1]);
                 addSid = new Microsoft.Win32.Security.Sid(serviceAccountDomain + "\\dcagent_services");
 
                 // exclude subdirectories that nobody should have permissions for, and trim recursion overhead...
@@ -478,6 +482,7 @@ namespace ConfigWiz
 
                 while(!cproc.HasExited)
                     System.Threading.Thread.Sleep(100);
+                cproc.Dispose();
             }
             catch(Exception ex)
             {

@@ -161,7 +161,7 @@ namespace DCTest
 				refreshInit();
 
 				// Run refresh processes until done or told to stop.
-				while ( ! _threadStopRequest && (Environment.TickCount < _simEndTick) )
+				while ( ! _threadStopRequest && (Environment.TickCount - _simEndTick < 0) )
 				{
 					runSessionChanges();
 					runRefresh();
@@ -321,9 +321,8 @@ namespace DCTest
 		{
 			_threadStopRequest = true;
 
-			// Join is called only while the worker reports Running; in any other state Stop
-			// returns without waiting.
-			if ( _workerThread != null && _workerThread.ThreadState == ThreadState.Running )
+			// Waits for the worker, also while it sleeps between passes.
+			if ( _workerThread != null && _workerThread.IsAlive )
 				_workerThread.Join();
 		}
 	}
