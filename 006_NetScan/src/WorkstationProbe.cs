@@ -728,7 +728,7 @@ namespace NetScan
 		private Session lockAndCopySession(Session ses)
 		{
 			Session ses_copy = null;
-			ReaderWriterLock l = new ReaderWriterLock();
+			ReaderWriterLock l = _sessionTableLock;
 
 			try
 			{
