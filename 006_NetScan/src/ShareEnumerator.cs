@@ -72,10 +72,15 @@ namespace NetScan
 
             try
             {
-               // A timeout throws out of this handler, and the finally then releases a lock that
-               // was never taken.
+               // On a timeout the candidates stay queued and are added on a later pulse.
                _sessionTableLock.AcquireWriterLock(1000);
-               
+            }
+            catch
+            {
+               return false;
+            }
+            try
+            {
                Session item = null;
                while (true)
                {
