@@ -141,8 +141,9 @@ namespace NetScan
          try
          {
             // The reader lock covers only the duplicate checks. Entries are added later under the
-            // writer lock, so a workstation can still be queued twice before that happens.
-            _sessionTableLock.AcquireReaderLock(1000);
+            // writer lock, so a workstation can still be queued twice before that happens. The scan
+            // waits while the writer lock is held rather than giving up the host for this cycle.
+            _sessionTableLock.AcquireReaderLock(Timeout.Infinite);
 
             foreach (NetbiosHelp.SESSION_INFO_502 session in vSessions)       // for each session
             {
