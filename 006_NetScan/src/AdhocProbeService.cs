@@ -36,8 +36,7 @@ namespace NetScan
          CmdType cmd = parseCmd(vCmd[0]);
          MyTrace(4, "AdhocProbeService\tCommand received: {0}", vCmd[0]);
 
-         // With only a command name this is an empty array, so a probe command sent without an
-         // address throws when doProbe reads parms[0].
+         // With only a command name this is an empty array, and doProbe answers 400.
          string[] vParms = new string[vCmd.Length - 1];
          Array.Copy(vCmd, 1, vParms, 0, vParms.Length);
          switch (cmd)
@@ -90,6 +89,11 @@ namespace NetScan
 
       private void doProbe(string[] parms, Session.UpdateSourceType type)
       {
+         if (parms.Length == 0)
+         {
+            WriteLine("400\tMissing address");
+            return;
+         }
          string ip = parms[0];
 
          WorkstationProbe.probeState vState = new WorkstationProbe.probeState(Probe);
