@@ -72,10 +72,15 @@ namespace NetScan
 
             try
             {
-               // A timeout throws out of this handler, and the finally then releases a lock that
-               // was never taken.
+               // On a timeout the candidates stay queued and are added on a later pulse.
                _sessionTableLock.AcquireWriterLock(1000);
-               
+            }
+            catch
+            {
+               return false;
+            }
+            try
+            {
                Session item = null;
                while (true)
                {
@@ -136,8 +141,9 @@ namespace NetScan
          try
          {
             // The reader lock covers only the duplicate checks. Entries are added later under the
-            // writer lock, so a workstation can still be queued twice before that happens.
-            _sessionTableLock.AcquireReaderLock(1000);
+            // writer lock, so a workstation can still be queued twice before that happens. The scan
+            // waits while the writer lock is held rather than giving up the host for this cycle.
+            _sessionTableLock.AcquireReaderLock(Timeout.Infinite);
 
             foreach (NetbiosHelp.SESSION_INFO_502 session in vSessions)       // for each session
             {
