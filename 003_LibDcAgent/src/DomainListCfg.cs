@@ -26,14 +26,15 @@ namespace LibDcAgent
 		public void CopyTo(DcCfg target)
 		{
 			target.MachineName = _machineName;
-			// The domain reference is shared with the target, not copied.
-			target._domain = _domain;
+			// A target already in a domain keeps its own back-reference; a new one shares this one's.
+			if (target._domain == null)
+				target._domain = _domain;
 		}
 
 		public DcCfg(string machineName, DomainCfg domain)
 		{
-			// This constructor skips the upper-casing done by the MachineName setter.
-			this._machineName = machineName;
+			// Upper-cased by the MachineName setter, as Load does.
+			MachineName = machineName;
 			this._domain = domain;
 		}
 
@@ -193,9 +194,18 @@ namespace LibDcAgent
 		/// </summary>
 		public DomainCfg FindByName(string name)
 		{
-			// Runs without taking the lock, yet it may still write to the cache.
+			// Runs without a reader lock; the writer lock normalizeInner takes to write the cache is
+			// released here.
 			DomainCfg dom;
-			normalizeInner(name, out dom);
+			try
+			{
+				normalizeInner(name.ToUpper(), out dom);
+			}
+			finally
+			{
+				if (!_lockless && _nameCacheLock.IsWriterLockHeld)
+					_nameCacheLock.ReleaseLock();
+			}
 			return dom;
 		}
 
