@@ -86,9 +86,7 @@ namespace LibDcAgent
         {
             _name = el.Attributes["name"].Value;
             _enabled = Convert.ToBoolean(el.Attributes["enabled"].Value);
-            // As with notification settings, the port must fit in 16 bits or Convert.ToInt16
-            // throws.
-            _port = Convert.ToInt16(el.Attributes["port"].Value);
+            _port = Convert.ToInt32(el.Attributes["port"].Value);
             _address = el.Attributes["addr"].Value;
 
             // _name must be loaded before this line because it forms the registry key. Renaming an

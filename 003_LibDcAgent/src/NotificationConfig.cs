@@ -82,9 +82,7 @@ namespace LibDcAgent
             // An <email> child is required. Without it el2 is null and the next line throws.
             XmlElement el2 = el.SelectSingleNode("email") as XmlElement;
 
-            // The port must fit a signed 16-bit value, so a value such as 65535 throws
-            // OverflowException even though Port is an int.
-            Port = Convert.ToInt16(el2.Attributes["port"].Value);
+            Port = Convert.ToInt32(el2.Attributes["port"].Value);
             ServerAddress = el2.Attributes["server"].Value;
             // Convert.ToBoolean accepts "True" or "False" in any case, which matches what Save
             // writes.
