@@ -279,7 +279,7 @@ namespace LibDcAgent
 			XmlDocument dom = loadDom();
 			loadVersionInfo(dom);
 			// Without a master element, "." is used as the master name.
-			_masterServer = getDom(dom, @"/team/master/machineName", ".");
+			MasterServer = getDom(dom, @"/team/master/machineName", ".");
 			_testMode = getDom(dom, @"/team/master/testmode", false);
 			_enableLogAlarms = getDom(dom, @"/team/eventLog/storeAlarms", true);
 			loadSlaves(dom);
