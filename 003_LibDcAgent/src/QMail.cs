@@ -328,8 +328,8 @@ namespace LibDcAgent {
         }
 
         /// <summary>
-        /// Blocks until the dispatch thread stops; it waits forever if the services were never
-        /// started, and throws if they were never created.
+        /// Blocks until the dispatch thread stops, if InitializeApp started it; throws if InitializeApp
+        /// was never called.
         /// </summary>
         public static void Shutdown() {
             _exitReq = true;
@@ -338,7 +338,7 @@ namespace LibDcAgent {
             MyTrace(4, "QMail.Shutdown\tMessage queue shutdown result = {0}", strResult);
             // Wakes the dispatch thread so it sees _exitReq without waiting out the poll interval.
             _outboundMessageQueuedSignal.Set();
-            while (_sendDispatchThread.ThreadState != System.Threading.ThreadState.Stopped) {
+            while (_sendDispatchThread != null && _sendDispatchThread.ThreadState != System.Threading.ThreadState.Stopped) {
                 Thread.Sleep(100);
             }
         }
