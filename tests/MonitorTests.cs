@@ -241,6 +241,9 @@ namespace Tests
 			WaitFor(() => Directory.Exists(F("mbox/box")) && new QMailBox("box", false).MessageAvailable, 40);
 			Assert.Equal("round trip", new QMailBox("box", false).GetNewestMessage().Subject);
 			Assert.Empty(Directory.GetFiles(F("mbox/__outbound__")));
+			// a message without a Message-Id is refused
+			string reply = Remote_aid.GetQmailMessageQueue("127.0.0.1").Enqueue("Mailfor\tbox@127.0.0.1\r\nTargetRecipient: box@127.0.0.1\r\n\r\nhello\r\n.");
+			Assert.StartsWith("401\t", reply);
 			_proc.Kill();
 			_proc = null;
 		}

@@ -66,9 +66,8 @@ namespace LibDcAgent
 
 			if (!msg.Parse(text))
 				return "401\tFatal error: Unable to parse message data";
-			// MessageId never returns null, so an absent header yields an empty id that passes
-			// this check.
-			if (msg.MessageId == null)
+			// MessageId reads an absent header as an empty id.
+			if (msg.MessageId == "")
 				return "401\tFatal error: missing Message-Id header";
 			// A missing TargetRecipient header gives null and the Split below throws, reported as
 			// a 400 by IncomingHandler.
