@@ -26,6 +26,8 @@ namespace Tests
 			Assert.Single(list);
 			Assert.Equal("hello", list[0].Subject);
 			Assert.Contains("line one", list[0].Body);
+			// the mail system of a program that runs no mail services shuts down too
+			QMail.Shutdown();
 		}
 
 		[Fact]
@@ -36,12 +38,34 @@ namespace Tests
 			Assert.True(cfg.MasterMode);
 			Assert.Equal("EXAMPLE", cfg.Domains[0].NetbiosName);
 			int version = cfg.DataVersion;
+			cfg.AppliancesConfig.Appliances[0].Port = 40000;
 			cfg.Save();
 
 			TeamConfig again = new TeamConfig();
 			again.Load();
 			Assert.Equal(version + 1, again.DataVersion);
 			Assert.Equal("127.0.0.1", again.AppliancesConfig.Appliances[0].Address);
+			Assert.Equal(40000, again.AppliancesConfig.Appliances[0].Port);
+
+			// the master named in upper case is still this machine
+			string path = Path.Combine(_base.Path, "bin", "dcagent.config");
+			File.WriteAllText(path, File.ReadAllText(path).Replace(">" + Environment.MachineName + "<", ">" + Environment.MachineName.ToUpper() + "<"));
+			again.Load();
+			Assert.True(again.MasterMode);
+		}
+
+		[Fact]
+		public void DomainBuiltFromDcNamesIsClonedAndFoundInAnyCase()
+		{
+			DomainList domains = new DomainList();
+			domains.Add(new DomainCfg("EXAMPLE.LOCAL", "EXAMPLE", null, new string[] { "dc1" }));
+			Assert.NotNull(((DomainList)domains.Clone())[0].FindDC("dc1"));
+			Assert.Same(domains[0], domains.FindByName("example"));
+			string got = null;
+			Thread other = new Thread(() => got = domains.NormalizeDomainName("dc1"));
+			other.Start();
+			Assert.True(other.Join(5000));
+			Assert.Equal("EXAMPLE", got);
 		}
 
 		[Fact]
