@@ -126,6 +126,7 @@ namespace LibDcAgent
 				if (!Read(sr, true))
 					return false;
 			} catch {
+				sr.Close();
 				return false;
 			}
 			// impute msg-filename if not provided
@@ -134,7 +135,7 @@ namespace LibDcAgent
 				// user helpfully renamed the msg file without updating the contents
 				// so we can't use msg-filename to impute the messageId; use the NEW filename
 				// to set Loaded-From-Filename
-				Headers.Add("Loaded-From-Filename", Path.GetFileName(path));
+				Headers["Loaded-From-Filename"] = Path.GetFileName(path);
 			}
 			return true;
 		}
