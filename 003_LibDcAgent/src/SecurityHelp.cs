@@ -30,13 +30,13 @@ namespace LibDcAgent
             if (_evwh == null)
             {
                 EventWaitHandleSecurity ev = new EventWaitHandleSecurity();
-                addEventWaitHandlePrincipal(ev, "Everyone");
+                addEventWaitHandlePrincipal(ev, new SecurityIdentifier(WellKnownSidType.WorldSid, null));
                 _evwh = ev;
             }
             return _evwh;
         }
 
-        private static bool addEventWaitHandlePrincipal(EventWaitHandleSecurity sec, string account)
+        private static bool addEventWaitHandlePrincipal(EventWaitHandleSecurity sec, IdentityReference account)
         {
             bool success = false;
             try
