@@ -350,9 +350,8 @@ namespace LibDcAgent
 		public int GetIntervalCount(DateTime time)
 		{
 			int minutes= time.Hour * 60 + time.Minute;
-			// This uses only the Minutes component of the interval. A 15-minute interval at 10:40
-			// gives 640/15 = 42. An interval of a whole hour has Minutes 0, which divides by zero.
-			return minutes / _recordInterval.Minutes;
+			// A 15-minute interval at 10:40 gives 640/15 = 42.
+			return minutes / (int)_recordInterval.TotalMinutes;
 		}
 
 		/// <summary>

@@ -176,6 +176,8 @@ namespace LibDcAgent {
 
         protected override void GenerateReport()
         {
+            // The process values are cached until refreshed.
+            this._myProcess.Refresh();
             // TotalProcessorTime is written as a TimeSpan, and ParseMetric reads this series back
             // with TimeSpan.Parse.
             CurrentReport.AddItem(Metrics.SeriesID.OS_CpuUsedOurs, this._myProcess.TotalProcessorTime);

@@ -111,7 +111,7 @@ public class MetricsGlobalDataset : SortedList<string, MetricsMachineTable>
 	{
 		foreach (KeyValuePair<string, MetricsMachineTable> pair in this)
 		{
-			if (pair.Value.Dirty)
+			if (!dirtyTablesOnly || pair.Value.Dirty)
 			{
 				pair.Value.Save(GetTablePath(pair.Key, _date), false);
 			}
