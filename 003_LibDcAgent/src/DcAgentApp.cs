@@ -205,10 +205,10 @@ namespace LibDcAgent
 			{
 				try
 				{
-					// If this throws, the value stays unset and the Value read below throws
-					// InvalidOperationException.
+					// If this throws, the caller gets that error and the value stays unset, so the
+					// next call asks again.
 					_weAreDomainAdmin = DCHelp.AreWeDomainAdmin();
-				} catch { };
+				} catch { throw; };
 			}
 			return _weAreDomainAdmin.Value;
 		}
@@ -275,8 +275,11 @@ namespace LibDcAgent
 				_stdinFilename = param;
 				return true;
 			} else if (def.Switch == "iu") {
-				// Non-numeric text makes Convert.ToInt32 throw, which propagates out of parsing.
-				_stdinUnicode = (Convert.ToInt32(param) != 0);
+				// Non-numeric text fails parsing.
+				int unicode;
+				if (!int.TryParse(param, out unicode))
+					return false;
+				_stdinUnicode = (unicode != 0);
 				return true;
 			} else if (def.Switch == "debug") {
 				bool emitted = false;
