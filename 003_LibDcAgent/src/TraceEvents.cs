@@ -116,9 +116,9 @@ namespace LibDcAgent {
 		private DateTime getXmlField (string name, DateTime defaultValue) {
 			string valueString = getXmlField(name);
 			if (valueString == null) return defaultValue;
-			// Save writes dates with DateTime.ToString() and they are read back here with
-			// DateTime.Parse, both in the current culture.
-			return DateTime.Parse(valueString);
+			// Save writes dates in the round-trip format ("o"); files written before in the current
+			// culture still parse.
+			return DateTime.Parse(valueString, null, System.Globalization.DateTimeStyles.RoundtripKind);
 		}
 
 		private string[] getXmlField (string name, string[] defaultValue) {
@@ -153,6 +153,8 @@ namespace LibDcAgent {
 					byte[] buffer = (byte[])data;
 					field_xml.InnerText = Convert.ToBase64String(buffer);
 				}
+			} else if (data is DateTime) {
+				field_xml.InnerText = ((DateTime)data).ToString("o");
 			} else {
 				field_xml.InnerText = data.ToString();
 			}
