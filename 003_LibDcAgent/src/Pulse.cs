@@ -42,8 +42,9 @@ namespace LibDcAgent
             foreach ( PulseItem i in _handlers )
             {
                 // lastInvoke starts at 0, so the first call reports ticks since system start. For
-                // example, now 5000 and last 2000 gives 3000.
-                int elapsedTicks = Math.Abs(nowTicks - i.lastInvoke);
+                // example, now 5000 and last 2000 gives 3000. The difference is taken as unsigned, as
+                // TickCount wraps after about 25 days, and held to int.MaxValue.
+                int elapsedTicks = (int)Math.Min((uint)(nowTicks - i.lastInvoke), int.MaxValue);
 
                 bool bRecord = i.handler(i.appReference, elapsedTicks);
 
