@@ -105,12 +105,17 @@ namespace LibDcAgent
 					}
 					string name= tokens[1];
 					domain.AddDC( name.ToUpper() );
+					dce.Dispose();
 				}
 			}
 			catch( Exception ex ) 
 			{
 				throw new Exception("loadDcs\tException loading DCs for "+de.Path, ex );
 			}			
+			finally
+			{
+				de.Dispose();
+			}
 		}
 
 		public static void Main(string[] args)
