@@ -278,8 +278,11 @@ namespace LibDcAgent
 		{
 			XmlDocument dom = loadDom();
 			loadVersionInfo(dom);
-			// Without a master element, "." is used as the master name.
-			MasterServer = getDom(dom, @"/team/master/machineName", ".");
+			// Without a master element, "." is used as the master name. This machine's name in any
+			// case is kept as Environment.MachineName spells it, so MasterMode holds on the master.
+			_masterServer = getDom(dom, @"/team/master/machineName", ".");
+			if (String.Compare(_masterServer, Environment.MachineName, true) == 0)
+				_masterServer = Environment.MachineName;
 			_testMode = getDom(dom, @"/team/master/testmode", false);
 			_enableLogAlarms = getDom(dom, @"/team/eventLog/storeAlarms", true);
 			loadSlaves(dom);
