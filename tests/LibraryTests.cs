@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using LibDcAgent;
 using LibRemote;
@@ -60,6 +62,12 @@ namespace Tests
 		[Fact]
 		public void SessionSentThroughEventStreamArrivesInIntakeQueue()
 		{
+			// a start while the port stays busy fails, and the next start opens the channel
+			TcpListener busy = new TcpListener(IPAddress.Any, CollectorIntakeQueue.DefaultPort);
+			busy.Start();
+			string err = null;
+			Assert.False(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), CollectorIntakeQueue.DefaultPort, ref err), err);
+			busy.Stop();
 			using (new IntakeServer())
 			{
 				Session s = new Session();

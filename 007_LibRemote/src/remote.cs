@@ -86,6 +86,7 @@ namespace LibRemote {
                     }
                     // ****** END PORT
                     if (tries == 60) {  // timed out
+                        _channelRefCount--;
                         resultMsg += "/FAIL";
                         return false;
                     }
