@@ -22,7 +22,7 @@ namespace LibRemote {
     {
         public static Type QueueType = typeof(T);
 
-        private static MarshalByRefObject _serverSingleton = null;  // This needs to be unique across *DERIVED* classes, so it can't be part of the shared base class.  It is specific ONLY to the URL/Port, but those ARE unique to each derived class (so no issue).
+        protected static MarshalByRefObject _serverSingleton = null;  // This needs to be unique across *DERIVED* classes, so it can't be part of the shared base class.  It is specific ONLY to the URL/Port, but those ARE unique to each derived class (so no issue).
         public static string QueueName = null;                      // This is set in each derived class.  It is the 'name' part of the Url...
 
         public static Queue<string> IncomingRecords = null;         // This needs to be unique across *DERIVED* classes, so it can't be part of the shared base class
@@ -146,6 +146,7 @@ namespace LibRemote {
         }
 
         public override string Enqueue(string record) {
+            _serverSingleton = this;
             if (ServerCallback != null)
             {
                 return ServerCallback(record);
@@ -170,6 +171,7 @@ namespace LibRemote {
         }
 
         public override string Enqueue(string record) {
+            _serverSingleton = this;
             if (ServerCallback != null) {
                 return ServerCallback(record);
             }
