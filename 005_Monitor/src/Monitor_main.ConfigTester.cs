@@ -90,21 +90,21 @@ namespace Monitor
                 ProcessStartInfo si = new ProcessStartInfo();
                 si.CreateNoWindow = true;
                 si.FileName = exePath;
+                si.Arguments = args;
                 si.LoadUserProfile = false;
                 si.UseShellExecute = false;
                 si.WindowStyle = ProcessWindowStyle.Hidden;
                 si.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 si.RedirectStandardOutput = true;
                 Process proc = Process.Start(si);
-                // Output is read only after exit, so output larger than the pipe buffer can block
-                // the child forever.
+                string stdout = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
 
-                string stdout = proc.StandardOutput.ReadToEnd();
                     if (stdout != null)
                         MyTrace(3, "Process stdout captured, {0} chars", stdout.Length);
                     
                 MyTrace(3, "Process returned {0}", proc.ExitCode);
+                proc.Dispose();
 
                 MyTrace(2, "- - - - Process launch test passed");
             }
