@@ -85,7 +85,7 @@ namespace Monitor
 
 		/// <summary>
 		/// Keeps the newest files whose running total stays under maxMB and deletes the rest.
-		/// Returns the count deleted; any exception stops the pass silently.
+		/// Returns the count deleted; a file that can't be deleted is skipped.
 		/// </summary>
 		private int doSizeCleanup(int maxMB, string filemask)
 		{
@@ -127,8 +127,14 @@ namespace Monitor
 				// 3. Purge all of our array at or above the cutoff index
 				for (int i = cutoff; i < infos.Length; i++)
 				{
-					File.Delete(infos[i].FullName);
-					status++;
+					try
+					{
+						File.Delete(infos[i].FullName);
+						status++;
+					}
+					catch
+					{
+					}
 				}
 			}
 			catch
