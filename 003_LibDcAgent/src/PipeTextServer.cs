@@ -77,8 +77,8 @@ namespace LibDcAgent
 				{
 					bool didsomething = false;
 					// Reads everything that is buffered before sleeping, so a burst of lines is
-					// handled in one pass.
-					while (_stream.DataAvailable) // it's okay if we already disconnected
+					// handled in one pass; a line whose handler ends the session stops the reading.
+					while (gracefuldisco && _stream.DataAvailable) // it's okay if we already disconnected
 					{
 						try
 						{
@@ -180,7 +180,7 @@ namespace LibDcAgent
 		protected virtual bool OnClientLineReceived(string text, StreamReader sr)
 		{
 			// Drains pending input so leftover text is not taken as the next command.
-			sr.ReadToEnd();
+			FlushReceive(sr);
 			WriteLine("400\tUnimplemented OnClientLineReceived");
 			FlushSend();
 			return false;
