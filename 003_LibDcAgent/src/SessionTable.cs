@@ -126,14 +126,13 @@ namespace LibDcAgent
             {
                 try
                 {
-                    // If all three tries end in continue, s stays null and the Close below throws.
                     s = File.Open(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
                 }
                 catch (Exception e)
                 {
-                    // The message is compared as exact text, so only an exception with this very
-                    // message is retried; any other is rethrown at once.
-                    if (e.Message == "sharing violation TODO id the code for this")
+                    // Only a sharing violation (Win32 error 32) is retried, and the last one is
+                    // rethrown; any other exception is rethrown at once.
+                    if (e is IOException && (e.HResult & 0xFFFF) == 32 && tries < 2)
                     {
                         Thread.Sleep(200);
                         continue;
@@ -221,7 +220,7 @@ namespace LibDcAgent
                 }
                 catch (Exception e)
                 {
-                    if (e.Message == "sharing violation TODO id the code for this")
+                    if (e is IOException && (e.HResult & 0xFFFF) == 32)
                     {
                         Thread.Sleep(200);
                         continue;
