@@ -241,6 +241,7 @@ namespace LibDcAgent
 		public void Dispose()
 		{
 			FlushQueue();
+			_qmailFlushTimer.Dispose();
 			// Only the reference is dropped. FlushQueue runs first so the queued records are not
 			// lost.
 			_collQueue = null;

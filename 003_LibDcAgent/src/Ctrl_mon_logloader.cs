@@ -143,9 +143,9 @@ namespace LibDcAgent {
 	      }
 	    }
 	  }
-	  // The next read starts at the file length recorded here, so lines appended during the read
-	  // are counted as already read.
-	  this._lastPosition = fs.Length;
+	  // The next read starts where this one ended, so lines appended during the read are read
+	  // next time.
+	  this._lastPosition = fs.Position;
 	  strm.Close();
 
 	} // strm != null

@@ -14,6 +14,7 @@ namespace LibDcAgent
 		public bool WalkTree()
 		{
 			_cancelGlobal = false;
+			_curItem.CancelGlobal = false;
 			if (ItemFound == null)
 				ItemFound = new DirectoryWalkerItemHandler(EmptyItemFound);
 			_cancelGlobal = !walkInner(_rootDir);

@@ -52,6 +52,8 @@ namespace LibDcAgent {
 				writer.AutoFlush = true;
 				while (true) {
 					string line = Console.ReadLine();
+					if (line == null)
+						break;
 					writer.WriteLine(line);
 					// Waits up to about 10 seconds (100 tries x 100 ms) for one reply line, then
 					// goes back to the console whether or not a reply came.

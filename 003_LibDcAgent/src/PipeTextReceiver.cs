@@ -79,8 +79,9 @@ namespace LibDcAgent
 										last = Environment.TickCount;
 									}
 								}
-								catch
+								catch (Exception e)
 								{
+									TraceHelp.Default.Write("PipeTextReceiver.threadProc\tException reading line\t{0}", e.ToString());
 								}
 							}
 							// after we are done reading all the data, go back to
