@@ -31,25 +31,9 @@ namespace Tests
 		public void Dispose()
 		{
 			if (_netscan != null && !_netscan.HasExited) _netscan.Kill();
-			stopTimers(_form);
 			_form.Dispose();
 			_app.Shutdown();
 			_base.Dispose();
-		}
-
-		/// <summary>
-		/// The pages' refresh timers are not among their components, so disposing a page leaves
-		/// them ticking into later tests.
-		/// </summary>
-		static void stopTimers(Control parent)
-		{
-			foreach (Control c in parent.Controls)
-			{
-				foreach (System.Reflection.FieldInfo f in c.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
-					if (f.FieldType == typeof(System.Windows.Forms.Timer) && f.GetValue(c) != null)
-						((System.Windows.Forms.Timer)f.GetValue(c)).Stop();
-				stopTimers(c);
-			}
 		}
 
 		string F(string rel) { return Path.Combine(_base.Path, rel); }
@@ -100,6 +84,21 @@ namespace Tests
 			return sb.ToString().Trim();
 		}
 
+		/// <summary>
+		/// Once a modal dialog of type T is shown, looks at it and closes it.
+		/// </summary>
+		static void CloseWhenShown<T>(Action<T> look) where T : Form
+		{
+			System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
+			closer.Interval = 200;
+			closer.Tick += delegate
+			{
+				foreach (Form f in Application.OpenForms)
+					if (f is T) { closer.Stop(); look((T)f); f.Close(); break; }
+			};
+			closer.Start();
+		}
+
 		void WriteTable(params string[] ipUser)
 		{
 			SessionTable t = new SessionTable();
@@ -130,14 +129,7 @@ namespace Tests
 			Assert.Equal("dave", lv.Items[3].Text);
 
 			string shown = null;
-			System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
-			closer.Interval = 200;
-			closer.Tick += delegate
-			{
-				foreach (Form f in Application.OpenForms)
-					if (f is Dlg_session_properties) { shown = Column(Find<ListView>(f), 1); closer.Stop(); f.Close(); break; }
-			};
-			closer.Start();
+			CloseWhenShown<Dlg_session_properties>(delegate (Dlg_session_properties f) { shown = Column(Find<ListView>(f), 1); });
 			lv.Items[3].Selected = true;
 			Button(lv.Parent, "&Properties").PerformClick();
 			Assert.Contains("dave EXAMPLE WS6 10.0.0.11 True", shown);
@@ -181,11 +173,12 @@ namespace Tests
 		}
 
 		[Fact]
-		public void UserHistoryPageListsTodaysRecordsAndExportsTextAndCsv()
+		public void UserHistoryPageListsTodaysRecordsFollowsTheFileAndExportsTextAndCsv()
 		{
+			// a record cut short is skipped, and those before it are not listed again
 			File.WriteAllLines(F("spool/user_history_" + Today + ".txt"), new string[] {
 				SessionFormatter.FormatHI("10.0.0.10", DateTime.UtcNow, "WS10", true, @"EXAMPLE\alice"),
-				SessionFormatter.FormatHI("9.1.1.1", DateTime.UtcNow, "WS09", false, @"EXAMPLE\bob") }, Encoding.Unicode);
+				SessionFormatter.FormatHI("9.1.1.1", DateTime.UtcNow, "WS09", false, @"EXAMPLE\bob"), "@!HI.1.5\t10.0.0.11" }, Encoding.Unicode);
 			Ctrl_mon_userhistory page = Show(new Ctrl_mon_userhistory());
 			ListView lv = Find<ListView>(page);
 			Assert.Equal(@"EXAMPLE\alice EXAMPLE\bob", Column(lv, 3));
@@ -201,6 +194,25 @@ namespace Tests
 				Assert.Equal("IP\tTime\tWorkstation\tUser\t", lines[0]);
 				Assert.StartsWith("9.1.1.1\t", lines[2]);
 			}
+
+			File.AppendAllText(F("spool/user_history_" + Today + ".txt"), SessionFormatter.FormatHI("10.0.0.12", DateTime.UtcNow, "WS12", true, @"EXAMPLE\dave") + "\r\n", Encoding.Unicode);
+			WaitFor(() => lv.Items.Count == 3);
+			Assert.Equal(@"EXAMPLE\alice EXAMPLE\bob EXAMPLE\dave", Column(lv, 3));
+
+			// the settings dialog, closed on another page than Service Control, leaves that page's
+			// service status polling stopped
+			Label status = null;
+			CloseWhenShown<ConfigDlg>(delegate (ConfigDlg dlg) {
+				ToolStrip links = (ToolStrip)dlg.Controls.Find("_toolStrip", true)[0];
+				links.Items["_linkServiceControl"].PerformClick();
+				status = (Label)dlg.Controls.Find("_lblServiceStatus", true)[0];
+				links.Items["_linkDomains"].PerformClick();
+			});
+			Button(page, "&Configuration...").PerformClick();
+			status.Text = "";
+			DateTime until = DateTime.Now.AddSeconds(2);
+			WaitFor(() => DateTime.Now > until);
+			Assert.Equal("", status.Text);
 		}
 
 		AdhocProbeDialog Probe(string ip)
@@ -251,6 +263,22 @@ namespace Tests
 			Directory.CreateDirectory(F("spool/events"));
 			File.WriteAllText(F("spool/events/8e6trm_NetScan"), "");
 			Assert.True(_netscan.WaitForExit(20000));
+
+			// a pipe server that leaves lines to its own handler answers at once
+			Thread server = new Thread(new PlainPipeServer().Run);
+			server.IsBackground = true;
+			server.Start();
+			dlg = Probe("127.0.0.3");
+			Assert.Contains("Probe completed, result=400", ProbeOnce(dlg));
+			dlg.Close();
+			server.Abort();
+		}
+
+		class PlainPipeServer : PipeTextServer
+		{
+			public PlainPipeServer() : base("8e6probeService") { }
+			// parks the server once its client has gone, to be aborted
+			protected override void OnClientDisconnect() { Thread.Sleep(Timeout.Infinite); }
 		}
 	}
 }

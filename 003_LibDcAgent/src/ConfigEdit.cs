@@ -140,6 +140,7 @@ namespace LibDcAgent {
         /// </summary>
         internal void Initialize(Control parent) {
             _parent = parent;
+            _parent.Disposed += new EventHandler(onParentDisposed);
             _serviceControl = new DcAgentServiceControl();
 
             UserControl ctl=null;
@@ -165,6 +166,14 @@ namespace LibDcAgent {
             // Domains is the first page shown; _currentGroup starts as Invalid, so this call
             // always goes on to switch.
             selectGroup(ConfigGroup.Domains);
+        }
+
+        /// <summary>
+        /// Only the page shown is among the parent's controls, so the others are disposed here.
+        /// </summary>
+        private void onParentDisposed(object sender, EventArgs e) {
+            foreach(UserControl c in _groupControls)
+                c.Dispose();
         }
 
         public delegate ConfigEdit EditorSig();
@@ -257,6 +266,7 @@ namespace LibDcAgent {
                     p.Timeout = 30000;
                     p.StatusTick += new EventHandler(serviceRestartStatusTick);
                     p.ShowDialog(_parent);
+                    p.Dispose();
                     // Notify the main loop that it might want to re-read the config file 
                     // so that the password isn't quite so obvious.
                     try {

@@ -69,6 +69,7 @@ namespace LibDcAgent
 				{
 					components.Dispose();
 				}
+				_refreshTimer.Dispose();
 			}
 			base.Dispose( disposing );
 		}
@@ -243,6 +244,7 @@ namespace LibDcAgent
 			dlgProgress.Timeout = 30000;				// 30 seconds
 			dlgProgress.StatusTick += new  EventHandler(this.onDlgStatusTick);
 			dlgProgress.ShowDialog(this);
+			dlgProgress.Dispose();
 		}
 		
 		void onDlgStatusTick ( object sender, EventArgs e )

@@ -33,6 +33,7 @@ namespace LibDcAgent
 		public Ctrl_mon_activity()
 		{
 			InitializeComponent();
+			components.Add(_refreshTimer);
 
 			if (!this.DesignMode) // in design mode, don't do querying etc.
 			{
@@ -301,6 +302,7 @@ namespace LibDcAgent
 			// Display the dialog
 			ConfigDlg dlg = (new ConfigDlg());
 			dlg.ShowDialog(this);
+			dlg.Dispose();
 
 			// Restore autoscroll
 			_autoScroll.Checked = ascroll;

@@ -268,6 +268,7 @@ namespace LibDcAgent
 				Session ses = (Session)li.Tag;
 				Dlg_session_properties dlg = new Dlg_session_properties(ses);
 				dlg.ShowDialog(this);
+				dlg.Dispose();
 			}
 		}
 
@@ -333,6 +334,7 @@ namespace LibDcAgent
 			dlg.TestItem = (Session)_sessionList.SelectedItems[0].Tag;
 
 			dlg.ShowDialog(this);
+			dlg.Dispose();
 		}
 
 		public ListView SessionListView
@@ -348,6 +350,7 @@ namespace LibDcAgent
 			ConfigDlg d = new ConfigDlg();
 
 			d.ShowDialog(this);
+			d.Dispose();
 		}
 	}
 }

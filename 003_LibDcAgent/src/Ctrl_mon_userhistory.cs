@@ -25,6 +25,7 @@ namespace LibDcAgent
 	if (components != null) {
 	  components.Dispose();
 	}
+	_tick.Dispose();
       }
       base.Dispose(disposing);
     }
@@ -225,11 +226,13 @@ namespace LibDcAgent
 	return;
 
       this._suppressEventHandlers++;
-      // After midnight the loader switches to the new day's file, and the picker is allowed to
-      // select that day.
+      // After midnight the loader switches to the new day's file, and the picker and the list
+      // move on to that day.
       if (this._xtoday != DateTime.Today) {
 	this._xtoday = DateTime.Today;
 	this._chooseDate.MaxDate = DateTime.Today;
+	this._chooseDate.Value = DateTime.Today;
+	this._userHistory.Items.Clear();
 	this._historyLoader.Path = SessionHistoryLog.GetPathForDate( _xtoday );
       }
       this._historyLoader.Load();
@@ -283,6 +286,7 @@ namespace LibDcAgent
     {
       ConfigDlg dlg = new ConfigDlg();
       dlg.ShowDialog( this );
+      dlg.Dispose();
     }
 
 

@@ -50,7 +50,18 @@ namespace LibDcAgent
 				string[] records = file.ReadToEnd().Split('\n');
 				for (int i = 0; i < records.Length; i++)
 				{
-					SessionHistoryRecord record = ParseRecord(records[i]);
+					// The empty text after the file's last newline is no record. A record that
+					// fails to parse is traced and skipped, so the load goes on past it.
+					if (records[i].Length == 0)
+						continue;
+					try
+					{
+						SessionHistoryRecord record = ParseRecord(records[i]);
+					}
+					catch (Exception e)
+					{
+						TraceHelp.Default.WriteError("SessionHistoryList.Load\tBad record\t{0}\t{1}", records[i], e.Message);
+					}
 				}
 				// Save the position in the file where we have loaded up then
 				// close up shop until later.
