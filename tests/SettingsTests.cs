@@ -49,15 +49,9 @@ namespace Tests
 		public void Dispose()
 		{
 			_answerer.Stop();
-			// the service control page's refresh timer runs on after its dialog has closed: stopped
-			// here, so that it does not tick into later tests
+			// a disposed dialog disposes its pages, so the service control page's timer ends too
 			foreach (ConfigDlg d in _dlgs)
-			{
-				object editor = typeof(ConfigDlg).GetField("_editor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d);
-				UserControl[] pages = (UserControl[])typeof(ConfigEdit).GetField("_groupControls", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
-				((System.Windows.Forms.Timer)typeof(Ctrl_cfg_serviceControl).GetField("_refreshTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pages[1])).Stop();
 				d.Dispose();
-			}
 			if (File.Exists(F("spool/8e6dcagent.lock")))
 				new DcAgentServiceControl().Stop();
 			DCA_Registry.Write("GlobalWorkAllocSignal", _oldGwa);
