@@ -127,7 +127,8 @@ namespace Tests
 			Assert.Equal("GO", DCA_Registry.Read("GlobalWorkAllocSignal"));
 
 			_wiz.Next.PerformClick();
-			for (int i = 0; i < 50 && !File.Exists(F("launched.txt")); i++)
+			// the shell makes the file before it writes the line
+			for (int i = 0; i < 50 && !(File.Exists(F("launched.txt")) && File.ReadAllText(F("launched.txt")).Trim() != ""); i++)
 				System.Threading.Thread.Sleep(100);
 			Assert.Equal("/L", File.ReadAllText(F("launched.txt")).Trim());
 		}

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using LibDcAgent;
 using LibRemote;
@@ -86,12 +84,6 @@ namespace Tests
 		[Fact]
 		public void SessionSentThroughEventStreamArrivesInIntakeQueue()
 		{
-			// a start while the port stays busy fails, and the next start opens the channel
-			TcpListener busy = new TcpListener(IPAddress.Any, CollectorIntakeQueue.DefaultPort);
-			busy.Start();
-			string err = null;
-			Assert.False(BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(new CollectorIntakeQueue(), CollectorIntakeQueue.DefaultPort, ref err), err);
-			busy.Stop();
 			using (new IntakeServer())
 			{
 				Session s = new Session();

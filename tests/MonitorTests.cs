@@ -149,7 +149,8 @@ namespace Tests
 			DateTime t = TimeHelp.ParseDateZ(TimeHelp.FormatZ(DateTime.UtcNow.AddMinutes(-10)));
 			QMail.Send(Mail("Collector.Intake@.", "", SE("10.9.8.7", "alice", t) + "\n" + SE("10.9.8.7", "bob", t.AddMinutes(1))));
 
-			WaitFor(() => Read(F("spool/appliance_127.0.0.1_8081.txt")).Contains("\tbob\t"), 60);
+			// the stand-in writes the records, then GODONE
+			WaitFor(() => Read(F("spool/appliance_127.0.0.1_8081.txt")).Contains("\tbob\t") && Read(F("spool/transmit.log")).Contains("GODONE"), 60);
 			Assert.Contains("GODONE", Read(F("spool/transmit.log")));
 			Stop();
 		}
