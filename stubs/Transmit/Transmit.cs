@@ -1,6 +1,6 @@
 // Stand-in for 8e6transmit.exe, the transmitter that hands the session table to the filtering
 // appliance, and for the appliance itself. It speaks the command line and the stdin/stdout
-// protocol that TransmitProcessMonitor (005_Monitor) uses, and instead of connecting to the
+// protocol that TransmitProcessMonitor (Monitor) uses, and instead of connecting to the
 // appliance at RA[address:port] it appends the records it would send to
 // <folder of LT>\appliance_<address>_<port>.txt.
 //
