@@ -35,7 +35,7 @@ namespace Monitor
 			stateReset.ExecuteCleanup(Config);
 
 			// Seed initial work assignments until we hear from the primary again
-			updateWorkAssignments(null, 32767);
+			updateWorkAssignments(null, Int16.MaxValue);
 
 			// start logscan; netscan needs to wait until logscan has found current position in log file
 			// Only skip scan apps with -noscan option present
