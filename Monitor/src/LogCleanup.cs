@@ -19,10 +19,10 @@ namespace Monitor
 
         public void Initialize(TeamOptions opt)
         {
-			_logRetentionDays = (int) opt.LogRetentionDays;
-			_statsRetentionDays = (int) opt.StatsRetentionDays;
-			_userHistoryRetentionDays = (int) opt.UserHistoryRetentionDays;
-			_logRetentionMB = (int) opt.LogRetentionMB;
+			_logRetentionDays = opt.LogRetentionDays;
+			_statsRetentionDays = opt.StatsRetentionDays;
+			_userHistoryRetentionDays = opt.UserHistoryRetentionDays;
+			_logRetentionMB = opt.LogRetentionMB;
             _badEventsRetentionDays = opt.BadEventRetentionDays;
             
             Pulse.Register(new Pulse.PulseHandler(onPulse), null);
