@@ -462,7 +462,7 @@ namespace Monitor
         //
         private bool orderWorkAllocIfNeeded()
         {
-            bool contract=false;
+            bool workAllocDue=false;
 
             //
             // If our work allocation is more than 90 days old, then it's time to do it again
@@ -471,22 +471,22 @@ namespace Monitor
             DateTime todayLocal=DateTime.Now;
 
             if(lastGlobalWork < todayLocal.AddDays(-90)) {
-                contract=true;
+                workAllocDue=true;
             } else {
                 //
                 // Also if the config file version changed since the last work allocation
                 //
                 if(String.Format("{0}.{1}",base.Config.SchemaVersion,base.Config.DataVersion) != _stateFile["lastGlobalWorkAlloc_ConfigVersion",""]) {
-                    contract=true;
+                    workAllocDue=true;
                 }
             }
 
-            if(contract) {
+            if(workAllocDue) {
                 _workAllocDoneSig.Reset();
                 _workAllocTrigger.Set();
             }
 
-            return contract;
+            return workAllocDue;
         }
 
         //
