@@ -394,7 +394,6 @@ namespace Monitor
             // Start the collector (for us, not a remote system, since that is the most logical choice)
             // Since the collector startup order will determine if the work allocation runs, launch it first
             //
-            string osbp=AppDomain.CurrentDomain.BaseDirectory;
             bool executeWorkAlloc=orderWorkAllocIfNeeded();
             if(_collectorProcess == null) {
                 _collectorProcess=launch(ApplicationID.Collector,"8e6collector.exe",null);
