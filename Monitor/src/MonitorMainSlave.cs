@@ -340,8 +340,8 @@ namespace Monitor
 
 		private void MyTrace(int level, string msg, params object[] vargs)
 		{
-			string smg = String.Format(msg, vargs);
-			smg = String.Format("{0}: {1}", level, smg);
+			string eventText = String.Format(msg, vargs);
+			eventText = String.Format("{0}: {1}", level, eventText);
 			TraceHelp trace = _trace == null ? TraceHelp.Default : _trace;
 
 			// write each X tries always to the event log
@@ -349,7 +349,7 @@ namespace Monitor
 			{
 				EventLog evtLog = EventLogHelp.GetApplicationLog();
 				evtLog.Source = "8e6dcagent";
-                evtLog.WriteEntry(smg, level == 1 ? EventLogEntryType.Error : EventLogEntryType.Information);
+                evtLog.WriteEntry(eventText, level == 1 ? EventLogEntryType.Error : EventLogEntryType.Information);
 			}
 
 			trace.Write(TraceHelp.Channel.General, level, msg, vargs);
