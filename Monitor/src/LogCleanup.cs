@@ -31,7 +31,7 @@ namespace Monitor
         private bool _firstPass = true;
 
         /// <summary>
-        /// Returning true presumably tells Pulse that the interval restarts, so elapsed counts from
+        /// Returning true tells Pulse that the interval restarts, so elapsed counts from
         /// the last cleanup; 24 * 60 * 60 * 1000 is 86,400,000 ms.
         /// </summary>
         private bool onPulse(object o, int elapsed) 

@@ -31,7 +31,6 @@ namespace Monitor
 
 			// Perform state reset, this needs to occur before we contact the primary
 			StateReset stateReset = new StateReset();
-			// Must run before the primary is contacted, as the comment above says.
 			stateReset.ExecuteCleanup(Config);
 
 			// Seed initial work assignments until we hear from the primary again
