@@ -226,9 +226,9 @@ namespace Monitor
                     MyTrace(TraceHelp.TraceLevel.Error, "loadMetrics\tException parsing metric row:{0}\t{1}", part, e.ToString());
                 }
             }
-            string[] allNumbers = source.Split('.');
+            string[] sourceParts = source.Split('.');
             Metrics.SourceID sourceID = 
-                (Metrics.SourceID)Enum.Parse(typeof(Metrics.SourceID), allNumbers[1]);
+                (Metrics.SourceID)Enum.Parse(typeof(Metrics.SourceID), sourceParts[1]);
             row.AddReportSource(sourceID);
 
             return result;
