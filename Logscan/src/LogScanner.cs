@@ -299,7 +299,7 @@ namespace Logscan
 	    ParseUserName(EventLogEntryShell e, ref string userName, ref string domainName, ref string wsid, ref string serviceName)
 	    {
 	        string[] rs = e.ReplacementStrings;
-	        if (e.InstanceId == (uint)672)
+	        if (e.InstanceId == (long)DCHelp.LogonEventID.NETonlyLogon)
 	        {
     		    userName = rs[(int)K672_Replacement_String_Indices.USERNAME];
     		    // The part after '@' is dropped, so "jdoe@CORP" becomes "jdoe".
@@ -320,7 +320,7 @@ namespace Logscan
 		        // serviceName is allowed to be empty
     		}
     		
-    		if (e.InstanceId == (uint)673)
+    		if (e.InstanceId == (long)DCHelp.LogonEventID.NTLMLogon)
     		{
     		    userName = rs[(int)K673_Replacement_String_Indices.USERNAME];
     		    userName = userName.Split('@')[0];
@@ -337,7 +337,7 @@ namespace Logscan
     		        
     		}
     		
-    		if (e.InstanceId == (uint) 540)
+    		if (e.InstanceId == (long)DCHelp.LogonEventID.NETLogon)
     		{
     		    if (rs.Length > (int)K540_Replacement_String_Indices.IP_ADDRESS)
     		    {
