@@ -310,7 +310,7 @@ namespace Logscan
 		    
                 // The address sits at a different index depending on how many replacement strings
                 // the event has. More than 9 strings selects index 9, otherwise index 8.
-                wsid = rs.Length > 9
+                wsid = rs.Length > (int)K672_Replacement_String_Indices.IP_ADDRESS_W2K3
                     ? rs[(int) K672_Replacement_String_Indices.IP_ADDRESS_W2K3]
                     : rs[(int) K672_Replacement_String_Indices.IP_ADDRESS_W2K];
 
@@ -518,7 +518,7 @@ namespace Logscan
 			CollectorEventStream cw = new CollectorEventStream();
 			cw.Initialize(_masterAddr);
 			int quantum     = 0;
-			int quantumMax  = 2;
+			int quantumMax  = UPDATE_INTERVAL;
 
 		    // Dropped events are replayed once at startup, against a private context with no
 		    // cutoff. Their sessions go into that context's cache, which is not forwarded.
