@@ -252,11 +252,11 @@ namespace Logscan
       /// Configured domain names map to their Enabled flag; any name not configured passes only
       /// when it is exactly "krbtgt".
       /// </summary>
-      private bool fizzleTest(string sessionName)
+      private bool fizzleTest(string serviceName)
       {
-         return (_domainCache.ContainsKey(sessionName)) ? 
-            _domainCache[sessionName] : 
-            sessionName == "krbtgt";
+         return (_domainCache.ContainsKey(serviceName)) ? 
+            _domainCache[serviceName] : 
+            serviceName == "krbtgt";
       }
 
       public DnsResolver(CollectorEventStream outputStream)
