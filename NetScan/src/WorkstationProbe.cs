@@ -507,7 +507,7 @@ namespace NetScan
 				//
 				// as we do more than just account updates this may have to become a configurable, or
 				// perhaps more predictable "off-line detection" setting.
-                if ((int)code == 453 && _autoLogoffDeadMachines)
+                if (code == ErrorCode.Session.E_NwsktaWorkstationProbe_BadNetpath && _autoLogoffDeadMachines)
                 {
                     state.MyTrace(TraceHelp.EXTREMELY_DETAILED, "NwkstaProbe\t{2}\tBadNetpath error, workstation {0} shutdown presumed; user logoff {1}",
                         ses.WorkstationName, ses.FullUser, thread_id);
