@@ -98,7 +98,7 @@ namespace NetScan
                      {
                         // New entries start at quality 35 with an unknown logon type, since
                         // sessions from share enumeration give no logon details.
-                        item.Quality = 35;
+                        item.Quality = Session.SWE_QUALITY;
                         item.LastStatusVerify = DateTime.UtcNow;
                         item.LoginType = DCHelp.LogonEventType.Unknown;
 
