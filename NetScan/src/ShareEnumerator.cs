@@ -292,8 +292,8 @@ namespace NetScan
 
          try
          {
-            IPHostEntry hostAddrs = Dns.GetHostEntry(session.IpAddress);
-            if (hostAddrs == null)
+            IPHostEntry hostEntry = Dns.GetHostEntry(session.IpAddress);
+            if (hostEntry == null)
             {
                MyTrace(1, "resolveWorkstationName\rRDNS lookup failed for {0}", session.IpAddress);
             }
@@ -301,7 +301,7 @@ namespace NetScan
             {
                // Keeps only the first DNS label, upper-cased, so "pc12.corp.example" becomes
                // "PC12".
-               session.WorkstationName = hostAddrs.HostName.Split('.')[0].ToUpper();
+               session.WorkstationName = hostEntry.HostName.Split('.')[0].ToUpper();
                MyTrace(4, "resolveWorkstationName\tRDNS lookup OK for {0}", session.TraceData1());
 
                // enqueue the completed candidate
