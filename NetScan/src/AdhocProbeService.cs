@@ -150,7 +150,7 @@ namespace NetScan
                // clone is skipped and a blank session is returned.
                state.ExternTrace(4, "Extended attributes: {0}", ((IDebug)ses.AppReference).Dump());
 
-               retVal = (Session)((ICloneable)ses).Clone();
+               retVal = (Session)ses.Clone();
             }
          }
          catch (Exception exc)
