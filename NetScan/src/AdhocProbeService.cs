@@ -196,8 +196,7 @@ namespace NetScan
          {
             // Matching is case-sensitive and accepts any defined name or number, so "0" maps to
             // Invalid.
-            CmdType retVal = (CmdType)Enum.Parse(typeof(CmdType), cmd);
-            return retVal;
+            return (CmdType)Enum.Parse(typeof(CmdType), cmd);
          }
          catch 
          { 
