@@ -150,7 +150,7 @@ namespace NetScan
                // clone is skipped and a blank session is returned.
                state.ExternTrace(4, "Extended attributes: {0}", ((IDebug)ses.AppReference).Dump());
 
-               retVal = (Session)((ICloneable)ses).Clone();
+               retVal = (Session)ses.Clone();
             }
          }
          catch (Exception exc)
@@ -196,8 +196,7 @@ namespace NetScan
          {
             // Matching is case-sensitive and accepts any defined name or number, so "0" maps to
             // Invalid.
-            CmdType retVal = (CmdType)Enum.Parse(typeof(CmdType), cmd);
-            return retVal;
+            return (CmdType)Enum.Parse(typeof(CmdType), cmd);
          }
          catch 
          { 
