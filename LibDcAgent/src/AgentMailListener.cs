@@ -15,7 +15,7 @@ namespace LibDcAgent
 			QMailMessageQueue.ServerCallback += new QMailMessageQueue.ServerCallbackHandler(IncomingHandler);
 			string errMsg = "";
 			// The port comes from the registry, with 8202 used as the default.
-			if (BaseRemoteQueue<QMailMessageQueue>.ServerInitialize(qmq, dcr.RemoteQueuePort("8e6qmailRx", 8202), ref errMsg))
+			if (BaseRemoteQueue<QMailMessageQueue>.ServerInitialize(qmq, dcr.RemoteQueuePort("8e6qmailRx", QMailMessageQueue.DefaultPort), ref errMsg))
 			{
 				MyTrace(3, "QMailListener.Start\tQMailMessageQueue ready on port {0},{1}", BaseRemoteQueueCommon.Port, errMsg);
 			} else {
