@@ -304,8 +304,7 @@ namespace LibDcAgent {
                     if (_targetHostQueues.ContainsKey(targetHost))
                         targetQueue = _targetHostQueues[targetHost];
                     else {
-                        LibRemote.QMailMessageQueue remSendService = Remote_aid.GetQmailMessageQueue(targetHost);
-                        targetQueue = remSendService;
+                        targetQueue = Remote_aid.GetQmailMessageQueue(targetHost);
                         _targetHostQueues.Add(targetHost, targetQueue);
                     }
                 }
