@@ -64,8 +64,7 @@ namespace LibDcAgent
 			if (_stdinFilename != null)
 			{
 				// The stream stays open for the process lifetime and is not closed by Shutdown.
-				FileStream fs = File.OpenRead(_stdinFilename);
-				_stdinStream = fs;
+				_stdinStream = File.OpenRead(_stdinFilename);
 			}
 
 			// must do this AFTER inbound/outbound directories are determined
