@@ -37,15 +37,15 @@ namespace LibDcAgent
 			// begin by preventing multiple instances of the same application from running
 			try
 			{
-				bool mid;
-				// Named mutex per application id; mid is false when another process already owns
+				bool firstInstance;
+				// Named mutex per application id; firstInstance is false when another process already owns
 				// it.
-				_appSingletonMutex = new Mutex(true, "8e6mtx_" + appId.ToString(), out mid);
+				_appSingletonMutex = new Mutex(true, "8e6mtx_" + appId.ToString(), out firstInstance);
 				// Named mutexes stay inside one process under Mono: a lock on a spool file refuses a copy in another process.
 				Directory.CreateDirectory(Config.SpoolDir);
 				_appLockFile = new FileStream(Config.SpoolDir + @"\8e6mtx_" + appId.ToString() + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-				try { _appLockFile.Lock(0, 1); } catch (IOException) { mid = false; }
-				if (!mid) 
+				try { _appLockFile.Lock(0, 1); } catch (IOException) { firstInstance = false; }
+				if (!firstInstance) 
 				{
 					MyTrace(2, "Application {0} is already running, exiting...", appId.ToString());
 					return false;
