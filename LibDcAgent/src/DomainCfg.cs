@@ -110,19 +110,19 @@ namespace LibDcAgent
             else
                 _enabled = true; // default 
 
-            XmlNodeList domainList;
-            domainList = el.SelectNodes("dc");
+            XmlNodeList dcNodes;
+            dcNodes = el.SelectNodes("dc");
             // Each <dc> is merged into an existing DcCfg with the same machine name rather than
             // added twice. DCs already in the list but absent from the XML are kept.
-            foreach (XmlElement nel in domainList)
+            foreach (XmlElement dcNode in dcNodes)
             {
                 DcCfg dc = new DcCfg(this);
-                dc.Load(nel);
+                dc.Load(dcNode);
                 // find the existing matching DcCfg:
-                DcCfg dc1 = FindDC(dc.MachineName);
-                if (dc1 != null)
+                DcCfg existingDC = FindDC(dc.MachineName);
+                if (existingDC != null)
                 {
-                    dc.CopyTo(dc1);
+                    dc.CopyTo(existingDC);
                 }
                 else
                     _dcList.Add(dc);
