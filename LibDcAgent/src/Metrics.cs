@@ -111,8 +111,8 @@ namespace LibDcAgent {
             //A report is generated on the first pulse within a 10-minute boundary minute (UTC).
             //The trigger is re-armed on every pulse outside such a minute, so only one
             //report is generated per boundary.
-            DateTime numLdt = DateTime.UtcNow;
-            if (numLdt.Minute % 10 == 0)
+            DateTime now = DateTime.UtcNow;
+            if (now.Minute % 10 == 0)
             {
                 if (_reportTrigger)
                 {
@@ -121,7 +121,7 @@ namespace LibDcAgent {
                         //The nominal time is the current time rounded down to the 10-minute
                         //boundary (at seconds=0), so all metrics reporting agents agree
                         //about the reporting time.
-                        this._currentReport.NominalTimeUtc = numLdt.Date.AddHours(numLdt.Hour).AddMinutes(numLdt.Minute / 10 * 10);
+                        this._currentReport.NominalTimeUtc = now.Date.AddHours(now.Hour).AddMinutes(now.Minute / 10 * 10);
                         this.GenerateReport();
                     }
                     catch (Exception e)
