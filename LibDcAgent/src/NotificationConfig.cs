@@ -120,8 +120,7 @@ namespace LibDcAgent
 
         public object Clone()
         {
-            NotificationConfig ret = (NotificationConfig)MemberwiseClone();
-            return ret;
+            return MemberwiseClone();
         }
     }
 }
