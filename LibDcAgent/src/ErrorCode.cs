@@ -15,9 +15,9 @@ namespace LibDcAgent
 		{
 			if ( e != ErrorCode.Session.NoError )
 			{
-				int correction = (int) e;
-				if ( 400 <= correction && correction < 500 )  return "E" + correction.ToString();
-				if ( 300 <= correction && correction < 400 )  return "W" + correction.ToString();
+				int code = (int) e;
+				if ( 400 <= code && code < 500 )  return "E" + code.ToString();
+				if ( 300 <= code && code < 400 )  return "W" + code.ToString();
 			}
 			return "";		// NoError response
 		}
