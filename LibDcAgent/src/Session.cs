@@ -199,15 +199,15 @@ namespace LibDcAgent
 
         public void SetLogin(string login, UpdateSourceType updateSource)
         {
-            string[] x = login.Split(new char[] { '\\' });
-            if( x.Length > 1 )
+            string[] parts = login.Split(new char[] { '\\' });
+            if( parts.Length > 1 )
             {
-                Username = x[1];
-                Domain = x[0];
+                Username = parts[1];
+                Domain = parts[0];
             }
             else
             {
-                Username = x[0];
+                Username = parts[0];
                 Domain = "";
             }
             // One chained assignment, so all three times hold the same UtcNow value.
