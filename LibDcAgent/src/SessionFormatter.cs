@@ -40,24 +40,24 @@ namespace LibDcAgent
 		/// </summary>
 		public Session ParseSession(string record)
 		{
-			string[] f = record.TrimEnd('\r', '\n').Split('\t');
-			if (f[0] != SE_Type || f.Length != 14)
+			string[] fields = record.TrimEnd('\r', '\n').Split('\t');
+			if (fields[0] != SE_Type || fields.Length != 14)
 				throw new FormatException("Not a session record: " + record);
 			Session s = new Session();
-			s.IpAddress = f[1].Length > 0 ? f[1] : null;
-			s.WorkstationName = f[2];
-			s.Domain = f[3];
-			s.Username = f[4];
-			s.ID = f[5];
-			s.LoggedIn = f[6] == "1";
-			s.LoginTime = TimeHelp.ParseDateZ(f[7]);
-			s.LastUpdate = TimeHelp.ParseDateZ(f[8]);
-			s.LastStatusVerify = TimeHelp.ParseDateZ(f[9]);
-			s.UpdateSource = (Session.UpdateSourceType)Enum.Parse(typeof(Session.UpdateSourceType), f[10]);
-			s.LoginType = (DCHelp.LogonEventType)Convert.ToInt32(f[11]);
-			s.Quality = Convert.ToInt32(f[12]);
-			if (f[13].Length > 0)
-				s.SetError(f[13]);
+			s.IpAddress = fields[1].Length > 0 ? fields[1] : null;
+			s.WorkstationName = fields[2];
+			s.Domain = fields[3];
+			s.Username = fields[4];
+			s.ID = fields[5];
+			s.LoggedIn = fields[6] == "1";
+			s.LoginTime = TimeHelp.ParseDateZ(fields[7]);
+			s.LastUpdate = TimeHelp.ParseDateZ(fields[8]);
+			s.LastStatusVerify = TimeHelp.ParseDateZ(fields[9]);
+			s.UpdateSource = (Session.UpdateSourceType)Enum.Parse(typeof(Session.UpdateSourceType), fields[10]);
+			s.LoginType = (DCHelp.LogonEventType)Convert.ToInt32(fields[11]);
+			s.Quality = Convert.ToInt32(fields[12]);
+			if (fields[13].Length > 0)
+				s.SetError(fields[13]);
 			return s;
 		}
 	}
