@@ -39,28 +39,28 @@ namespace LibDcAgent
 
             // Handlers must not call Register from inside Drive, because adding to the list during
             // this loop throws.
-            foreach ( PulseItem i in _handlers )
+            foreach ( PulseItem item in _handlers )
             {
                 // lastInvoke starts at 0, so the first call reports ticks since system start. For
                 // example, now 5000 and last 2000 gives 3000. The difference is taken as unsigned, as
                 // TickCount wraps after about 25 days, and held to int.MaxValue.
-                int elapsedTicks = (int)Math.Min((uint)(nowTicks - i.lastInvoke), int.MaxValue);
+                int elapsedTicks = (int)Math.Min((uint)(nowTicks - item.lastInvoke), int.MaxValue);
 
-                bool bRecord = i.handler(i.appReference, elapsedTicks);
+                bool bRecord = item.handler(item.appReference, elapsedTicks);
 
                 // A handler returning false leaves lastInvoke unchanged, so its elapsed value
                 // keeps growing until it accepts.
                 if (bRecord)
-                    i.lastInvoke = nowTicks;
+                    item.lastInvoke = nowTicks;
             }
         }
 
         public static void Register(PulseHandler handler, Object appReference)
         {
-            PulseItem i = new PulseItem();
-            i.handler = handler;
-            i.appReference = appReference;
-            _handlers.Add(i);
+            PulseItem item = new PulseItem();
+            item.handler = handler;
+            item.appReference = appReference;
+            _handlers.Add(item);
         }
 
         //
