@@ -100,8 +100,7 @@ namespace LibDcAgent
                 Stream s=File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
                 try
                 {
-                    Object o=fmt.Deserialize(s);
-                    SessionTable st=(SessionTable) o;
+                    SessionTable st=(SessionTable) fmt.Deserialize(s);
                     // A freshly loaded table matches its file, so nothing is pending to save.
                     st.DirtyFlag = false;
                     return st;
@@ -159,8 +158,7 @@ namespace LibDcAgent
             StreamWriter sw = new StreamWriter(stream, encoding);
             foreach (KeyValuePair<string, Session> kvp in this)
             {
-                string rv = SessionFormatter.FormatSE(kvp.Value);
-                sw.WriteLine(rv);
+                sw.WriteLine(SessionFormatter.FormatSE(kvp.Value));
             }
             sw.Flush();
         }
