@@ -84,17 +84,17 @@ namespace LibDcAgent
                     if (entriesRead > 0)
                     {
                         IntPtr iptr = pUserInfo;
-                        for (int ej = 0; ej < entriesRead; ++ej)
+                        for (int i = 0; i < entriesRead; ++i)
                         {
                             // Entries are contiguous structs, so the pointer steps by structSize,
                             // e.g. four pointer-size strings per entry.
                             wkstaInfo = (WKSTA_USER_INFO_1)Marshal.PtrToStructure(iptr, t);
 
-                            string tmp = string.Format(@"{0}\{1}",
+                            string fullUser = string.Format(@"{0}\{1}",
                                 wkstaInfo.wkui1_logon_domain, wkstaInfo.wkui1_username
                                 );
 
-                            usersFound[numFound++] = tmp;
+                            usersFound[numFound++] = fullUser;
                             iptr = IntPtr.Add(iptr, structSize);
                         }
                     }
