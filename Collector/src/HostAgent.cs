@@ -164,7 +164,7 @@ namespace Collector
 		}
 
 		public bool IsServerAssigned(string server) {
-			foreach(string s in _cfg.AsssignedServers) 
+			foreach(string s in _cfg.AssignedServers) 
 				if(server==s)
 					return true;
 

@@ -21,7 +21,7 @@ namespace LibDcAgent
 			set { _filters = value; }
 		}
 
-		public StringCollection AsssignedServers
+		public StringCollection AssignedServers
 		{
 			get { return _assignedServers; }
 			set { _assignedServers = value; }
@@ -34,7 +34,7 @@ namespace LibDcAgent
 		}
 
 		/// <summary>
-		/// Replaces the lists in place, so existing references to IpFilters and AsssignedServers
+		/// Replaces the lists in place, so existing references to IpFilters and AssignedServers
 		/// see the loaded data. A missing machineName attribute throws.
 		/// </summary>
 		public void Load(XmlElement el)
