@@ -503,10 +503,10 @@ namespace LibDcAgent
 			config.Domains.Add(cfg);
 		}
 		
-		static private void updateDomain(Domain dom, DomainCfg domfg)
+		static private void updateDomain(Domain dom, DomainCfg domCfg)
 		{
 			DomainCfg cfg = new DomainCfg(dom.DnsName, dom.NetbiosName, dom.Parent == null ? null : dom.Parent.DnsName, dom.DomainControllers);
-			cfg.CopyTo(domfg);
+			cfg.CopyTo(domCfg);
 		}
 
 		static private void MyTrace(int level, string msg, params object[] vargs)
