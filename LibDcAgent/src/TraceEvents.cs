@@ -62,25 +62,25 @@ namespace LibDcAgent {
 		/// the document itself.
 		/// </summary>
 		public void Save (XmlNode parent) {
-			XmlElement _root = parent.OwnerDocument.CreateElement("badEvent");
-			_root.SetAttribute("source_machine", Environment.MachineName);
-			_root.SetAttribute("capture_time_z", DateTime.UtcNow.ToString());
-			parent.AppendChild(_root);
+			XmlElement root = parent.OwnerDocument.CreateElement("badEvent");
+			root.SetAttribute("source_machine", Environment.MachineName);
+			root.SetAttribute("capture_time_z", DateTime.UtcNow.ToString());
+			parent.AppendChild(root);
 
-			addUnparseableEventField(_root, "Category", Category);
-			addUnparseableEventField(_root, "CategoryNumber", CategoryNumber);
-			addUnparseableEventField(_root, "Data", Data);
-			addUnparseableEventField(_root, "EntryType", EntryType);
-			addUnparseableEventField(_root, "EventID", EventID);
-			addUnparseableEventField(_root, "Index", Index);
-			addUnparseableEventField(_root, "InstanceId", InstanceId);
-			addUnparseableEventField(_root, "MachineName", MachineName);
-			addUnparseableEventField(_root, "Message", Message);
-			addUnparseableEventField(_root, "ReplacementStrings", ReplacementStrings);
-			addUnparseableEventField(_root, "Source", Source);
-			addUnparseableEventField(_root, "TimeGenerated", TimeGenerated);
-			addUnparseableEventField(_root, "TimeWritten", TimeWritten);
-			addUnparseableEventField(_root, "UserName", UserName);
+			addUnparseableEventField(root, "Category", Category);
+			addUnparseableEventField(root, "CategoryNumber", CategoryNumber);
+			addUnparseableEventField(root, "Data", Data);
+			addUnparseableEventField(root, "EntryType", EntryType);
+			addUnparseableEventField(root, "EventID", EventID);
+			addUnparseableEventField(root, "Index", Index);
+			addUnparseableEventField(root, "InstanceId", InstanceId);
+			addUnparseableEventField(root, "MachineName", MachineName);
+			addUnparseableEventField(root, "Message", Message);
+			addUnparseableEventField(root, "ReplacementStrings", ReplacementStrings);
+			addUnparseableEventField(root, "Source", Source);
+			addUnparseableEventField(root, "TimeGenerated", TimeGenerated);
+			addUnparseableEventField(root, "TimeWritten", TimeWritten);
+			addUnparseableEventField(root, "UserName", UserName);
 		}
 
 		/// <summary>
