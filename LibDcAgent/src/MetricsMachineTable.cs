@@ -94,7 +94,7 @@ namespace LibDcAgent
 			// Field order here is not property order: thread count and report sources come before
 			// the dead and late counts. Parse reads in this same order, so the two must change
 			// together.
-			string value= string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}\t{9}\t{10}",
+			return string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}\t{9}\t{10}",
 				_fmtString,
 				_periodEnd.ToString("HH:mm:ss"),
 				_workstationCount,
@@ -107,7 +107,6 @@ namespace LibDcAgent
 				_workstationsDeadCount,
 				_workstationsLateCount
 				); 
-			return value;
 		}
 
 		public MetricsMachineRow()
