@@ -102,7 +102,6 @@ namespace LibDcAgent {
 
             // set the message date
             msg.Date = TimeHelp.FormatRFC822(DateTime.UtcNow);
-            string orig_reply_to = msg.ReplyTo;
 
             // create target directory if it doesn't exist
             string msg_target_dir=null;
