@@ -102,7 +102,6 @@ namespace LibDcAgent {
 
             // set the message date
             msg.Date = TimeHelp.FormatRFC822(DateTime.UtcNow);
-            string orig_reply_to = msg.ReplyTo;
 
             // create target directory if it doesn't exist
             string msg_target_dir=null;
@@ -304,8 +303,7 @@ namespace LibDcAgent {
                     if (_targetHostQueues.ContainsKey(targetHost))
                         targetQueue = _targetHostQueues[targetHost];
                     else {
-                        LibRemote.QMailMessageQueue remSendService = Remote_aid.GetQmailMessageQueue(targetHost);
-                        targetQueue = remSendService;
+                        targetQueue = Remote_aid.GetQmailMessageQueue(targetHost);
                         _targetHostQueues.Add(targetHost, targetQueue);
                     }
                 }
