@@ -208,7 +208,7 @@ namespace ConfigWiz
                 if (domainCfg == null)
                 {
                     // Issue #42107: Changing the order domain selection so that the first domain returned is the one to pick.  This is more consistent with the behavior of the IPAuthProvider.
-                    domainCfg = (DomainCfg)domains[0];  
+                    domainCfg = domains[0];  
                 }
                 domainCfg.Enabled = true;
 
