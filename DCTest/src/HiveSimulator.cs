@@ -217,7 +217,7 @@ namespace DCTest
 
 			for ( int ref_i = 0; ref_i < _refreshIndex.Data.Length; ref_i++ )
 			{
-				Session sess = (Session)_refreshIndex.Data[ref_i];
+				Session sess = _refreshIndex.Data[ref_i];
 				HiveSimSessionState state = (HiveSimSessionState)sess.AppReference;
 
 				if ( state.NextRefresh >= refreshThreshold )
