@@ -98,7 +98,7 @@ namespace DCTest
 
         private void _startGeneration_Click(object sender, EventArgs e)
         {
-            Control[] ctls = new Control[] { _targetPrimary, _writeFilesOnly, _subnetSpecs as Control, _startGeneration, _writeFilesOnly };
+            Control[] ctls = new Control[] { _targetPrimary, _writeFilesOnly, _subnetSpecs, _startGeneration, _writeFilesOnly };
             bool value = false;
             foreach(Control c1 in ctls) c1.Enabled = value;
             // Saved before the run so the settings persist even if generation is cancelled.
