@@ -99,8 +99,7 @@ namespace DCTest
         private void _startGeneration_Click(object sender, EventArgs e)
         {
             Control[] ctls = new Control[] { _targetPrimary, _writeFilesOnly, _subnetSpecs, _startGeneration, _writeFilesOnly };
-            bool value = false;
-            foreach(Control c1 in ctls) c1.Enabled = value;
+            foreach(Control c1 in ctls) c1.Enabled = false;
             // Saved before the run so the settings persist even if generation is cancelled.
             saveState(savePath);
             SuspendLayout();
@@ -127,7 +126,7 @@ namespace DCTest
             finally
             {
                 // ready for next run.
-                foreach (Control c in ctls) c.Enabled = value = true;
+                foreach (Control c in ctls) c.Enabled = true;
                 // The loop above enabled everything, so the checkbox rule is applied again.
                 _targetPrimary.Enabled = !gen.WriteFilesOnly;
             }
