@@ -34,11 +34,10 @@ namespace DCTest
             // Must be off before DataSource is set, or the grid would also add a column for every
             // Session property.
             _userGrid.AutoGenerateColumns = false;
-            DataGridViewColumn col = null;
-            col = addColumn("Username", "User");
-            col = addColumn("Domain", "Domain");
-            col = addColumn("IpAddress", "IP");
-            col = addColumn("WorkstationName", "Workstation");
+            addColumn("Username", "User");
+            addColumn("Domain", "Domain");
+            addColumn("IpAddress", "IP");
+            addColumn("WorkstationName", "Workstation");
             _userGrid.DataSource = _sessionTool.Sessions;
         }
 
