@@ -101,7 +101,7 @@ namespace DCTest
 			uint ipLow = IP_Help.IPV4_ToUint32(s.IPLow);
 			uint ipHigh = IP_Help.IPV4_ToUint32(s.IPHigh);
 
-			int c = 0;
+			int workstationCount = 0;
 			// When ipHigh is the top address, ip++ wraps to zero and the loop only ends through
 			// the cap.
 			for (uint ip = ipLow; ip <= ipHigh; ip++)
@@ -116,7 +116,7 @@ namespace DCTest
 
 				_loginCount++;
 
-				if (++c >= s.MaxWorkstations)
+				if (++workstationCount >= s.MaxWorkstations)
 					return;
 				if (_cancelFlag)
 					return;
