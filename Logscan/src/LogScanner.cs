@@ -95,7 +95,7 @@ namespace Logscan
 				if (_firstPass)
 				{
 					_firstPass = false;
-					MyTrace(3, "Initial scan found {0} of {1} relevant events back to cutoff time {2} L", entries.Count, seclog.Entries.Count, dtCutoff);
+					MyTrace(TraceHelp.DETAILED, "Initial scan found {0} of {1} relevant events back to cutoff time {2} L", entries.Count, seclog.Entries.Count, dtCutoff);
 				}
 				// The caller's cutoff moves forward only when the query succeeds. On failure it is
 				// left as it was and the same range is scanned again.
@@ -103,7 +103,7 @@ namespace Logscan
 				
 				if (cRejected > 0)
 				{
-					MyTrace(3, "{0} corrupted event log records were discarded in the most recent scan for '{1}'", cRejected, _serverName);
+					MyTrace(TraceHelp.DETAILED, "{0} corrupted event log records were discarded in the most recent scan for '{1}'", cRejected, _serverName);
 					cRejected = 0;		// clean
 				}
 				// Only a scan that completes resets the failure count that threadProc uses to slow
@@ -113,7 +113,7 @@ namespace Logscan
 			}
 			catch (Exception x)
 			{
-				MyTrace(2, "RetrieveAuthRecordsSince\tException in QueryRecords\t{0}", x.ToString());
+				MyTrace(TraceHelp.NORMAL, "RetrieveAuthRecordsSince\tException in QueryRecords\t{0}", x.ToString());
 				_exceptionCount++;
 			}
 			return null;
@@ -129,7 +129,7 @@ namespace Logscan
 			}
 			catch (Exception x)
 			{
-				MyTrace(4, "queryPredicate\t{0}", x.ToString());
+				MyTrace(TraceHelp.EXTREMELY_DETAILED, "queryPredicate\t{0}", x.ToString());
 				recordUnparseableEvent(e);
 			}
 			return EventLogHelp.PredicateResult.FALSE;
@@ -225,7 +225,7 @@ namespace Logscan
 			if (wsid == LOOPBACK_ADDR)
 				return EventLogHelp.PredicateResult.FALSE;
 
-    		MyTrace(4, "ParseUserName\t=>{4}=>{0},{1},{2},{3}", userName, domainName, wsid, serviceName, true);
+    		MyTrace(TraceHelp.EXTREMELY_DETAILED, "ParseUserName\t=>{4}=>{0},{1},{2},{3}", userName, domainName, wsid, serviceName, true);
 			
 			// Skip machine logins
 			if (userName[userName.Length-1] == '$')
@@ -243,7 +243,7 @@ namespace Logscan
 			// differ in any one of these give two separate sessions.
 			string key = string.Format("{0}!{1}!{2}!{3}", wsid, serviceName, s.Username, s.Domain);
 			
-			MyTrace(4, "ParseUserName\tCandidate\t{0}", key);
+			MyTrace(TraceHelp.EXTREMELY_DETAILED, "ParseUserName\tCandidate\t{0}", key);
 			
 			if (qc._queryCache.ContainsKey(key))
 			{
@@ -415,7 +415,7 @@ namespace Logscan
 			catch (Exception x)
 			{
 				// we failed to update the session with extended information, not a showstopper
-				MyTrace(3, "LogScanner.UpdateSession\tException caught\t{0}", x.ToString());
+				MyTrace(TraceHelp.DETAILED, "LogScanner.UpdateSession\tException caught\t{0}", x.ToString());
 			}
 		}
 		
@@ -440,12 +440,12 @@ namespace Logscan
 					{
 						tw.Send(seString);
 					    Console.WriteLine(seString);
-						MyTrace(3, "ResolveAndPrintEntries\tFwd_to_collector\t{0}", seString);
+						MyTrace(TraceHelp.DETAILED, "ResolveAndPrintEntries\tFwd_to_collector\t{0}", seString);
 					}
 				}
 				catch (Exception x)
 				{
-					MyTrace(2, "ResolveAndPrintEntries\tException caught\t{0}", x.ToString());
+					MyTrace(TraceHelp.NORMAL, "ResolveAndPrintEntries\tException caught\t{0}", x.ToString());
 				}
 			}
 
@@ -463,7 +463,7 @@ namespace Logscan
 			if (tickCount == 0)
 			{
 			    string message = "ResolveAndPrintEntries\tTIMEOUT WAITING FOR DnsResolver";
-				MyTrace(1, message);
+				MyTrace(TraceHelp.ERROR, message);
 				Console.Error.WriteLine(message);
 			}
 		}
@@ -512,7 +512,7 @@ namespace Logscan
 		// This method runs in its own thread
 		private void threadProc()
 		{
-			MyTrace(3, "threadProc start");
+			MyTrace(TraceHelp.DETAILED, "threadProc start");
 
 			_chaffCatcher = new ChaffCatcher(_serverName, _masterAddr);
 			CollectorEventStream cw = new CollectorEventStream();
@@ -549,7 +549,7 @@ namespace Logscan
                                 if (quantumMax != 120)
                                 {
                                     quantumMax = 120;
-                                    MyTrace(1, "LogScanner.threadProc\tServer {0} is distressed or unresponsive.  Event log scanning will be restricted until the condition is resolved.", _serverName);
+                                    MyTrace(TraceHelp.ERROR, "LogScanner.threadProc\tServer {0} is distressed or unresponsive.  Event log scanning will be restricted until the condition is resolved.", _serverName);
                                 }
                             }
     					}
@@ -558,7 +558,7 @@ namespace Logscan
 				    }
 				    catch (Exception x)
 				    {
-					    MyTrace(1, x.ToString());
+					    MyTrace(TraceHelp.ERROR, x.ToString());
 					    // After an unexpected failure the cutoff jumps to the present, so the
 					    // events in between are not scanned again.
 					    _cutoffDate = DateTime.Now;
@@ -580,7 +580,7 @@ namespace Logscan
 			} while (!_shutdownRequest);
 			_chaffCatcher.Shutdown();
 
-			MyTrace(3, "threadProc end");
+			MyTrace(TraceHelp.DETAILED, "threadProc end");
 		}
 
 		private void consumeDropEvents()
@@ -640,7 +640,7 @@ namespace Logscan
    			_cutoffDate = DateTime.Now.AddHours(-DCAgentApp.Current.Config.LogscanConfiguration.ScanbackHours);
 			
 			loadPreviousState(serverName);
-			MyTrace(2, "LogScanner.Run\tStarting scan on {0}, cutoff is {1}", serverName, _cutoffDate);
+			MyTrace(TraceHelp.NORMAL, "LogScanner.Run\tStarting scan on {0}, cutoff is {1}", serverName, _cutoffDate);
 			
 			_myThread = new Thread(new ThreadStart(this.threadProc));
 			_myThread.Start();

@@ -115,7 +115,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(2, "OnRdnsResolveResult\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.NORMAL, "OnRdnsResolveResult\tException caught\t{0}", e.ToString());
          }
       }
 
@@ -129,7 +129,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(3, "OnDnsResolveResult\tLookup failed, session dropped\t{0}", e.Message);
+            MyTrace(TraceHelp.DETAILED, "OnDnsResolveResult\tLookup failed, session dropped\t{0}", e.Message);
          }
 
          try
@@ -169,7 +169,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(1, "OnResolveResult\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.ERROR, "OnResolveResult\tException caught\t{0}", e.ToString());
          }
          finally
          {
@@ -187,7 +187,7 @@ namespace Logscan
          _outputStream.Send(rec);
          Console.WriteLine(rec);
 
-         MyTrace(3, "printSession\tFwd_to_collector\t{0}", rec);
+         MyTrace(TraceHelp.DETAILED, "printSession\tFwd_to_collector\t{0}", rec);
       }
 
       public void Enqueue(Session session)
@@ -204,14 +204,14 @@ namespace Logscan
                // This SE session is not to be caught here.  Send it off for later investigation.
                if (!fizzleTest(servName))
                {
-                  MyTrace(3, "Enqueue\tDiscarded (servicename '{0}' is not a machine account, or domain is not assigned to this agent): {1}", servName, session.TraceData1());
+                  MyTrace(TraceHelp.DETAILED, "Enqueue\tDiscarded (servicename '{0}' is not a machine account, or domain is not assigned to this agent): {1}", servName, session.TraceData1());
                   return;
                }
 
                // Forward the IP
                // This will attempt to find the specific session that should have already been sent        
                ((LogscanSessionState)session.AppReference).FizzleRecord = true;
-               MyTrace(3, "Enqueue\tQueue_for_RDNS (fizzle record): {0}", session.IpAddress);
+               MyTrace(TraceHelp.DETAILED, "Enqueue\tQueue_for_RDNS (fizzle record): {0}", session.IpAddress);
                // The reverse lookup is not counted in PendingCount, so waiting for PendingCount to
                // reach zero does not wait for it.
                Dns.BeginGetHostEntry(session.IpAddress, new AsyncCallback(OnRdnsResolveResult), session);
@@ -232,7 +232,7 @@ namespace Logscan
                   // try to resolve the name we were given, and make sure the current IP
                   // is one of the ones in the list.  
                
-                  MyTrace(3, "Enqueue\tQueue_for_DNS: {0}", session.TraceData1());
+                  MyTrace(TraceHelp.DETAILED, "Enqueue\tQueue_for_DNS: {0}", session.TraceData1());
 
                   Dns.BeginGetHostAddresses(servName, new AsyncCallback(OnDnsResolveResult), session);
                   // The increment follows BeginGetHostAddresses, so a fast callback can decrement
@@ -244,7 +244,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(1, "DnsResolver.Enqueue\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.ERROR, "DnsResolver.Enqueue\tException caught\t{0}", e.ToString());
          }
       }
 
@@ -335,7 +335,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(1, "WorkAssigmentLoader\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.ERROR, "WorkAssigmentLoader\tException caught\t{0}", e.ToString());
          }
 
          return false;
@@ -360,7 +360,7 @@ namespace Logscan
 
             if (!msg.TestHeader("Type", "GlobalWorkAssignment", true))
             {
-               MyTrace(1, "WorkAssignmentLoader\tUnknown message type from {0}", msg.From);
+               MyTrace(TraceHelp.ERROR, "WorkAssignmentLoader\tUnknown message type from {0}", msg.From);
                mbox.DeleteMessage(msg);
             }
             else
@@ -380,7 +380,7 @@ namespace Logscan
                   }
                }
 
-               MyTrace(3, "WorkAssignmentLoader\tLoaded {0} DC assignments for log scanning", _dcList.Count);
+               MyTrace(TraceHelp.DETAILED, "WorkAssignmentLoader\tLoaded {0} DC assignments for log scanning", _dcList.Count);
                // The matching message is not deleted, so it is read again on the next load.
                break;
             }
@@ -446,7 +446,7 @@ namespace Logscan
       {
          if (! Initialize(LibDcAgent.TraceHelp.ApplicationID.Logscan, args, _argDefs))
          {
-            MyTrace(2, "Main_imp\tbase.Initialize() failed");
+            MyTrace(TraceHelp.NORMAL, "Main_imp\tbase.Initialize() failed");
             return 1;
          }
 
@@ -508,7 +508,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(1, "Main\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.ERROR, "Main\tException caught\t{0}", e.ToString());
          }
 
          return r;
@@ -631,7 +631,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(1, "ChaffCatcher.loadStateFile\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.ERROR, "ChaffCatcher.loadStateFile\tException caught\t{0}", e.ToString());
          }
       }
 
@@ -651,7 +651,7 @@ namespace Logscan
          }
          catch (Exception e)
          {
-            MyTrace(1, "ChaffCatcher.saveStatefile\tException caught\t{0}", e.ToString());
+            MyTrace(TraceHelp.ERROR, "ChaffCatcher.saveStatefile\tException caught\t{0}", e.ToString());
          }
       }
  
