@@ -34,7 +34,7 @@ namespace NetScan
          // An unknown or misspelled command parses to Invalid and falls to the 400 reply.
          // DoAllProbe parses, but no case handles it, so it also gets the 400 reply.
          CmdType cmd = parseCmd(vCmd[0]);
-         MyTrace(4, "AdhocProbeService\tCommand received: {0}", vCmd[0]);
+         MyTrace(TraceHelp.EXTREMELY_DETAILED, "AdhocProbeService\tCommand received: {0}", vCmd[0]);
 
          // With only a command name this is an empty array, and doProbe answers 400.
          string[] vParms = new string[vCmd.Length - 1];
@@ -140,22 +140,22 @@ namespace NetScan
             _sessionTableLock.AcquireReaderLock(10000);
             if (!_sessionTable.ContainsKey(ipAddr))
             {
-               state.ExternTrace(4, "Workstation {0} is not present in local netscan in-memory session table", ipAddr);
+               state.ExternTrace(TraceHelp.EXTREMELY_DETAILED, "Workstation {0} is not present in local netscan in-memory session table", ipAddr);
             }
             else
             {
                Session ses = _sessionTable[ipAddr];
-               state.ExternTrace(4, "In-memory session table record for this workstation: {0}", ses.TraceData1());
+               state.ExternTrace(TraceHelp.EXTREMELY_DETAILED, "In-memory session table record for this workstation: {0}", ses.TraceData1());
                // Assumes AppReference implements IDebug; if it does not, the cast throws, the
                // clone is skipped and a blank session is returned.
-               state.ExternTrace(4, "Extended attributes: {0}", ((IDebug)ses.AppReference).Dump());
+               state.ExternTrace(TraceHelp.EXTREMELY_DETAILED, "Extended attributes: {0}", ((IDebug)ses.AppReference).Dump());
 
                retVal = (Session)ses.Clone();
             }
          }
          catch (Exception exc)
          {
-            state.ExternTrace(1, "dumpSessionState\tException caught\t{0}", exc.ToString());
+            state.ExternTrace(TraceHelp.ERROR, "dumpSessionState\tException caught\t{0}", exc.ToString());
          }
          finally
          {

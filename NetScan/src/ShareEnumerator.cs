@@ -107,13 +107,13 @@ namespace NetScan
                         // forward to collector
                         _collectorStream.Send(item.FormatSE());
 
-                        MyTrace(4, "pulseUnloadNewCandidates\tItem added to local session table and forwarded to collector: {0}", item.TraceData1());
+                        MyTrace(TraceHelp.EXTREMELY_DETAILED, "pulseUnloadNewCandidates\tItem added to local session table and forwarded to collector: {0}", item.TraceData1());
                      }
 
                   }
                   catch (Exception exc)
                   {
-                     MyTrace(1, "pulseUnloadNewCandidates\tException caught in AddSession({0}): {1}", item.TraceData1(), exc.ToString());
+                     MyTrace(TraceHelp.ERROR, "pulseUnloadNewCandidates\tException caught in AddSession({0}): {1}", item.TraceData1(), exc.ToString());
                   }
                }
             }
@@ -136,7 +136,7 @@ namespace NetScan
 
          int retVal = 0;
          int newCandidateCount = 0;
-         MyTrace(4, "Starting SWE scan for server {0}, {1} raw records", serverName, vSessions.Length);
+         MyTrace(TraceHelp.EXTREMELY_DETAILED, "Starting SWE scan for server {0}, {1} raw records", serverName, vSessions.Length);
 
          try
          {
@@ -200,14 +200,14 @@ namespace NetScan
                   // enqueue for ip addr resolution
                   ThreadPool.QueueUserWorkItem(new WaitCallback(resolveIpAddr), ses);
 
-                  MyTrace(4, "enumerateNetbiosSessions\tNew workstation found: {0}.{1}, queueing for DNS lookup", ses.WorkstationName, ses.Domain);
+                  MyTrace(TraceHelp.EXTREMELY_DETAILED, "enumerateNetbiosSessions\tNew workstation found: {0}.{1}, queueing for DNS lookup", ses.WorkstationName, ses.Domain);
                   ++newCandidateCount;
                }
                else
                {
                   // enqueue for workstation name lookup
                   ThreadPool.QueueUserWorkItem(new WaitCallback(resolveWorkstationName), ses);
-                  MyTrace(4, "enumerateNetbiosSessions\tNew workstation found @ {0}.{1}, queuing for machine name lookup", ses.IpAddress, ses.Domain);
+                  MyTrace(TraceHelp.EXTREMELY_DETAILED, "enumerateNetbiosSessions\tNew workstation found @ {0}.{1}, queuing for machine name lookup", ses.IpAddress, ses.Domain);
                }
                ++retVal;
             }
@@ -219,11 +219,11 @@ namespace NetScan
 
          if (retVal > 0)
          {
-            MyTrace(3, "enumerateNetbiosSessions\t{0} new workstations found, {1} queued for DNS lookup, {2} for workstation lookup", retVal, newCandidateCount, (retVal - newCandidateCount));
+            MyTrace(TraceHelp.DETAILED, "enumerateNetbiosSessions\t{0} new workstations found, {1} queued for DNS lookup, {2} for workstation lookup", retVal, newCandidateCount, (retVal - newCandidateCount));
          }
          else
          {
-            MyTrace(4, "enumerateNetbiosSessions\t0 new workstations found on host {0} ({1} sessions scanned)", serverName, vSessions.Length);
+            MyTrace(TraceHelp.EXTREMELY_DETAILED, "enumerateNetbiosSessions\t0 new workstations found on host {0} ({1} sessions scanned)", serverName, vSessions.Length);
          }
          return retVal;
       }
@@ -258,21 +258,21 @@ namespace NetScan
             {
             case 1:
                session.IpAddress = hostAddrs[0].ToString();
-               MyTrace(4, "resolveIpAddr\tDNS lookup OK for {0}", session.TraceData1());
+               MyTrace(TraceHelp.EXTREMELY_DETAILED, "resolveIpAddr\tDNS lookup OK for {0}", session.TraceData1());
 
                // enqueue the completed candidate
                _newCandidatesQueue.PostItem(session);
                break;
 
             case 0:
-               MyTrace(2, "resolveIpAddr\tDNS lookup failed for workstation {0} / {1}", session.WorkstationName, session.Domain);
+               MyTrace(TraceHelp.NORMAL, "resolveIpAddr\tDNS lookup failed for workstation {0} / {1}", session.WorkstationName, session.Domain);
                // nothing more can be done; we can't get from machine name to ip address
                // without dns being available
                break;
 
             default:
                session.IpAddress = hostAddrs[0].ToString();
-               MyTrace(3, "resolveIpAddr\tDNS lookup returned more than one IP address for {0}, selecting first only", session.TraceData1());
+               MyTrace(TraceHelp.DETAILED, "resolveIpAddr\tDNS lookup returned more than one IP address for {0}, selecting first only", session.TraceData1());
                
                // enqueue the completed candidate
                _newCandidatesQueue.PostItem(session);
@@ -281,7 +281,7 @@ namespace NetScan
          }
          catch (Exception exc)
          {
-            MyTrace(1, "resolveIpAddr\tException caught on {0}: {1}", session.TraceData1(), exc.ToString());
+            MyTrace(TraceHelp.ERROR, "resolveIpAddr\tException caught on {0}: {1}", session.TraceData1(), exc.ToString());
          }
       }
 
@@ -295,14 +295,14 @@ namespace NetScan
             IPHostEntry hostEntry = Dns.GetHostEntry(session.IpAddress);
             if (hostEntry == null)
             {
-               MyTrace(1, "resolveWorkstationName\rRDNS lookup failed for {0}", session.IpAddress);
+               MyTrace(TraceHelp.ERROR, "resolveWorkstationName\rRDNS lookup failed for {0}", session.IpAddress);
             }
             else
             {
                // Keeps only the first DNS label, upper-cased, so "pc12.corp.example" becomes
                // "PC12".
                session.WorkstationName = hostEntry.HostName.Split('.')[0].ToUpper();
-               MyTrace(4, "resolveWorkstationName\tRDNS lookup OK for {0}", session.TraceData1());
+               MyTrace(TraceHelp.EXTREMELY_DETAILED, "resolveWorkstationName\tRDNS lookup OK for {0}", session.TraceData1());
 
                // enqueue the completed candidate
                _newCandidatesQueue.PostItem(session);
@@ -310,7 +310,7 @@ namespace NetScan
          }
          catch (Exception exc)
          {
-            MyTrace(1, "resolveWorkstationName\tException caught on {0}: {1}", session.TraceData1(), exc.ToString());
+            MyTrace(TraceHelp.ERROR, "resolveWorkstationName\tException caught on {0}: {1}", session.TraceData1(), exc.ToString());
          }
       }
       
@@ -321,16 +321,16 @@ namespace NetScan
          string hostName = (string)appRef;
          try
          {
-            MyTrace(3, "enumerateSharesOnHost\tBegin,host={0}", hostName);
+            MyTrace(TraceHelp.DETAILED, "enumerateSharesOnHost\tBegin,host={0}", hostName);
 
             // The returned count is used only in this method's own trace.
             enumerateNetbiosSessions(hostName, _sessionTable);
             
-            MyTrace(3, "enumerateSharesOnHost\tEnd,host={0}", hostName);
+            MyTrace(TraceHelp.DETAILED, "enumerateSharesOnHost\tEnd,host={0}", hostName);
          }
          catch (Exception exc)
          {
-            MyTrace(1, "enumerateSharesOnHost\tException caught\t{0}", exc.ToString());
+            MyTrace(TraceHelp.ERROR, "enumerateSharesOnHost\tException caught\t{0}", exc.ToString());
          }
       }
 

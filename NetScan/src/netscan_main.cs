@@ -37,7 +37,7 @@ namespace NetScan
 				}
 				catch (Exception eX)
 				{
-					MyTrace(1, "Main_imp\tException in main loop\t{0}", eX.ToString());
+					MyTrace(TraceHelp.ERROR, "Main_imp\tException in main loop\t{0}", eX.ToString());
 				}
 			} while (!TerminateSignalWait(1000));
 
@@ -55,7 +55,7 @@ namespace NetScan
 			QMailMsg msg;
 			while ((msg = mbox.GetNewestMessage()) != null && !msg.TestHeader("Type", "GlobalWorkAssignment", true))
 			{
-				MyTrace(1, "loadWorkAssignment\tUnknown message type from {0}", msg.From);
+				MyTrace(TraceHelp.ERROR, "loadWorkAssignment\tUnknown message type from {0}", msg.From);
 				mbox.DeleteMessage(msg);
 			}
 			if (msg == null)
@@ -67,7 +67,7 @@ namespace NetScan
 					_sweHosts.Add(record.TrimEnd('\r').Split('\t')[1]);
 			}
 			updateSessions(msg);
-			MyTrace(3, "loadWorkAssignment\tLoaded {0} sessions and {1} SWE hosts", _sessionTable.Count, _sweHosts.Count);
+			MyTrace(TraceHelp.DETAILED, "loadWorkAssignment\tLoaded {0} sessions and {1} SWE hosts", _sessionTable.Count, _sweHosts.Count);
 		}
 
 		// WorkAssignUpdate mails bring sessions to probe, Rule137_update mails the collector's state
@@ -91,7 +91,7 @@ namespace NetScan
 						}
 					}
 					else
-						MyTrace(1, "readSessionUpdates\tUnknown message type from {0}", msg.From);
+						MyTrace(TraceHelp.ERROR, "readSessionUpdates\tUnknown message type from {0}", msg.From);
 				}
 				finally
 				{
@@ -123,7 +123,7 @@ namespace NetScan
 				}
 				catch (Exception eX)
 				{
-					MyTrace(1, "updateSessions\tException parsing/updating record\t{0}", eX.ToString());
+					MyTrace(TraceHelp.ERROR, "updateSessions\tException parsing/updating record\t{0}", eX.ToString());
 				}
 			}
 		}
@@ -147,7 +147,7 @@ namespace NetScan
 			}
 			catch (Exception eX)
 			{
-				MyTrace(1, "Main\tException caught\t{0}", eX.ToString());
+				MyTrace(TraceHelp.ERROR, "Main\tException caught\t{0}", eX.ToString());
 			}
 			return 1;
 		}
