@@ -42,7 +42,7 @@ namespace Monitor
 
         private void threadProc(object unused)
         {
-            MyTrace(2, "- - - - Starting ConfigTester running in account {0}", WindowsIdentity.GetCurrent().Name);
+            MyTrace(TraceHelp.NORMAL, "- - - - Starting ConfigTester running in account {0}", WindowsIdentity.GetCurrent().Name);
             testEventLog(_config.MasterServer);
             testProcessLaunch(AppDomain.CurrentDomain.BaseDirectory + "pipette.exe", "-?");
 
@@ -57,24 +57,24 @@ namespace Monitor
                 EventLog log;
                 EventLogEntry ee;
            
-                MyTrace(2, "- - - - Testing application event log access, server={0}", server);
+                MyTrace(TraceHelp.NORMAL, "- - - - Testing application event log access, server={0}", server);
                 log = EventLogHelp.GetApplicationLog(server);
                 // Reads entry 0 to prove read access; an empty log throws and is reported as a
                 // failure.
                 ee = log.Entries[0];
-                MyTrace(2, "Application event log entry [0] source = {0}", ee.Source);
-                MyTrace(2, "Application event log access test passed");
+                MyTrace(TraceHelp.NORMAL, "Application event log entry [0] source = {0}", ee.Source);
+                MyTrace(TraceHelp.NORMAL, "Application event log access test passed");
 
-                MyTrace(2, "Testing security event log access, server={0}", server);
+                MyTrace(TraceHelp.NORMAL, "Testing security event log access, server={0}", server);
                 log = EventLogHelp.GetSecurityLog(server);
                 ee = log.Entries[0];
-                MyTrace(2, "Security event log entry [0] source = {0}", ee.Source);
+                MyTrace(TraceHelp.NORMAL, "Security event log entry [0] source = {0}", ee.Source);
 
-                MyTrace(2, "- - - - Event log access tests passed");
+                MyTrace(TraceHelp.NORMAL, "- - - - Event log access tests passed");
             }
             catch(Exception e)
             {
-                MyTrace(1, "* * * * testEventLog\tException caught\t{0}", e.ToString());
+                MyTrace(TraceHelp.ERROR, "* * * * testEventLog\tException caught\t{0}", e.ToString());
             }
         }
 
@@ -86,7 +86,7 @@ namespace Monitor
         {
             try
             {
-                MyTrace(3, "- - - - Process launch test: launching {0} {1}", exePath, args);
+                MyTrace(TraceHelp.DETAILED, "- - - - Process launch test: launching {0} {1}", exePath, args);
                 ProcessStartInfo si = new ProcessStartInfo();
                 si.CreateNoWindow = true;
                 si.FileName = exePath;
@@ -101,16 +101,16 @@ namespace Monitor
                 proc.WaitForExit();
 
                     if (stdout != null)
-                        MyTrace(3, "Process stdout captured, {0} chars", stdout.Length);
+                        MyTrace(TraceHelp.DETAILED, "Process stdout captured, {0} chars", stdout.Length);
                     
-                MyTrace(3, "Process returned {0}", proc.ExitCode);
+                MyTrace(TraceHelp.DETAILED, "Process returned {0}", proc.ExitCode);
                 proc.Dispose();
 
-                MyTrace(2, "- - - - Process launch test passed");
+                MyTrace(TraceHelp.NORMAL, "- - - - Process launch test passed");
             }
             catch(Exception e)
             {
-                MyTrace(1, "* * * * testProcessLaunch\tException caught\t{0}", e.ToString());
+                MyTrace(TraceHelp.ERROR, "* * * * testProcessLaunch\tException caught\t{0}", e.ToString());
             }
         }
 

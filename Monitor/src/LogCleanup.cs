@@ -140,7 +140,7 @@ namespace Monitor
 			catch
 			{}	// ignore rude exceptions during purging
 
-			MyTrace(3, "Log cleanup status (by size): {0} files purged for mask {1}", status, filemask);
+			MyTrace(TraceHelp.DETAILED, "Log cleanup status (by size): {0} files purged for mask {1}", status, filemask);
 			return status;
 		}
 
@@ -179,7 +179,7 @@ namespace Monitor
 			}
 			catch {}
 
-			MyTrace(3, "Log cleanup status (by date): {0} files purged for mask {1}", status, filemask);
+			MyTrace(TraceHelp.DETAILED, "Log cleanup status (by date): {0} files purged for mask {1}", status, filemask);
 			return status;
 		}
 

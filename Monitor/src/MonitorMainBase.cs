@@ -90,10 +90,10 @@ namespace Monitor
                 return false;
             }
 
-            MyTrace(2,startupMsg);
+            MyTrace(TraceHelp.NORMAL,startupMsg);
 
             base.Config.Load();
-            MyTrace(2,"Loaded system configuration file v{0}.{1} from {2}",
+            MyTrace(TraceHelp.NORMAL,"Loaded system configuration file v{0}.{1} from {2}",
                 base.Config.SchemaVersion,base.Config.DataVersion,base.Config.ConfigPath);
 
             _workAssignmentMailbox=new QMailBox("Monitor.WorkAssignment",false);
@@ -144,7 +144,7 @@ namespace Monitor
                 QMailMsg msg=_workAssignmentMailbox.GetNewestMessage();
                 if(msg != null) {
                     if(!msg.TestHeader("Type","GlobalWorkAssignment",true)) {
-                        MyTrace(1,"updateWorkAssignments\tUnexpected message in {0}, msgid={1}",_workAssignmentMailbox.Name,msg.MessageId);
+                        MyTrace(TraceHelp.ERROR,"updateWorkAssignments\tUnexpected message in {0}, msgid={1}",_workAssignmentMailbox.Name,msg.MessageId);
                         _workAssignmentMailbox.DeleteMessage(msg);
                         return updateWorkAssignments(null,elapsed);
                     }
@@ -163,7 +163,7 @@ namespace Monitor
                     _workAssignmentMailbox.DeleteAll();
                     postWorkAssignmentsUpdated(msg);
 
-                    MyTrace(3,"updateWorkAssignments\tNew global work assignment received from {0}",msg.From);
+                    MyTrace(TraceHelp.DETAILED,"updateWorkAssignments\tNew global work assignment received from {0}",msg.From);
                     return true;
                 }
                 return true;
@@ -179,11 +179,11 @@ namespace Monitor
         protected virtual void postWorkAssignmentsUpdated(QMailMsg msg)
         {
             if(_netscanProcess != null) {
-                MyTrace(2,"postWorkAssignmentsUpdated\tRestarting Netscan process");
+                MyTrace(TraceHelp.NORMAL,"postWorkAssignmentsUpdated\tRestarting Netscan process");
                 _netscanProcess.Restart();
             }
             if(_logscanProcess != null) {
-                MyTrace(2,"postWorkAssignmentsUpdated\tRestarting Logscan process");
+                MyTrace(TraceHelp.NORMAL,"postWorkAssignmentsUpdated\tRestarting Logscan process");
                 _logscanProcess.Restart();
             }
         }
@@ -273,7 +273,7 @@ namespace Monitor
 
         public virtual void Stop()
         {
-            MyTrace(2,"Monitor_main.Stop called");
+            MyTrace(TraceHelp.NORMAL,"Monitor_main.Stop called");
             _pipeService.Terminate();
             QMail.Shutdown();
 
@@ -285,7 +285,7 @@ namespace Monitor
             while(true) {
                 long running=Interlocked.Read(ref _runningProcessCount);
                 if(running==0) {
-                    MyTrace(2,"All managed processes have been shut down");
+                    MyTrace(TraceHelp.NORMAL,"All managed processes have been shut down");
                     break;
                 }
                 Thread.Sleep(1000);
@@ -299,7 +299,7 @@ namespace Monitor
             if(count <= 0) {
                 foreach(Process p in _terminateRegistry) { try {
                         if(p.Id != 0 && !p.HasExited) {
-                            MyTrace(2,"Terminating obstinate process {0}",p.StartInfo.FileName);
+                            MyTrace(TraceHelp.NORMAL,"Terminating obstinate process {0}",p.StartInfo.FileName);
                             p.Kill();
                             Thread.Sleep(1000);
                         }
@@ -309,7 +309,7 @@ namespace Monitor
             }
 
             base.Shutdown();
-            MyTrace(2,"############################ Service Shutdown #############################");
+            MyTrace(TraceHelp.NORMAL,"############################ Service Shutdown #############################");
         }
 
         protected virtual bool preStart()
@@ -370,7 +370,7 @@ namespace Monitor
         //
         protected override bool startMode()
         {
-            MyTrace(2,"Starting this server in PRIMARY mode");
+            MyTrace(TraceHelp.NORMAL,"Starting this server in PRIMARY mode");
 
             //
             // Initialize some stuff
@@ -434,7 +434,7 @@ namespace Monitor
                     netscanProcess=launch(ApplicationID.NetScan,"8e6netscan.exe",null);
                 }
             } else {
-                MyTrace(1,"MonitorMainMaster\tWARNING: Logscan/Netscan disabled with -noscan command line option");
+                MyTrace(TraceHelp.ERROR,"MonitorMainMaster\tWARNING: Logscan/Netscan disabled with -noscan command line option");
             }
 
             //
@@ -446,7 +446,7 @@ namespace Monitor
                     _transmitProcess=(TransmitProcessMonitor)launch(xmit,ApplicationID.Transmit,"8e6transmit.exe",null);
                 }
             } else {
-                MyTrace(1,"startMode\tWARNING: Transmitter disabled with -noxmit command line option");
+                MyTrace(TraceHelp.ERROR,"startMode\tWARNING: Transmitter disabled with -noxmit command line option");
             }
 
             //
@@ -703,10 +703,10 @@ namespace Monitor
             // Fire the state change event if _xmitState was modified, otherwise ignore or report as an error
             //
             if(_xmitState != prevState) {
-                MyTrace(4,"TransmitFSM.EventProc\tState change: {0} to {1} on event {2}",prevState,_xmitState,ev);
+                MyTrace(TraceHelp.EXTREMELY_DETAILED,"TransmitFSM.EventProc\tState change: {0} to {1} on event {2}",prevState,_xmitState,ev);
                 onEnterState(_xmitState,ev,prevState);
             } else if(!handled) {
-                MyTrace(1,"TransmitFSM.EventProc\tUnexpected event {0} received in state {1}, event discarded.",ev,_xmitState);
+                MyTrace(TraceHelp.ERROR,"TransmitFSM.EventProc\tUnexpected event {0} received in state {1}, event discarded.",ev,_xmitState);
             }
 
             _eventProcDepth--;

@@ -25,7 +25,7 @@ namespace Monitor
 
 		protected override bool startMode()
 		{
-			MyTrace(2,
+			MyTrace(TraceHelp.NORMAL,
 				"Starting this server in SATELLITE mode, primary is {0}",
 				Config.MasterServer);
 
@@ -49,7 +49,7 @@ namespace Monitor
 			}
 			else
 			{
-				MyTrace(1, "MonitorMainMaster\tWARNING: Logscan/Netscan disabled with -noscan command line option");	
+				MyTrace(TraceHelp.ERROR, "MonitorMainMaster\tWARNING: Logscan/Netscan disabled with -noscan command line option");	
 			}
         
 			_stateReset.InitSatelliteMonitor();
@@ -174,13 +174,13 @@ namespace Monitor
 				}
 				catch (NoServerPipeException nse)
 				{
-					MyTrace(2, 
+					MyTrace(TraceHelp.NORMAL, 
 						"STARTUP PENDING: \t{0}",
 						nse.Message);
 				}
 				catch(Exception e)
 				{
-					MyTrace(1, 
+					MyTrace(TraceHelp.ERROR, 
 						"MasterConfig.Retrieve\tException caught\t{0}",
 						e.ToString());
 				}
@@ -229,7 +229,7 @@ namespace Monitor
 			try 
 			{
 				// Issue request (raw string)
-				MyTrace(3,
+				MyTrace(TraceHelp.DETAILED,
 					"MasterConfig.retrieve_imp\tChecking configuration version against primary {0}",
 					tc.MasterServer);
 				string response = ""; 
@@ -252,7 +252,7 @@ namespace Monitor
                 // accepted.
                 if (responsecode == 402)
                 {
-                   MyTrace(1, "MasterConfig.retrieve_imp\tPrimary system {0} declined to admit us to the team.  See primary log for details.", tc.MasterServer);
+                   MyTrace(TraceHelp.ERROR, "MasterConfig.retrieve_imp\tPrimary system {0} declined to admit us to the team.  See primary log for details.", tc.MasterServer);
                    abortStartup = true;
                    return true;
                 }
@@ -266,13 +266,13 @@ namespace Monitor
 					// 200 means the local schema and data versions are current, so nothing is
 					// saved.
 					case 200:
-						MyTrace(2, 
+						MyTrace(TraceHelp.NORMAL, 
 							"MasterConfig.retrieve_imp\tCurrent satellite configuration is valid, no update performed on v{0}.{1}",
 							tc.SchemaVersion.ToString(), tc.DataVersion.ToString());
 						break;
 					
 					case 201:
-                        MyTrace(2, "MasterConfig.retrieve_imp\tRetrieving updated configuration...");
+                        MyTrace(TraceHelp.NORMAL, "MasterConfig.retrieve_imp\tRetrieving updated configuration...");
                         string allData = readAllData(response);
 						saveConfig(allData, tc.ConfigPath);
 						_configUpdated = true;
@@ -334,7 +334,7 @@ namespace Monitor
 			
 			// finally, save to final destination
 			xdoc.Save(savePath);	// if this fails, we'll try again in the next service lifetime
-			MyTrace(3, "MasterConfig.saveConfig\tUpdated configuration saved to {0}", savePath);
+			MyTrace(TraceHelp.DETAILED, "MasterConfig.saveConfig\tUpdated configuration saved to {0}", savePath);
 		}
 
 		private void MyTrace(int level, string msg, params object[] vargs)

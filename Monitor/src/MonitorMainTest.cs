@@ -27,7 +27,7 @@ namespace Monitor
 		/// </summary>
 		public override void Stop()
 		{
-			MyTrace(2, 
+			MyTrace(TraceHelp.NORMAL, 
 				"Monitor_main.Stop called");
 			
             if (_configTester != null)

@@ -20,9 +20,9 @@ namespace Monitor
             MonitorAdminQueue.ServerCallback+=new MonitorAdminQueue.ServerCallbackHandler(onRequest);
             if(BaseRemoteQueue<MonitorAdminQueue>.ServerInitialize(new MonitorAdminQueue(),
                 new DCA_Registry().RemoteQueuePort("8e6MonitorAdmin",MonitorAdminQueue.DefaultPort),ref result)) {
-                MyTrace(3,"MonitorPipeService.Initialize\tAdmin queue ready\t{0}",result);
+                MyTrace(TraceHelp.DETAILED,"MonitorPipeService.Initialize\tAdmin queue ready\t{0}",result);
             } else {
-                MyTrace(1,"MonitorPipeService.Initialize\tAdmin queue failed\t{0}",result);
+                MyTrace(TraceHelp.ERROR,"MonitorPipeService.Initialize\tAdmin queue failed\t{0}",result);
             }
         }
 
@@ -31,14 +31,14 @@ namespace Monitor
             string result="";
             MonitorAdminQueue.ServerCallback-=new MonitorAdminQueue.ServerCallbackHandler(onRequest);
             BaseRemoteQueue<MonitorAdminQueue>.ServerShutdown(ref result);
-            MyTrace(4,"MonitorPipeService.Terminate\tAdmin queue shutdown result={0}",result);
+            MyTrace(TraceHelp.EXTREMELY_DETAILED,"MonitorPipeService.Terminate\tAdmin queue shutdown result={0}",result);
         }
 
         private string onRequest(string request)
         {
             try {
                 string[] parts=request.Split('\t');
-                MyTrace(3,"MonitorPipeService\tRequest {0}",parts[0]);
+                MyTrace(TraceHelp.DETAILED,"MonitorPipeService\tRequest {0}",parts[0]);
                 switch(parts[0]) {
                 case "GetConfig":
                     return getConfig(parts[1],parts[2],Convert.ToInt32(parts[3]),Convert.ToInt32(parts[4]));
@@ -50,7 +50,7 @@ namespace Monitor
                     return String.Format("400\tUnknown request '{0}'",parts[0]);
                 }
             } catch(Exception e) {
-                MyTrace(1,"MonitorPipeService\tException caught\t{0}",e.ToString());
+                MyTrace(TraceHelp.ERROR,"MonitorPipeService\tException caught\t{0}",e.ToString());
                 return String.Format("400\tException caught\t{0}",e.Message);
             }
         }
@@ -70,7 +70,7 @@ namespace Monitor
                 }
             }
             if(teamName != cfg.TeamName || !member) {
-                MyTrace(1,"MonitorPipeService\tGetConfig from {0} (team {1}) declined: not a satellite of team {2}",machine,teamName,cfg.TeamName);
+                MyTrace(TraceHelp.ERROR,"MonitorPipeService\tGetConfig from {0} (team {1}) declined: not a satellite of team {2}",machine,teamName,cfg.TeamName);
                 return String.Format("402\t{0}\tnot a satellite of team {1}",machine,cfg.TeamName);
             }
 
@@ -78,7 +78,7 @@ namespace Monitor
             if(schemaVersion == cfg.SchemaVersion && dataVersion == cfg.DataVersion) {
                 return "200"+head;
             }
-            MyTrace(2,"MonitorPipeService\tSending configuration v{0}.{1} to {2}",cfg.SchemaVersion,cfg.DataVersion,machine);
+            MyTrace(TraceHelp.NORMAL,"MonitorPipeService\tSending configuration v{0}.{1} to {2}",cfg.SchemaVersion,cfg.DataVersion,machine);
             return "201"+head+"\r\n"+File.ReadAllText(cfg.ConfigPath).TrimEnd()+"\r\n202\tEND_OF_DATA";
         }
 

@@ -71,14 +71,14 @@ namespace Monitor
                     setStartInfo(proc.StartInfo);
                     proc.Start();
                     _proc=proc;
-                    MyTrace(2,"ProcessMonitor\tStarted {0} (pid {1})",ExeName,proc.Id);
+                    MyTrace(TraceHelp.NORMAL,"ProcessMonitor\tStarted {0} (pid {1})",ExeName,proc.Id);
                     onStatusChange(ProcessEvent.Started);
 
                     proc.WaitForExit();
                     MyTrace(_stopReq || _restartReq ? 2 : 1,"ProcessMonitor\t{0} ended with exit code {1}",ExeName,proc.ExitCode);
                     onStatusChange(ProcessEvent.Stopped);
                 } catch(Exception e) {
-                    MyTrace(1,"ProcessMonitor\tException caught running {0}\t{1}",ExeName,e.ToString());
+                    MyTrace(TraceHelp.ERROR,"ProcessMonitor\tException caught running {0}\t{1}",ExeName,e.ToString());
                 }
 
                 //

@@ -39,7 +39,7 @@ namespace Monitor
                 }
             }
             mailbox.DeleteAll();
-            MyTrace(2,"StateReset.ExecuteCleanup\tState reset: {0} state files removed from {1}",count,cfg.SpoolDir);
+            MyTrace(TraceHelp.NORMAL,"StateReset.ExecuteCleanup\tState reset: {0} state files removed from {1}",count,cfg.SpoolDir);
         }
 
         //
@@ -56,7 +56,7 @@ namespace Monitor
                 return false;
             }
             if(mailbox.MessageAvailable) {
-                MyTrace(2,"StateReset\tState reset received, restarting the service");
+                MyTrace(TraceHelp.NORMAL,"StateReset\tState reset received, restarting the service");
                 new ServiceRestart("8e6dcagent").Restart();
             }
             return true;
