@@ -158,7 +158,7 @@ namespace Collector
 
 			if ( BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(
 				new CollectorIntakeQueue(),
-				_dcaReg.RemoteQueuePort("solviLiaIntake", 8203),
+				_dcaReg.RemoteQueuePort("solviLiaIntake", CollectorIntakeQueue.DefaultPort),
 				ref queueStat
 				))
 			{
