@@ -538,15 +538,15 @@ namespace Collector
 
 		private static int Main(string[] args)
 		{
-			Collector_main anim = new Collector_main();
+			Collector_main main = new Collector_main();
 
 			try
 			{
-				if (!anim.Initialize(TraceHelp.ApplicationID.Collector, args, _argDefs))
+				if (!main.Initialize(TraceHelp.ApplicationID.Collector, args, _argDefs))
 				{
 					return 1;		// exit code
 				}
-				return anim.Main_imp();
+				return main.Main_imp();
 			}
 			catch (Exception eX)
 			{
