@@ -247,14 +247,14 @@ namespace Collector
 				{
 					// Each message body holds one session record per line; blank or
 					// whitespace-only lines are skipped and are not counted in nSessions.
-					foreach (string ieDb in msg.Body.Split('\n'))
+					foreach (string rec in msg.Body.Split('\n'))
 					{
-						if (ieDb.TrimEnd() != "")
+						if (rec.TrimEnd() != "")
 						{
 							nSessions++;
 							try
 							{
-								Session sq = _sessionFormatter.ParseSession(ieDb);
+								Session sq = _sessionFormatter.ParseSession(rec);
 								parsed += updateSessionTable(sq, ref goChangeProcessed) ? 1 : 0;
 							}
 							catch (Exception eX)
