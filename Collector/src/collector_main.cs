@@ -489,8 +489,7 @@ namespace Collector
 			{
 				try
 				{
-					Session mEv = _sessionFormatter.ParseSession(hyperqStr);
-					return mEv;
+					return _sessionFormatter.ParseSession(hyperqStr);
 				}
 				catch (Exception eX)
 				{
