@@ -294,10 +294,10 @@ namespace Collector
 			try
 			{
 				string tablepend = Config.SpoolDir + @"\session_table.pend";
-				string _tableFile = tablepend + ".txt";
+				string tableFile = tablepend + ".txt";
 				// The pending text file is rewritten in full on every save; the transmit signal is
 				// set only after the write returns.
-				_sessionTable.Write(_tableFile, Encoding.Unicode);
+				_sessionTable.Write(tableFile, Encoding.Unicode);
 
 				if (goSignal)
 					_transmitGoSignal.Set();
@@ -314,7 +314,7 @@ namespace Collector
 				// again on a later pass.
 				_sessionTable.DirtyFlag = false;
 
-				MyTrace(4, "writeSessionTable\tSession table written to {0}, {1} records", _tableFile, _sessionTable.Count);
+				MyTrace(4, "writeSessionTable\tSession table written to {0}, {1} records", tableFile, _sessionTable.Count);
 			}
 			catch (Exception eX)
 			{
