@@ -38,13 +38,13 @@ namespace Collector
       int targetSC = (int)((double)_sessionTable.Count / (double) _hostAgents.Length) + 1;
       targetSC += targetSC / 5; // 20% headroom
 
-      int domainCount = getEnabledDcCount(cfg.Domains);
+      int dcCount = getEnabledDcCount(cfg.Domains);
       // For example, 10 enabled DCs over 4 hosts gives 10/4+2=4.
-      int targetDC = domainCount / _hostAgents.Length + 2;
+      int targetDC = dcCount / _hostAgents.Length + 2;
       // Unlike the SWE list used in allocation, this split keeps empty entries, so repeated spaces
       // increase the count.
       int sweCount = cfg.NetscanConfiguration.SweHosts == null? 0:cfg.NetscanConfiguration.SweHosts.Split(new char[] {' '}).Length;
-      int targetSWE = (domainCount + sweCount) / _hostAgents.Length + 2;
+      int targetSWE = (dcCount + sweCount) / _hostAgents.Length + 2;
 
       MyTrace(3, "WorkAllocationContext.RebuildAll\t{0} host agents, {1} sessions, session book target={2}, logscan book target={3}, SWE book target={4}",
         _hostAgents.Length, _sessionTable.Count, targetSC, targetDC, targetSWE);
