@@ -32,14 +32,14 @@ namespace Collector
 				}
 
 			// 2. check for renewal
-			HostAgent ag2=wac.GetHostAgentByName(_prevAssignedHost);
+			HostAgent prevHost=wac.GetHostAgentByName(_prevAssignedHost);
 			// Renewal needs spare quota: 3 tickets against a target of 4 gives 0.75 and passes. A
 			// zero target gives NaN or infinity, which never passes.
-			if(ag2!=null && ag2.SweBookedRatio<1.0)
+			if(prevHost!=null && prevHost.SweBookedRatio<1.0)
 			{
-				MyTrace(3,"SWE {0} assigned to {1}\t(renewal)",_serverName,ag2.MachineName);
-				ag2.GrantTicket(this);
-				_assignedHost=ag2.MachineName;
+				MyTrace(3,"SWE {0} assigned to {1}\t(renewal)",_serverName,prevHost.MachineName);
+				prevHost.GrantTicket(this);
+				_assignedHost=prevHost.MachineName;
 				return;
 			}
 
@@ -74,9 +74,9 @@ namespace Collector
 			}
 			else
 			{
-				XmlElement e2=el.SelectSingleNode("sweWorkItem[@serverName='"+ _serverName +"']") as XmlElement;
-				if(e2!=null)
-					_prevAssignedHost=e2.Attributes["prevAssignedHost"].Value;
+				XmlElement prevAssign=el.SelectSingleNode("sweWorkItem[@serverName='"+ _serverName +"']") as XmlElement;
+				if(prevAssign!=null)
+					_prevAssignedHost=prevAssign.Attributes["prevAssignedHost"].Value;
 			}
 		}
 		public string FormatSW() {
