@@ -158,7 +158,7 @@ namespace Collector
 
 			if ( BaseRemoteQueue<CollectorIntakeQueue>.ServerInitialize(
 				new CollectorIntakeQueue(),
-				_dcaReg.RemoteQueuePort("solviLiaIntake", 8203),
+				_dcaReg.RemoteQueuePort("solviLiaIntake", CollectorIntakeQueue.DefaultPort),
 				ref queueStat
 				))
 			{
@@ -247,14 +247,14 @@ namespace Collector
 				{
 					// Each message body holds one session record per line; blank or
 					// whitespace-only lines are skipped and are not counted in nSessions.
-					foreach (string ieDb in msg.Body.Split('\n'))
+					foreach (string rec in msg.Body.Split('\n'))
 					{
-						if (ieDb.TrimEnd() != "")
+						if (rec.TrimEnd() != "")
 						{
 							nSessions++;
 							try
 							{
-								Session sq = _sessionFormatter.ParseSession(ieDb);
+								Session sq = _sessionFormatter.ParseSession(rec);
 								parsed += updateSessionTable(sq, ref goChangeProcessed) ? 1 : 0;
 							}
 							catch (Exception eX)
@@ -294,10 +294,10 @@ namespace Collector
 			try
 			{
 				string tablepend = Config.SpoolDir + @"\session_table.pend";
-				string _tableFile = tablepend + ".txt";
+				string tableFile = tablepend + ".txt";
 				// The pending text file is rewritten in full on every save; the transmit signal is
 				// set only after the write returns.
-				_sessionTable.Write(_tableFile, Encoding.Unicode);
+				_sessionTable.Write(tableFile, Encoding.Unicode);
 
 				if (goSignal)
 					_transmitGoSignal.Set();
@@ -314,7 +314,7 @@ namespace Collector
 				// again on a later pass.
 				_sessionTable.DirtyFlag = false;
 
-				MyTrace(4, "writeSessionTable\tSession table written to {0}, {1} records", _tableFile, _sessionTable.Count);
+				MyTrace(4, "writeSessionTable\tSession table written to {0}, {1} records", tableFile, _sessionTable.Count);
 			}
 			catch (Exception eX)
 			{
@@ -489,8 +489,7 @@ namespace Collector
 			{
 				try
 				{
-					Session mEv = _sessionFormatter.ParseSession(hyperqStr);
-					return mEv;
+					return _sessionFormatter.ParseSession(hyperqStr);
 				}
 				catch (Exception eX)
 				{
@@ -538,15 +537,15 @@ namespace Collector
 
 		private static int Main(string[] args)
 		{
-			Collector_main anim = new Collector_main();
+			Collector_main main = new Collector_main();
 
 			try
 			{
-				if (!anim.Initialize(TraceHelp.ApplicationID.Collector, args, _argDefs))
+				if (!main.Initialize(TraceHelp.ApplicationID.Collector, args, _argDefs))
 				{
 					return 1;		// exit code
 				}
-				return anim.Main_imp();
+				return main.Main_imp();
 			}
 			catch (Exception eX)
 			{
