@@ -22,7 +22,7 @@ namespace Collector
       {
         if (aHost.IsServerAssigned(_dc.MachineName))
         {
-          MyTrace(3, "DC {0} assigned to {1}\t(explicit)", _dc.MachineName, aHost.MachineName);
+          MyTrace(TraceHelp.DETAILED, "DC {0} assigned to {1}\t(explicit)", _dc.MachineName, aHost.MachineName);
           aHost.GrantTicket(this);
           _assignedHost = aHost.MachineName;
           return;
@@ -33,7 +33,7 @@ namespace Collector
       HostAgent affiliation = wac.GetHostAgentByName(_prevAssignedHost);
       if (affiliation != null && affiliation.DCsBookedRatio < 1.0d)
       {
-        MyTrace(3, "DC {0} assigned to {1}\t(renewal)", _dc.MachineName, affiliation.MachineName);
+        MyTrace(TraceHelp.DETAILED, "DC {0} assigned to {1}\t(renewal)", _dc.MachineName, affiliation.MachineName);
         affiliation.GrantTicket(this);
         _assignedHost = affiliation.MachineName;
       }
@@ -49,13 +49,13 @@ namespace Collector
           {
             aHost.GrantTicket(this);
             _assignedHost = aHost.MachineName;
-            MyTrace(3, "DC {0} assigned to {1}\t(random)", _dc.MachineName, aHost.MachineName);
+            MyTrace(TraceHelp.DETAILED, "DC {0} assigned to {1}\t(random)", _dc.MachineName, aHost.MachineName);
             return;
           }
         }
         wac.MasterAgent.GrantTicket(this);
         _assignedHost = wac.MasterAgent.MachineName;
-        MyTrace(3, "DC {0} assigned to {1}\t(last resort)", _dc.MachineName, wac.MasterAgent.MachineName);
+        MyTrace(TraceHelp.DETAILED, "DC {0} assigned to {1}\t(last resort)", _dc.MachineName, wac.MasterAgent.MachineName);
       }
     }
 

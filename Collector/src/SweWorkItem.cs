@@ -25,7 +25,7 @@ namespace Collector
 			foreach(HostAgent ag in wac.HostAgents)
 				if(ag.IsServerAssigned(_serverName))
 				{
-					MyTrace(3,"SWE {0} assigned to {1}\t(explicit)",_serverName,ag.MachineName);
+					MyTrace(TraceHelp.DETAILED,"SWE {0} assigned to {1}\t(explicit)",_serverName,ag.MachineName);
 					ag.GrantTicket(this);
 					_assignedHost=ag.MachineName;
 					return;
@@ -37,7 +37,7 @@ namespace Collector
 			// zero target gives NaN or infinity, which never passes.
 			if(prevHost!=null && prevHost.SweBookedRatio<1.0)
 			{
-				MyTrace(3,"SWE {0} assigned to {1}\t(renewal)",_serverName,prevHost.MachineName);
+				MyTrace(TraceHelp.DETAILED,"SWE {0} assigned to {1}\t(renewal)",_serverName,prevHost.MachineName);
 				prevHost.GrantTicket(this);
 				_assignedHost=prevHost.MachineName;
 				return;
@@ -52,7 +52,7 @@ namespace Collector
 				{
 					ag.GrantTicket(this);
 					_assignedHost=ag.MachineName;
-					MyTrace(3,"SWE {0} assigned to {1}\t(random)",_serverName,ag.MachineName);
+					MyTrace(TraceHelp.DETAILED,"SWE {0} assigned to {1}\t(random)",_serverName,ag.MachineName);
 					return;
 				}
 			}
@@ -60,7 +60,7 @@ namespace Collector
             // 4. master agent
             wac.MasterAgent.GrantTicket(this);
             _assignedHost = wac.MasterAgent.MachineName;
-            MyTrace(3,"SWE {0} assigned to {1}\t(last resort)",_serverName,wac.MasterAgent.MachineName);
+            MyTrace(TraceHelp.DETAILED,"SWE {0} assigned to {1}\t(last resort)",_serverName,wac.MasterAgent.MachineName);
 		}
 
 		public void Serialize(XmlElement el, bool save)

@@ -183,11 +183,11 @@ namespace Collector
       {
         if (sendWorkAssignment(host, global, out statList))
         {
-          MyTrace(4, "Work allocation report:\t{0}\t{1}", host.MachineName, statList);
+          MyTrace(TraceHelp.EXTREMELY_DETAILED, "Work allocation report:\t{0}\t{1}", host.MachineName, statList);
           hostCount++;
         }
       }
-      MyTrace(3, "SendWorkAssignments\t{0} transmitted for {1} agent hosts", global?"Global assignments ":"Assignment updates", hostCount);
+      MyTrace(TraceHelp.DETAILED, "SendWorkAssignments\t{0} transmitted for {1} agent hosts", global?"Global assignments ":"Assignment updates", hostCount);
 
       // Save work assignment state
       saveAssignmentState(global);

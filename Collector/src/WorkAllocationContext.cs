@@ -46,7 +46,7 @@ namespace Collector
       int sweCount = cfg.NetscanConfiguration.SweHosts == null? 0:cfg.NetscanConfiguration.SweHosts.Split(new char[] {' '}).Length;
       int targetSWE = (dcCount + sweCount) / _hostAgents.Length + 2;
 
-      MyTrace(3, "WorkAllocationContext.RebuildAll\t{0} host agents, {1} sessions, session book target={2}, logscan book target={3}, SWE book target={4}",
+      MyTrace(TraceHelp.DETAILED, "WorkAllocationContext.RebuildAll\t{0} host agents, {1} sessions, session book target={2}, logscan book target={3}, SWE book target={4}",
         _hostAgents.Length, _sessionTable.Count, targetSC, targetDC, targetSWE);
       for (int x = 0; x < cfg.Slaves.Count; x++)
       {

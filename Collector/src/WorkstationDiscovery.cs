@@ -64,13 +64,13 @@ namespace Collector
           try
           {
             aSession.SetLogoff(Session.UpdateSourceType.Discovery);
-            MyTrace(4, "WorkstationDiscovery.drainResultQueue\tWorkstation found\t{0} @{1}", aSession.WorkstationName, aSession.IpAddress);
+            MyTrace(TraceHelp.EXTREMELY_DETAILED, "WorkstationDiscovery.drainResultQueue\tWorkstation found\t{0} @{1}", aSession.WorkstationName, aSession.IpAddress);
 
             _collectorIntake.Send(aSession.FormatSE());
           }
           catch (Exception x)
           {
-            MyTrace(1, "WorkstationDiscovery.drainResultQueue\tException caught\t{0}", x.ToString());
+            MyTrace(TraceHelp.ERROR, "WorkstationDiscovery.drainResultQueue\tException caught\t{0}", x.ToString());
           }
         }
 
@@ -103,7 +103,7 @@ namespace Collector
         }
         catch (Exception x)
         {
-          MyTrace(1, "WorkstationDiscovery.checkInbox\tException caught\t{0}", x.ToString());
+          MyTrace(TraceHelp.ERROR, "WorkstationDiscovery.checkInbox\tException caught\t{0}", x.ToString());
         }
         finally
         {
@@ -198,7 +198,7 @@ namespace Collector
       }
       catch (Exception x)
       {
-        MyTrace(3, "WorkstationDiscovery.dnsWorkstationLookupDone\t{1}\tException caught\t{0}", x.ToString(), r.AsyncState);
+        MyTrace(TraceHelp.DETAILED, "WorkstationDiscovery.dnsWorkstationLookupDone\t{1}\tException caught\t{0}", x.ToString(), r.AsyncState);
       }
     }
     private void dnsIpaddressLookupDone(IAsyncResult r)
@@ -222,7 +222,7 @@ namespace Collector
       }
       catch (Exception x)
       {
-        MyTrace(3, "WorkstationDiscovery.dnsIpAddressLookupDone\t{1}\tException caught\t{0}", x.ToString(), r.AsyncState);
+        MyTrace(TraceHelp.DETAILED, "WorkstationDiscovery.dnsIpAddressLookupDone\t{1}\tException caught\t{0}", x.ToString(), r.AsyncState);
       }
     }
 

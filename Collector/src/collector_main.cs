@@ -22,7 +22,7 @@ namespace Collector
 
 			if (!Config.MasterMode)
 			{
-				MyTrace(1, "Collector_main\tCollector cannot run on a satellite AD agent");
+				MyTrace(TraceHelp.ERROR, "Collector_main\tCollector cannot run on a satellite AD agent");
 				return 0;		// exit code
 			}
 
@@ -31,7 +31,7 @@ namespace Collector
 
 			if (!initializeIntakeQueue())
 			{
-				MyTrace(1, "Collector_main\tinitializeIntakeQueue() failed");
+				MyTrace(TraceHelp.ERROR, "Collector_main\tinitializeIntakeQueue() failed");
 				return 0;		// exit code
 			}
 
@@ -114,7 +114,7 @@ namespace Collector
 						}
 						catch (Exception eX)
 						{
-							MyTrace(1, "Collector_main\tException caught in _workAllocMgr\t{0}", eX.ToString());
+							MyTrace(TraceHelp.ERROR, "Collector_main\tException caught in _workAllocMgr\t{0}", eX.ToString());
 						}
 
 						// The done signal is set even when allocation threw, so a party waiting on
@@ -126,7 +126,7 @@ namespace Collector
 				}
 				catch (Exception eX)
 				{
-					MyTrace(1, "Main_imp\tException in main loop\t{0}", eX.ToString());
+					MyTrace(TraceHelp.ERROR, "Main_imp\tException in main loop\t{0}", eX.ToString());
 					// The one-second pause keeps a fault that repeats on every pass from spinning
 					// the CPU and flooding the trace.
 					Thread.Sleep(1000);
@@ -137,7 +137,7 @@ namespace Collector
 
 			string retStatus = "";
 			BaseRemoteQueue<CollectorIntakeQueue>.ServerShutdown(ref retStatus);
-			MyTrace(4, "Collector_main\tQueue shutdown result={0}", retStatus);
+			MyTrace(TraceHelp.EXTREMELY_DETAILED, "Collector_main\tQueue shutdown result={0}", retStatus);
 
 			// Shutdown forces the internal binary save whatever the interval, but does not set the
 			// transmit signal.
@@ -162,14 +162,14 @@ namespace Collector
 				ref queueStat
 				))
 			{
-				MyTrace(3, "initializeIntakeQueue\tCollectorIntakeQueue ready on port {0}", BaseRemoteQueueCommon.Port);
-				MyTrace(3, "initializeIntakeQueue STUB STAT={0}", queueStat);
+				MyTrace(TraceHelp.DETAILED, "initializeIntakeQueue\tCollectorIntakeQueue ready on port {0}", BaseRemoteQueueCommon.Port);
+				MyTrace(TraceHelp.DETAILED, "initializeIntakeQueue STUB STAT={0}", queueStat);
 				return true;
 			}
 			else
 			{
-				MyTrace(1, "initializeIntakeQueue failed");
-				MyTrace(3, "initializeIntakeQueue STUB STAT={0}", queueStat);
+				MyTrace(TraceHelp.ERROR, "initializeIntakeQueue failed");
+				MyTrace(TraceHelp.DETAILED, "initializeIntakeQueue STUB STAT={0}", queueStat);
 				return false;
 			}
 		}
@@ -195,7 +195,7 @@ namespace Collector
 					// minutes (8 hours) of silence.
 					if (s.LastStatusVerify < deadTime)
 					{
-						MyTrace(3, "purgeAbandonedSessions\tExecuting auto-purge for {0}/{1}", s.WorkstationName, s.IpAddress);
+						MyTrace(TraceHelp.DETAILED, "purgeAbandonedSessions\tExecuting auto-purge for {0}/{1}", s.WorkstationName, s.IpAddress);
 						if (purgeSessions == null) purgeSessions = new List<string>();
 						// Entries are only collected here and removed after the loop, because
 						// removing from the table while enumerating it would break the foreach.
@@ -204,14 +204,14 @@ namespace Collector
 					else
 					if (s.LoggedIn && s.LastStatusVerify < cLogoffTime)
 					{
-						MyTrace(3, "purgeAbandonedSessions\tExecuting auto-logoff for {0} on {1}/{2}", s.FullUser, s.WorkstationName, s.IpAddress);
+						MyTrace(TraceHelp.DETAILED, "purgeAbandonedSessions\tExecuting auto-logoff for {0} on {1}/{2}", s.FullUser, s.WorkstationName, s.IpAddress);
 						s.SetLogoff(Session.UpdateSourceType.AutoLogoff);
 						purgeCount++;
 					}
 				}
 				catch (Exception eX)
 				{
-					MyTrace(1, "purgeAbandonedSessions\tException caught\t{0}", eX.ToString());
+					MyTrace(TraceHelp.ERROR, "purgeAbandonedSessions\tException caught\t{0}", eX.ToString());
 				}
 			}
 
@@ -261,7 +261,7 @@ namespace Collector
 							{
 								// A bad line is traced and skipped so the other records in the
 								// same message still apply.
-								MyTrace(1, "readIntakeMailSessions\tException parsing/updating record\t{0}", eX.ToString());
+								MyTrace(TraceHelp.ERROR, "readIntakeMailSessions\tException parsing/updating record\t{0}", eX.ToString());
 							}
 						}
 					}
@@ -274,7 +274,7 @@ namespace Collector
 				}
 			}
 
-			MyTrace(3, "readIntakeMailSessions\tProcessed {0} updates from {1} total records in qmail box {2}", parsed, nSessions, _intakeMailbox.Name);
+			MyTrace(TraceHelp.DETAILED, "readIntakeMailSessions\tProcessed {0} updates from {1} total records in qmail box {2}", parsed, nSessions, _intakeMailbox.Name);
 			return parsed;
 		}
 
@@ -314,11 +314,11 @@ namespace Collector
 				// again on a later pass.
 				_sessionTable.DirtyFlag = false;
 
-				MyTrace(4, "writeSessionTable\tSession table written to {0}, {1} records", tableFile, _sessionTable.Count);
+				MyTrace(TraceHelp.EXTREMELY_DETAILED, "writeSessionTable\tSession table written to {0}, {1} records", tableFile, _sessionTable.Count);
 			}
 			catch (Exception eX)
 			{
-				MyTrace(1, "writeSessionTable\tException caught\t{0}", eX.ToString());
+				MyTrace(TraceHelp.ERROR, "writeSessionTable\tException caught\t{0}", eX.ToString());
 			}
 		}
 
@@ -340,7 +340,7 @@ namespace Collector
 				// is rejected.
 				if (evx.IpAddress == null)
 				{
-					MyTrace(1, "updateSessionTable\tBad event record received (no IP): {0}", evx.TraceData1());
+					MyTrace(TraceHelp.ERROR, "updateSessionTable\tBad event record received (no IP): {0}", evx.TraceData1());
 					return false;
 				}
 
@@ -352,7 +352,7 @@ namespace Collector
 				sTarget = _sessionTable.FindBy_IPAddress(evx.IpAddress);
 				if (sTarget == null)
 				{
-					MyTrace(4, "updateSessionTable\tAdding new session {0}", isSnoop ? evx.FormatSE() : evx.TraceData1());
+					MyTrace(TraceHelp.EXTREMELY_DETAILED, "updateSessionTable\tAdding new session {0}", isSnoop ? evx.FormatSE() : evx.TraceData1());
 
 					// A new session gets its own state object and is queued unallocated, before
 					// any owner is assigned to it.
@@ -386,22 +386,22 @@ namespace Collector
 						{
 							if (!isSnoop)
 							{
-								MyTrace(4, "updateSessionTable\t{0}", maskedUser);
+								MyTrace(TraceHelp.EXTREMELY_DETAILED, "updateSessionTable\t{0}", maskedUser);
 							}
 							else
 							{
-								MyTrace(2, "updateSessionTable\tSNOOP:{0}\tState={1}\tEvent={2}", maskedUser, sTarget.FormatSE(), evx.FormatSE());
+								MyTrace(TraceHelp.NORMAL, "updateSessionTable\tSNOOP:{0}\tState={1}\tEvent={2}", maskedUser, sTarget.FormatSE(), evx.FormatSE());
 							}
 						}
 						else
 						{
 							if (!isSnoop)
 							{
-								MyTrace(4, "updateSessionTable\t{0}\t{1}", maskedUser, evx.TraceData1());
+								MyTrace(TraceHelp.EXTREMELY_DETAILED, "updateSessionTable\t{0}\t{1}", maskedUser, evx.TraceData1());
 							}
 							else
 							{
-								MyTrace(2, "updateSessionTable\tSNOOP:{0}\tState={1}\tEvent={2}", maskedUser, sTarget.FormatSE(), evx.FormatSE());
+								MyTrace(TraceHelp.NORMAL, "updateSessionTable\tSNOOP:{0}\tState={1}\tEvent={2}", maskedUser, sTarget.FormatSE(), evx.FormatSE());
 							}
 						}
 					}
@@ -411,20 +411,20 @@ namespace Collector
 						// still sent back to the probe host that owns the session.
 						if (ucReason == SessionUpdater.UpdateType.Rule_137_Discard)
 						{
-							MyTrace(3, "updateSessionTable\tUpdate event discarded under rule #137, sending update to Netscan\t{0}", sTarget.IpAddress);
+							MyTrace(TraceHelp.DETAILED, "updateSessionTable\tUpdate event discarded under rule #137, sending update to Netscan\t{0}", sTarget.IpAddress);
 							sendRule137_Mail(sTarget, evx);
 						}
 						else
 						if (isSnoop)
 						{
-							MyTrace(2, "updateSessionTable\tSNOOP: Update event discarded:{0}\tState={1}\tEvent={2}", maskedUser, sTarget.FormatSE(), evx.FormatSE());
+							MyTrace(TraceHelp.NORMAL, "updateSessionTable\tSNOOP: Update event discarded:{0}\tState={1}\tEvent={2}", maskedUser, sTarget.FormatSE(), evx.FormatSE());
 						}
 					}
 				}
 			}
 			catch (Exception eX)
 			{
-				MyTrace(1, "updateSessionTable\tException processing event '{0}':\n{1}", evx.TraceData1(), eX.ToString());
+				MyTrace(TraceHelp.ERROR, "updateSessionTable\tException processing event '{0}':\n{1}", evx.TraceData1(), eX.ToString());
 			}
 
 			return updated;
@@ -495,7 +495,7 @@ namespace Collector
 				{
 					// An unparsable queue record is traced and dropped; null tells the loop there
 					// is no event this pass.
-					MyTrace(1, "readEvent\tCan't parse event '{0}'\t{1}", hyperqStr, eX.ToString());
+					MyTrace(TraceHelp.ERROR, "readEvent\tCan't parse event '{0}'\t{1}", hyperqStr, eX.ToString());
 				}
 			}
 		
@@ -518,7 +518,7 @@ namespace Collector
 		private void triggerDeferredGWA(object o)
 		{
 			int secs = GWA_DEFERRED_DELAY_SECS;
-			MyTrace(3, "triggerDeferredGWA\tDeferred Global Work Alloc has been signalled, GWA will execute in {0} seconds...", secs);
+			MyTrace(TraceHelp.DETAILED, "triggerDeferredGWA\tDeferred Global Work Alloc has been signalled, GWA will execute in {0} seconds...", secs);
 			// The delay is counted in one-second waits so termination is noticed within about a
 			// second instead of after the full 120 seconds.
 			while (secs-- > 0)
@@ -529,7 +529,7 @@ namespace Collector
 				}
 			}
 
-			MyTrace(3, "triggerDeferredGWA\tGlobal Work Alloc deferral completed.");
+			MyTrace(TraceHelp.DETAILED, "triggerDeferredGWA\tGlobal Work Alloc deferral completed.");
 			// GO is picked up by the main loop's registry check, so the allocation runs on the
 			// main thread and not on this pool thread.
 			_dcaReg.GlobalWorkAllocSignal = DCA_Registry.GWA_Type.GO;		// execute GWA normally
@@ -549,7 +549,7 @@ namespace Collector
 			}
 			catch (Exception eX)
 			{
-				MyTrace(1, "Main\tException caught\t{0}", eX.ToString());
+				MyTrace(TraceHelp.ERROR, "Main\tException caught\t{0}", eX.ToString());
 				return 2;		// exit code
 			}
 		}
