@@ -38,7 +38,7 @@ namespace LibDcAgent
 			for ( int iNL = -1 ; ; )
 			{
 				int ithNL = iNL;
-				iNL = request.IndexOf((char) '\n', ithNL + 1);
+				iNL = request.IndexOf('\n', ithNL + 1);
 				if ( iNL < 0 )
 				{
 					string lastLine = request.Substring(ithNL + 1);
