@@ -185,9 +185,8 @@ namespace LibDcAgent {
                 cg.Dirty += delegate(object sender, EventArgs e) {
                     setDirty(true);
                 };
-                IConfigGroup configGroup = (IConfigGroup)ctl;
                 // Lets a page reach this editor, for example to read MasterMode.
-                configGroup.Editor += delegate() {
+                cg.Editor += delegate() {
                     return this;
                 };
             }
