@@ -25,10 +25,9 @@ namespace LibDcAgent {
 
         private System.Windows.Forms.GroupBox _groupParent;
         /// <summary>
-        /// Sized for the six groups from Domains to Notifications; adding a group needs this size
-        /// raised as well.
+        /// One page for each group from Domains to Notifications.
         /// </summary>
-        UserControl[] _groupControls = new UserControl[6];
+        UserControl[] _groupControls = new UserControl[(int)ConfigGroup.ENDMARKER];
         private DcAgentServiceControl _serviceControl;
         ToolStripButton[] _links = null;
         ConfigGroup _currentGroup = ConfigGroup.Invalid;
