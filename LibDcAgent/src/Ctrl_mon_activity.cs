@@ -80,7 +80,7 @@ namespace LibDcAgent
 				_loadProgress.Minimum = 1;
 				// One step is taken per 100 records. For example, 2500 records give Maximum 25. At
 				// 100 records or fewer, the bar is hidden and this is skipped.
-				_loadProgress.Maximum = (int)(_loader.TraceData.Count / 100);
+				_loadProgress.Maximum = _loader.TraceData.Count / 100;
 				_loadProgress.Step = 1;
 
 				_traceData.Cursor = Cursors.WaitCursor;
