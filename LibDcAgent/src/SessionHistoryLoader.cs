@@ -56,7 +56,7 @@ namespace LibDcAgent
 						continue;
 					try
 					{
-						SessionHistoryRecord record = ParseRecord(records[i]);
+						ParseRecord(records[i]);
 					}
 					catch (Exception e)
 					{
