@@ -205,7 +205,7 @@ namespace LibDcAgent
 			this.Controls.Add(this.panel1);
 			this.Name = "Ctrl_mon_sessions";
 			this.Size = new System.Drawing.Size(910, 618);
-			this.Load += new System.EventHandler(this.Ctrl_cfg_DCs_Load);
+			this.Load += new System.EventHandler(this.Ctrl_mon_sessions_Load);
 			this._contextMenu.ResumeLayout(false);
 			this.panel1.ResumeLayout(false);
 			this.panel1.PerformLayout();

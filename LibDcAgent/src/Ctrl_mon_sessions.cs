@@ -54,7 +54,7 @@ namespace LibDcAgent
 			return null;
 		}
 
-		private void Ctrl_cfg_DCs_Load(object sender, EventArgs e)
+		private void Ctrl_mon_sessions_Load(object sender, EventArgs e)
 		{
 			if (!DesignMode)
 			{
