@@ -49,12 +49,12 @@ namespace LibDcAgent
 				string line = _pipeStreamReader.ReadLine();
 
 				// When a probe code is returned, the result is over...
-				string[] a = line.Split('\t');
+				string[] fields = line.Split('\t');
 				try
 				{
 					// Progress lines whose first field is not a number throw here and are
 					// swallowed, so they are only echoed as text.
-					int code = Convert.ToInt32(a[0]);
+					int code = Convert.ToInt32(fields[0]);
 					if (code >= 200)
 					{
 						_tick.Stop();
@@ -66,7 +66,7 @@ namespace LibDcAgent
 						if (code < 400)
 						{
 							SessionFormatter f = new SessionFormatter();
-							_session = f.ParseSession(StringHelp.Join(a,2,a.Length-2,'\t'));
+							_session = f.ParseSession(StringHelp.Join(fields,2,fields.Length-2,'\t'));
 						}
 
 						fireCompleted(code < 400);
