@@ -261,13 +261,13 @@ namespace LibDcAgent
     {
       // The export file is named after the selected day, so exporting the same day again writes to
       // the same file.
-      string xlsPath = String.Format(this._exportTextPathMask, 
-				     this._chooseDate.Value.Date.ToString("yyyy-MM-dd"));
+      string textPath = String.Format(this._exportTextPathMask, 
+				      this._chooseDate.Value.Date.ToString("yyyy-MM-dd"));
 
       ListViewReportGenerator rptGen = new ListViewReportGenerator();
 
-      rptGen.WriteDelimitedFile(xlsPath, this._userHistory, System.Text.Encoding.Unicode);
-      Process.Start(xlsPath);
+      rptGen.WriteDelimitedFile(textPath, this._userHistory, System.Text.Encoding.Unicode);
+      Process.Start(textPath);
     }
 
     private void _viewSpreadsheet_LinkClicked(object sender, System.EventArgs e)
