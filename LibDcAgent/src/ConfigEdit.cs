@@ -25,10 +25,9 @@ namespace LibDcAgent {
 
         private System.Windows.Forms.GroupBox _groupParent;
         /// <summary>
-        /// Sized for the six groups from Domains to Notifications; adding a group needs this size
-        /// raised as well.
+        /// One page for each group from Domains to Notifications.
         /// </summary>
-        UserControl[] _groupControls = new UserControl[6];
+        UserControl[] _groupControls = new UserControl[(int)ConfigGroup.ENDMARKER];
         private DcAgentServiceControl _serviceControl;
         ToolStripButton[] _links = null;
         ConfigGroup _currentGroup = ConfigGroup.Invalid;
@@ -185,9 +184,8 @@ namespace LibDcAgent {
                 cg.Dirty += delegate(object sender, EventArgs e) {
                     setDirty(true);
                 };
-                IConfigGroup configGroup = (IConfigGroup)ctl;
                 // Lets a page reach this editor, for example to read MasterMode.
-                configGroup.Editor += delegate() {
+                cg.Editor += delegate() {
                     return this;
                 };
             }
