@@ -17,9 +17,9 @@ namespace LibDcAgent
 			// The port comes from the registry, with 8202 used as the default.
 			if (BaseRemoteQueue<QMailMessageQueue>.ServerInitialize(qmq, dcr.RemoteQueuePort("8e6qmailRx", QMailMessageQueue.DefaultPort), ref errMsg))
 			{
-				MyTrace(3, "QMailListener.Start\tQMailMessageQueue ready on port {0},{1}", BaseRemoteQueueCommon.Port, errMsg);
+				MyTrace(TraceHelp.DETAILED, "QMailListener.Start\tQMailMessageQueue ready on port {0},{1}", BaseRemoteQueueCommon.Port, errMsg);
 			} else {
-				MyTrace(3, "QMailListener.Start FAILED: {0}", errMsg);
+				MyTrace(TraceHelp.DETAILED, "QMailListener.Start FAILED: {0}", errMsg);
 			}
 		}
 		/// <summary>
@@ -35,7 +35,7 @@ namespace LibDcAgent
 				result = processIncoming(mail);
 			} catch (Exception ex) {
 				result = string.Format("400\tException caught processing message\t{0}", ex.Message);
-				MyTrace(1, "QMailListener.OnClientLineReceived\tException caught\t{0}", ex.Message);
+				MyTrace(TraceHelp.ERROR, "QMailListener.OnClientLineReceived\tException caught\t{0}", ex.Message);
 			}
 			return result;
 		}
@@ -95,7 +95,7 @@ namespace LibDcAgent
 
 			// acknowledge/return status to caller
 			string result = string.Format("200\tMessage {0} accepted for delivery to {1}", msg.MessageId, tr);
-			MyTrace(4, "Message accepted for {0} from {1}\t{2}", msg.TargetRecipient, msg.From, msg.MessageId);
+			MyTrace(TraceHelp.EXTREMELY_DETAILED, "Message accepted for {0} from {1}\t{2}", msg.TargetRecipient, msg.From, msg.MessageId);
 			return result;
 		}
 

@@ -47,11 +47,11 @@ namespace LibDcAgent
 				try { _appLockFile.Lock(0, 1); } catch (IOException) { firstInstance = false; }
 				if (!firstInstance) 
 				{
-					MyTrace(2, "Application {0} is already running, exiting...", appId.ToString());
+					MyTrace(TraceHelp.NORMAL, "Application {0} is already running, exiting...", appId.ToString());
 					return false;
 				}
 			} catch (Exception ex) {
-				MyTrace(1, "DCAgentApp.Initialize\tException caught\t{0}", ex.ToString());
+				MyTrace(TraceHelp.ERROR, "DCAgentApp.Initialize\tException caught\t{0}", ex.ToString());
 				return false;
 			}
 			// also arrange for a signal whenever we're being terminated
@@ -141,7 +141,7 @@ namespace LibDcAgent
 		public void Shutdown()
 		{
 			try {
-				MyTrace(2, "Shutdown in progress");
+				MyTrace(TraceHelp.NORMAL, "Shutdown in progress");
 				if (_termSigHandle != null)
 				{
 					// Reset before Close clears any pending signal on the named event.
@@ -221,7 +221,7 @@ namespace LibDcAgent
 				// Each option needs "-" plus at least one character; bare words are rejected.
 				if (sw.Length < 2 || sw[0] != '-')
 				{
-					MyTrace(1, "Invalid command option: " + sw);
+					MyTrace(TraceHelp.ERROR, "Invalid command option: " + sw);
 					return false;
 				}
 				sw = sw.Substring(1);
@@ -240,14 +240,14 @@ namespace LibDcAgent
 				{
 					def = findArgDef(argDefs, sw);
 				} catch (Exception ex) {
-					MyTrace(1, "ParseCommandArgs\tException\t{0}", ex.ToString());
+					MyTrace(TraceHelp.ERROR, "ParseCommandArgs\tException\t{0}", ex.ToString());
 					return false;
 				}
 				if (def.RequiresParam)
 				{
 					if (i + 1 >= args.Length)
 					{
-						MyTrace(1, "Missing parameter for command line option -" + sw);
+						MyTrace(TraceHelp.ERROR, "Missing parameter for command line option -" + sw);
 						return false;
 					}
 					// The parameter is consumed here so the loop does not treat it as the next
@@ -268,7 +268,7 @@ namespace LibDcAgent
 				if (!File.Exists(param))
 				{
 					string msg = string.Format("Error: input file {0} does not exist or can't be read", param);
-					MyTrace(1, "OnCommandArgParse\t{0}", msg);
+					MyTrace(TraceHelp.ERROR, "OnCommandArgParse\t{0}", msg);
 					return false;
 				}
 				_stdinFilename = param;
@@ -287,7 +287,7 @@ namespace LibDcAgent
 				{
 					if (!emitted)
 					{
-						MyTrace(1, "-debug option specified, waiting for debugger to attach...");
+						MyTrace(TraceHelp.ERROR, "-debug option specified, waiting for debugger to attach...");
 					}
 					emitted = true;
 					Thread.Sleep(1000);

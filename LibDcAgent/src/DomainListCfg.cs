@@ -153,7 +153,7 @@ namespace LibDcAgent
 			{
 				if (TraceHelp.Default != null)
 				{
-					TraceHelp.Default.Write(TraceHelp.Channel.General, 3, "NormalizeDomainName cannot resolve name {0}, it will be mapped to itself.", name);
+					TraceHelp.Default.Write(TraceHelp.Channel.General, TraceHelp.DETAILED, "NormalizeDomainName cannot resolve name {0}, it will be mapped to itself.", name);
 				}
 				// Unresolved names are cached as mapping to themselves, so later calls skip the
 				// scan. Domains added afterwards are not seen for that name.

@@ -126,7 +126,7 @@ namespace LibDcAgent {
                     }
                     catch (Exception e)
                     {
-                        this.MyTrace(1, "MetricsReportingAgent.GenerateReport\tException caught\t{0}",
+                        this.MyTrace(TraceHelp.ERROR, "MetricsReportingAgent.GenerateReport\tException caught\t{0}",
                             e.ToString());
                     }
                     // The trigger is disarmed and the report replaced even when GenerateReport

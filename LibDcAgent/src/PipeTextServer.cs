@@ -34,7 +34,7 @@ namespace LibDcAgent
 				}
 				catch (Exception err)
 				{
-					MyTrace(1, "PipeTextServer({0}).Run caught exception in thread #{1}: {2}", _pipeName, Thread.CurrentThread.ManagedThreadId, err.ToString());
+					MyTrace(TraceHelp.ERROR, "PipeTextServer({0}).Run caught exception in thread #{1}: {2}", _pipeName, Thread.CurrentThread.ManagedThreadId, err.ToString());
 				}
 				finally
 				{
@@ -56,7 +56,7 @@ namespace LibDcAgent
 		{
 			if (_stream.Listen())
 			{
-				MyTrace(4, "serviceOneClient({0}): new client connected", _pipeName);
+				MyTrace(TraceHelp.EXTREMELY_DETAILED, "serviceOneClient({0}): new client connected", _pipeName);
 
 				_clientWriter = new StreamWriter(_stream, Encoding.Unicode);
 				StreamReader sr = new StreamReader(_stream, Encoding.Unicode);
@@ -67,7 +67,7 @@ namespace LibDcAgent
 				}
 				catch (Exception err)
 				{
-					MyTrace(1, "serviceOneClient({0}): exception caught in OnClientConnect: {1}", _pipeName, err.ToString());
+					MyTrace(TraceHelp.ERROR, "serviceOneClient({0}): exception caught in OnClientConnect: {1}", _pipeName, err.ToString());
 				}
 
 				// The handler returning false ends the session even while the pipe is still
@@ -91,7 +91,7 @@ namespace LibDcAgent
 								}
 								catch (Exception err)
 								{
-									MyTrace(1, "serviceOneClient({0}): exception caught in OnClientLineReceived(): {1}", _pipeName, err.ToString());
+									MyTrace(TraceHelp.ERROR, "serviceOneClient({0}): exception caught in OnClientLineReceived(): {1}", _pipeName, err.ToString());
 								}
 
 								didsomething = true;
@@ -109,10 +109,10 @@ namespace LibDcAgent
 				}
 				catch (Exception err)
 				{
-					MyTrace(1, "serviceOneClient({0}): exception caught in OnClientDisconnect(): {1}", _pipeName, err.ToString());
+					MyTrace(TraceHelp.ERROR, "serviceOneClient({0}): exception caught in OnClientDisconnect(): {1}", _pipeName, err.ToString());
 				}
 
-				MyTrace(4, "serviceOneClient({0}): client {1}", _pipeName, gracefuldisco ? "disconnected" : "terminated");
+				MyTrace(TraceHelp.EXTREMELY_DETAILED, "serviceOneClient({0}): client {1}", _pipeName, gracefuldisco ? "disconnected" : "terminated");
 			}
 		}
 
@@ -160,7 +160,7 @@ namespace LibDcAgent
 			}
 			catch (Exception err)
 			{
-				MyTrace(1, "PipeTextServer.WriteFile\tException sending file {0}\t{1}", path, err.Message);
+				MyTrace(TraceHelp.ERROR, "PipeTextServer.WriteFile\tException sending file {0}\t{1}", path, err.Message);
 			}
 			sr.Close();
 		}

@@ -67,7 +67,7 @@ namespace LibDcAgent {
                 if(o is string)
                     recipient = (string)o;
                 else if(o==null) {
-                    MyTrace(1,"QMail\tDiscarding message to {0}, could not resolve alias",recipient);
+                    MyTrace(TraceHelp.ERROR,"QMail\tDiscarding message to {0}, could not resolve alias",recipient);
                     return;
                 }else {
                     string[] list = (string[])o;
@@ -200,7 +200,7 @@ namespace LibDcAgent {
                 } catch (Exception e) {
                     //Sometimes the AppDomain it running in will unload, 
                     //and when that happens we can't call Trace *sniff sniff*
-                    MyTrace(1, "sendDispatchThread\tException caught in scanAndDispatch()\t{0}", e.ToString());
+                    MyTrace(TraceHelp.ERROR, "sendDispatchThread\tException caught in scanAndDispatch()\t{0}", e.ToString());
                 }
             } while(!_exitReq);
             sendSignal.Close();
@@ -223,7 +223,7 @@ namespace LibDcAgent {
                         continue;
                     }
                     _pendingMessageList.Add(filename, null);
-                    MyTrace(4, "scanAndDispatch\tQueuing message {0} for xmit service", filename);
+                    MyTrace(TraceHelp.EXTREMELY_DETAILED, "scanAndDispatch\tQueuing message {0} for xmit service", filename);
                     ThreadPool.QueueUserWorkItem(new WaitCallback(xmitMessageThread), filename);
                 }
             }
@@ -264,24 +264,24 @@ namespace LibDcAgent {
                             // and 401 delete the file; any other code keeps it for a retry.
                             switch (sendMessage(targetHost, sendMailFor + msg.ToString() + "\r\n.\r\n", out strResp)) {
                                 case 200:  // message was accepted by something
-                                    MyTrace(3, "xmitMessageThread\tQMail message accepted by target host for {0}" + "\tMsgid {1}",
+                                    MyTrace(TraceHelp.DETAILED, "xmitMessageThread\tQMail message accepted by target host for {0}" + "\tMsgid {1}",
                                         msg.TargetRecipient, msg.MessageId);
                                     File.Delete((string)_filename);    // delete the qmsg from our queue
                                     break;
                                 case 401:
-                                    MyTrace(1, "xmitMessageThread\tQMail message rejected by target host with permanent fatal error for {0}" + "\t{1}" + "\tMsgId {2}",
+                                    MyTrace(TraceHelp.ERROR, "xmitMessageThread\tQMail message rejected by target host with permanent fatal error for {0}" + "\t{1}" + "\tMsgId {2}",
                                         msg.TargetRecipient, strResp, msg.MessageId);
                                     File.Delete((string)_filename);
                                     break;
                                 default:
-                                    MyTrace(1, "xmitMessageThread\tError sending message for {0}" + "\t{1}" + "\tMsgid {2}",
+                                    MyTrace(TraceHelp.ERROR, "xmitMessageThread\tError sending message for {0}" + "\t{1}" + "\tMsgid {2}",
                                         msg.TargetRecipient, strResp, msg.MessageId);
                                     break;
                             }
                         }
                     }//lock pipetoken
                 } catch (Exception e) {
-                    MyTrace(1, "xmitMessageThread\tException caught processing outbound message {0}" + "\t{1}", _filename, e.Message);
+                    MyTrace(TraceHelp.ERROR, "xmitMessageThread\tException caught processing outbound message {0}" + "\t{1}", _filename, e.Message);
                 }
             }
             finally {
@@ -333,7 +333,7 @@ namespace LibDcAgent {
             _exitReq = true;
             string strResult = "";
             LibRemote.BaseRemoteQueue<LibRemote.QMailMessageQueue>.ServerShutdown(ref strResult);
-            MyTrace(4, "QMail.Shutdown\tMessage queue shutdown result = {0}", strResult);
+            MyTrace(TraceHelp.EXTREMELY_DETAILED, "QMail.Shutdown\tMessage queue shutdown result = {0}", strResult);
             // Wakes the dispatch thread so it sees _exitReq without waiting out the poll interval.
             _outboundMessageQueuedSignal.Set();
             while (_sendDispatchThread != null && _sendDispatchThread.ThreadState != System.Threading.ThreadState.Stopped) {

@@ -265,7 +265,7 @@ namespace LibDcAgent
 			try {
 				dom.Load(this.ConfigPath);
 			}catch(Exception e){
-				MyTrace(1, "Config.Load\tException caught loading {0}: {1}", this.ConfigPath, e.ToString());
+				MyTrace(TraceHelp.ERROR, "Config.Load\tException caught loading {0}: {1}", this.ConfigPath, e.ToString());
 			}
             return dom;
 		}
@@ -456,7 +456,7 @@ namespace LibDcAgent
 				else 
 					return defaultValue;
 			} catch(Exception e) {
-				MyTrace(1, "Config.getDom\tException reading path {0}: {1}", path, e.ToString());
+				MyTrace(TraceHelp.ERROR, "Config.getDom\tException reading path {0}: {1}", path, e.ToString());
 			}
 			return defaultValue;
 		}
@@ -490,7 +490,7 @@ namespace LibDcAgent
 			}
 			catch (Exception e)
 			{
-				MyTrace(1, "UpdateTeamDomains\tException caught in GetAllDomains()\t{0}", e.ToString());
+				MyTrace(TraceHelp.ERROR, "UpdateTeamDomains\tException caught in GetAllDomains()\t{0}", e.ToString());
 			}
 		}
 
